@@ -244,7 +244,7 @@ public class AIFire : AIAssault
                 continue;
             if (type == TypeValue.XPartisanType)
                 continue;
-            if (type == TypeValue.XUnknownType)
+            if (type == TypeValue.XRocketType)
                 continue;
             return true;
         }
@@ -312,7 +312,7 @@ public class AIFire : AIAssault
         Item up;
         // find unit on top of stack
         for (up = unit; up != null; up = up.Up)
-            if (up.Category <= Category.XArmyCat)
+            if (up.Category <= CategoryValue.XArmyValue)
                 break;
         if (up == null)
             return false;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using Clash;
 
-using SideValue = Clash.System.SideValue;
 
 public class  AIMove: AIFire {
 
@@ -697,7 +696,7 @@ while( _march_pass != MarchPass.XDoneMarch ) {
 		// Orgs of battalion size or smaller advance to contact unless the order's destination is
 		// an exit objective. Larger orgs only retarget _dest to the order's destination once this
 		// unit is at least as close to it as the current _dest is.
-		if( org.Category <= CategoryValue.XBattalion ) {
+		if( org.Category <= CategoryValue.XBattalionValue ) {
 			_dest.Set( IsExitObjective( dest, SideValue.XNoSide ) ? dest :
 			 AdvanceToContact( hex ) );
 		} else if( HexCoor.Range( hex, dest ) <= HexCoor.Range( _dest, dest ) ) {
@@ -3445,7 +3444,7 @@ if( unit.HasFlag( XVacatedHex ) ) {
 Item org = unit.Up;
 
 if( unit.IsHQ() ) {
-	if( org == null || org.Category <= CategoryValue.XBattalion ) {
+	if( org == null || org.Category <= CategoryValue.XBattalionValue ) {
 		safe = _ai_data.HighSafety;
 	}
 }

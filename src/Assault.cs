@@ -112,9 +112,9 @@ public class Assault : AirMine {
 	// Properties
     HexCoor _def = new HexCoor(-1, -1);
     Clash.Selection _pick = new Clash.Selection();
-    int[] _def_actual = new int[(int)StrengthValue.XMaxStrengthValue + 1];
-    int[] _att_actual = new int[(int)StrengthValue.XMaxStrengthValue + 1];
-    int[] _actual = new int[(int)StrengthValue.XMaxStrengthValue];
+    int[] _def_actual = new int[(int)StrengthValue.XShipStrength + 1];
+    int[] _att_actual = new int[(int)StrengthValue.XShipStrength + 1];
+    int[] _actual = new int[(int)StrengthValue.XShipStrength + 1];
     int[] _position = new int[128];
     HexCoor _thex = new HexCoor(-1, -1);
     HexCoor _tinf = new HexCoor(-1, -1);
@@ -579,7 +579,7 @@ public class Assault : AirMine {
         }
         int i;
         DirectionValue dir = Direction.FromTo(hex, _def);
-        for (i = 0; i < (int)HexSide.XMaxHexSide; i++) {
+        for (i = 0; i < Hex.NumberSides; i++) {
             HexSide hex_side = (HexSide)i;
             if (Sides(hex, hex_side).Has(dir)) {
                 int mod = _pdata.HexSideMod(hex_side);
@@ -705,7 +705,7 @@ public class Assault : AirMine {
             return;
         }
         //	Tally losses
-        for (int i = 0; i < (int)StrengthValue.XMaxStrengthValue; ++i) {
+        for (int i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
             _actual[i] = 0;
         }
         // The loop walks backwards so that Delete at idx never shifts counters that have not yet
@@ -1060,7 +1060,7 @@ public class Assault : AirMine {
      */
     private void DefendLoss(int loss, int[] actual) {
         int i;
-        for (i = 0; i <= (int)StrengthValue.XMaxStrengthValue; ++i) {
+        for (i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
             actual[i] = 0;
         }
         int left = 0;
@@ -1098,7 +1098,7 @@ public class Assault : AirMine {
             }
             int unit_loss = ind_loss;
             StrengthValue type = unit.StrengthOf();
-            if (type != StrengthValue.XBlocksType) {
+            if (type != StrengthValue.XMenStrength) {
                 // Loss is held in tenths for non-block units. fraction_loss turns it into whole
                 // strength steps, and the step count is multiplied by 10 again before adding to
                 // the running total, so the total stays in the same units as loss.
@@ -1111,7 +1111,7 @@ public class Assault : AirMine {
                 unit_loss = counter.Strength;
             }
             ind_loss = unit_loss;
-            if (type != StrengthValue.XBlocksType) {
+            if (type != StrengthValue.XMenStrength) {
                 ind_loss *= 10;
             }
             CountLosses(counter, unit_loss);
@@ -1133,7 +1133,7 @@ public class Assault : AirMine {
      */
     private void AttackLoss(int loss, int[] actual) {
         int i;
-        for (i = 0; i <= (int)StrengthValue.XMaxStrengthValue; ++i) {
+        for (i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
             actual[i] = 0;
         }
         int left = 0;
@@ -1180,7 +1180,7 @@ public class Assault : AirMine {
                 }
                 int unit_loss = ind_loss;
                 StrengthValue type = unit.StrengthOf();
-                if (type != StrengthValue.XBlocksType) {
+                if (type != StrengthValue.XMenStrength) {
                     unit_loss = Count.fraction_loss(ind_loss, 10);
                 }
                 if (unit_loss > counter.Strength) {
@@ -1190,7 +1190,7 @@ public class Assault : AirMine {
                     unit_loss = counter.Strength;
                 }
                 ind_loss = unit_loss;
-                if (type != StrengthValue.XBlocksType) {
+                if (type != StrengthValue.XMenStrength) {
                     ind_loss *= 10;
                 }
                 actual[(int)type] += unit_loss;
@@ -1269,7 +1269,7 @@ public class Assault : AirMine {
             if (counter.HasScratch(ScratchAssault)) {
                 if (IsVehicle(counter)) {
                     int strength = counter.Strength;
-                    if (unit.StrengthOf() != StrengthValue.XBlocksType) {
+                    if (unit.StrengthOf() != StrengthValue.XMenStrength) {
                         // Vehicle strength for non-block units is scaled by 10 so it matches the
                         // tenths used for loss. AttackingInf does not scale, so the two totals are
                         // compared as they stand.

@@ -1,7 +1,5 @@
 using System.Text;
 using Clash;
-using me67.Parser;
-using me;
 
 public class CheckFire : Move {
 
@@ -111,22 +109,22 @@ public class CheckFire : Move {
         case AltFireValue.XNormalFire:
           return true;
         case AltFireValue.XPersistentFire:
-          if (unit.HasFlag(ForceFlag.XAbleNuke) && (PersistentLimit(counter.Side()) > 0)) {
+          if (unit.HasFlag(UnitItem.XCanWMD) && (PersistentLimit(counter.Side()) > 0)) {
             return true;
           }
           break;
         case AltFireValue.XNonPersistFire:
-          if (unit.HasFlag(ForceFlag.XAbleNuke) && (NonPersistLimit(counter.Side()) > 0)) {
+          if (unit.HasFlag(UnitItem.XCanWMD) && (NonPersistLimit(counter.Side()) > 0)) {
             return true;
           }
           break;
         case AltFireValue.XNukeFire:
-          if (unit.HasFlag(ForceFlag.XAbleNuke) && (NuclearLimit(counter.Side()) > 0)) {
+          if (unit.HasFlag(UnitItem.XCanWMD) && (NuclearLimit(counter.Side()) > 0)) {
             return true;
           }
           break;
         case AltFireValue.XMineFire:
-          if (unit.HasFlag(ForceFlag.XAbleMines) && (MineLimit(counter.Side()) > 0)) {
+          if (unit.HasFlag(UnitItem.XIndirectFire) && (MineLimit(counter.Side()) > 0)) {
             return true;
           }
           break;
@@ -144,7 +142,7 @@ public class CheckFire : Move {
 
     private bool CanHitLOS(Counter firing, HexCoor from, HexCoor to, bool good_los, AltFireValue alt_fire, bool explain) {
       UnitItem firing_unit = firing.Unit;
-      bool indirect = firing_unit.HasFlag(ForceFlag.XAbleMortar);
+      bool indirect = firing_unit.HasFlag(UnitItem.XIndirectFire);
 
       // Check line of sight
       if (!good_los && !indirect) {
@@ -159,7 +157,7 @@ public class CheckFire : Move {
       ClearBlock();
 
       // Check Directional Fire
-      if (firing.HasFlag(ExtraFlag.XFacingValid) && !Direction.IsFacing(from, firing.Facing, to)) {
+      if (firing.HasFlag(Counter.XIsFacing) && !Direction.IsFacing(from, firing.Facing, to)) {
         if (explain) {
           Desc = MsgNoFacing;
         }
@@ -167,7 +165,7 @@ public class CheckFire : Move {
       }
 
       // Artillery Units setting up can only fire if direct/line of sight
-      if (Misc.IsOlder() && (firing_unit.Type != TypeValue.XEngineerType) && firing.HasFlag(ExtraFlag.XDeployed)) {
+      if (Misc.IsOlder() && (firing_unit.Type != TypeValue.XEngineerType) && firing.HasFlag(Counter.XSettingUp)) {
         if (explain) {
           Desc = MsgNoSettingUpDir;
         }
@@ -176,7 +174,7 @@ public class CheckFire : Move {
 
       // Setting-up units other than engineers may still fire along good line of sight, but never
       // without it.
-      if (!good_los && (firing_unit.Type != TypeValue.XEngineerType) && firing.HasFlag(ExtraFlag.XDeployed)) {
+      if (!good_los && (firing_unit.Type != TypeValue.XEngineerType) && firing.HasFlag(Counter.XSettingUp)) {
         if (explain) {
           Desc = MsgNoSettingUpInd;
         }
@@ -187,7 +185,7 @@ public class CheckFire : Move {
       if (indirect && !HasObserver(firing, to) && (alt_fire == AltFireValue.XNormalFire)) {
         // A missing observer is tolerated only on the current side's turn, and only when the WWII
         // option or the older rules are in effect. Otherwise indirect normal fire needs a spotter.
-        if (!HasOption(XOptWWII) && !Misc.IsOlder() || firing.Side() != Now.CurrentSide()) {
+        if (!HasOption(XOptFireMap) && !Misc.IsOlder() || firing.Side() != Now.CurrentSide()) {
           if (explain) {
             Desc = MsgNoSpotted;
           }
@@ -378,7 +376,7 @@ public class CheckFire : Move {
         return false;
       }
 
-      if ((firing.Side() != Now.CurrentSide()) && HasOption(XOptPlayLimited)) {
+      if ((firing.Side() != Now.CurrentSide()) && HasOption(XOptManualDF)) {
         if (explain) {
           Desc = MsgNoOther;
         }
@@ -402,7 +400,7 @@ public class CheckFire : Move {
       PhaseValue phase = Now.CurrentPhase();
 
       // Under limited play, fire is allowed only in the defensive and offensive fire phases.
-      if (HasOption(XOptPlayLimited) && (phase != PhaseValue.XDefFirePhase) && (phase != PhaseValue.XOffFirePhase)) {
+      if (HasOption(XOptManualDF) && (phase != PhaseValue.XDefFirePhase) && (phase != PhaseValue.XOffFirePhase)) {
         if (explain) {
           Desc = MsgFirePhase;
         }
@@ -423,7 +421,7 @@ public class CheckFire : Move {
         return false;
       }
 
-      if (HasOption(XOptPlayLimited) && (firing.HasFlag(ExtraFlag.XHasFired))) {
+      if (HasOption(XOptManualDF) && (firing.HasFlag(Counter.XHasFired))) {
         if (explain) {
           Desc = MsgHasFired;
         }
@@ -459,7 +457,7 @@ public class CheckFire : Move {
       }
 
       // Big guns that are already marked as used count as short of ammunition.
-      if ((firing.HasFlag(ExtraFlag.XUsed)) && BigGun(firing)) {
+      if ((firing.HasFlag(Counter.XLowAmmo)) && BigGun(firing)) {
         if (explain) {
           Desc = MsgNoLowAmmo;
         }
@@ -596,7 +594,7 @@ public class CheckFire : Move {
     public void FaceTowards(Counter counter, HexCoor from, HexCoor to) {
       // Units with a valid fixed facing keep it. Others turn to whichever of the two directions
       // toward the target is closer to their current facing.
-      if ((to != from) && !counter.HasFlag(ExtraFlag.XFacingValid)) {
+      if ((to != from) && !counter.HasFlag(Counter.XIsFacing)) {
         DirectionValue faceL, faceR;
         Direction.FromTo(from, to, out faceL, out faceR);
         counter.Facing = Direction.ClosestDir(faceL, faceR, counter.Facing);
@@ -609,7 +607,7 @@ public class CheckFire : Move {
         Direction.FromTo(from, to, out faceL, out faceR);
         for (int i = 0; i < number; i++) {
           Counter firing = Counters(from)[position[i]];
-          if (!firing.HasFlag(ExtraFlag.XFacingValid)) {
+          if (!firing.HasFlag(Counter.XIsFacing)) {
             firing.Facing = Direction.ClosestDir(faceL, faceR, firing.Facing);
           }
         }
@@ -686,16 +684,16 @@ public class CheckFire : Move {
     public bool CanAltFire(Counter counter) {
       UnitItem unit = counter.Unit;
 
-      if (unit.HasFlag(ForceFlag.XAbleNuke) && (PersistentLimit(counter.Side()) > 0)) {
+      if (unit.HasFlag(UnitItem.XCanWMD) && (PersistentLimit(counter.Side()) > 0)) {
         return true;
       }
-      if (unit.HasFlag(ForceFlag.XAbleNuke) && (NonPersistLimit(counter.Side()) > 0)) {
+      if (unit.HasFlag(UnitItem.XCanWMD) && (NonPersistLimit(counter.Side()) > 0)) {
         return true;
       }
-      if (unit.HasFlag(ForceFlag.XAbleNuke) && (NuclearLimit(counter.Side()) > 0)) {
+      if (unit.HasFlag(UnitItem.XCanWMD) && (NuclearLimit(counter.Side()) > 0)) {
         return true;
       }
-      if (unit.HasFlag(ForceFlag.XAbleMines) && (MineLimit(counter.Side()) > 0)) {
+      if (unit.HasFlag(UnitItem.XIndirectFire) && (MineLimit(counter.Side()) > 0)) {
         return true;
       }
       return false;

@@ -58,7 +58,7 @@ public class Control : AIMove
 		PhaseValue phase = Now.CurrentPhase();
 		// Gradient and boxes are redone only at the start phase. A human side with existing orders
 		// still gets them refreshed.
-		if (phase == PhaseValue.XStartPhase)
+		if (phase == PhaseValue.XMovePhase)
 			{
 			if (IsAI(side))
 				{
@@ -342,7 +342,7 @@ public class Control : AIMove
 					// Counters below full strength weigh ten times their VPoints times strength.
 					// Friendly points add and enemy points subtract; a positive total favours
 					// attack.
-					if (unit.StrengthOf() != StrengthValue.XFullStrength)
+					if (unit.StrengthOf() != StrengthValue.XMenStrength)
 						{
 						unscaled_points *= 10;
 						}

@@ -18,7 +18,7 @@ public class Unknown : Count
 			side = Now.CurrentSide();
 		}
 		SideValue other = Misc.OtherSide(side);
-		if (HasOption(OptionValue.XOptFog) && IsFOW(other)) {
+		if (HasOption(XOptReconSpotting) && IsFOW(other)) {
 			if (SpottedValue.SpottedNo == IsSpotted(hex, side)) {
 				SpotSet(hex, side, SpottedValue.SpottedUnknown, true);
 			}
@@ -80,10 +80,10 @@ public class Fatigue : Unknown
 				break;
 			}
 		}
-		if (counter.HasFlag(CounterContent.XWaveFlag)) {
+		if (counter.HasFlag(Counter.XLowAmmo)) {
 			result -= 1;
 		}
-		if (counter.HasFlag(CounterContent.XTortureFlag)) {
+		if (counter.HasFlag(Counter.XDisrupted)) {
 			// During a rally a quality-1 unit does not lose this point.
 			if (!is_rally || unit.Quality > 1) {
 				result -= 1;
@@ -107,8 +107,8 @@ public class Fatigue : Unknown
 	public void FiredFatigue(Counter counter, int fatigue)
 	{
 		ApplyFatigue(counter, fatigue);
-		counter.AddFlag(CounterContent.XFiredFlag);
-		counter.AddFlag(CounterContent.XFreeFireFlag);
+		counter.AddFlag(Counter.XHasFired);
+		counter.AddFlag(Counter.XActive);
 	}
 
 	public void AssaultFatigue(Counter counter, int fatigue,
@@ -117,9 +117,9 @@ public class Fatigue : Unknown
 		// Attackers take double fatigue. Example: 3 becomes 6.
 		int factor = attackers ? 2 : 1;
 		ApplyFatigue(counter, factor * fatigue);
-		counter.AddFlag(CounterContent.XOptArtOSiegeFlag);
-		counter.AddFlag(CounterContent.XMoveFlag);
-		counter.AddFlag(CounterContent.XFreeFireFlag);
+		counter.AddFlag(Counter.XHasAssaulted);
+		counter.AddFlag(Counter.XHasMoved);
+		counter.AddFlag(Counter.XActive);
 	}
 
 	public bool RallyPass(Counter counter, HexCoor hex)
@@ -140,16 +140,16 @@ public class Fatigue : Unknown
 	{
 		UnitItem unit = counter.Unit;
 		SideValue side = unit.Side();
-		// A counter without the torture flag is simply routed; one already routed with fatigue
+		// A counter not yet disrupted is disrupted; one already disrupted with fatigue
 		// 300, not naval, goes a step further instead.
-		if (!counter.HasFlag(CounterContent.XTortureFlag)) {
-			counter.AddFlag(CounterContent.XRoutedFlag);
+		if (!counter.HasFlag(Counter.XDisrupted)) {
+			counter.AddFlag(Counter.XDisrupted);
 		}
-		else if (counter.HasFlag(CounterContent.XRoutedFlag) && 300 == counter.Fatigue
+		else if (counter.HasFlag(Counter.XDisrupted) && 300 == counter.Fatigue
 			 && ClassValue.XNavalClass != unit.Class) {
-			counter.DelFlag(CounterContent.XRoutedFlag);
+			counter.DelFlag(Counter.XDisrupted);
 			counter.AddFlag(XFortHex);
-			counter.DelXFlag(CounterContent.XRoutClosedFlag);
+			counter.DelXFlag(Counter.XXPatrolling);
 			if (TypeValue.XEngineerType == unit.Type) {
 				counter.DelFlag(XClearedHex);
 			}
@@ -158,11 +158,11 @@ public class Fatigue : Unknown
 		else {
 			return false;
 		}
-		counter.DelScratch(CounterContent.XMaxGunScratch);
+		counter.DelScratch(Counter.XAttacking);
 		counter.DelFlag(XBridgeDamageHex);
 		if (HasOption(XOptDelayedDisrupt)
-			 && counter.HasFlag(CounterContent.XRoutedFlag)) {
-			counter.AddXFlag(CounterContent.XDelayedDisruptionFlag);
+			 && counter.HasFlag(Counter.XDisrupted)) {
+			counter.AddXFlag(Counter.XXDelayDisrupt);
 			// With delayed disruption the change is hidden while the owning side is under fog of
 			// war.
 			return !IsFOW(side);
@@ -173,13 +173,13 @@ public class Fatigue : Unknown
 	public void FromDisrupted(Counter counter)
 	{
 		// Steps back exactly one stage of ToDisrupted.
-		if (counter.HasFlag(CounterContent.XRoutedFlag)) {
+		if (counter.HasFlag(Counter.XDisrupted)) {
 
-			counter.DelFlag(CounterContent.XRoutedFlag);
+			counter.DelFlag(Counter.XDisrupted);
 		}
 		else {
 			counter.DelFlag(XFortHex);
-			counter.AddFlag(CounterContent.XRoutedFlag);
+			counter.AddFlag(Counter.XDisrupted);
 		}
 	}
 
@@ -188,8 +188,8 @@ public class Fatigue : Unknown
 		UnitItem unit = counter.Unit;
 		SideValue side = unit.Side();
 		// Hidden while disruption is delayed and the owner's side is fogged.
-		return counter.HasFlag(CounterContent.XRoutedFlag)
-			 && (!counter.HasXFlag(CounterContent.XDelayedDisruptionFlag)
+		return counter.HasFlag(Counter.XDisrupted)
+			 && (!counter.HasXFlag(Counter.XXDelayDisrupt)
 			|| !IsFOW(side));
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using Clash;
 
-class Count : Units
+public class Count : Units
     {
     private const string MsgUnknown = "Unknown";
 
@@ -210,7 +210,7 @@ class Count : Units
     public bool IsDismounted(Counter counter)
         {
         UnitItem unit = counter.Unit;
-        return (unit.StrengthOf() == StrengthValue.XInfantryStrength && unit.Class != ClassValue.XAirborneClass && 
+        return (unit.StrengthOf() == StrengthValue.XMenStrength && unit.Class != ClassValue.XHelicopterClass && 
                !counter.HasFlag(XTravelModes) || counter.HasFlag(XOnFootMode));
         }
 
@@ -448,7 +448,7 @@ class Count : Units
         // A helicopter exerts ZOC only when landed and rated as infantry strength.
         if (unit.Class == ClassValue.XHelicopterClass)
             {
-            if (IsFlying(counter) || unit.StrengthOf() != StrengthValue.XInfantryStrength)
+            if (IsFlying(counter) || unit.StrengthOf() != StrengthValue.XMenStrength)
                 return false;
             }
 
@@ -1022,7 +1022,7 @@ class Count : Units
         {
         UnitItem unit = counter.Unit;
         int strength = counter.Strength;
-        if (unit.StrengthOf() != StrengthValue.XInfantryStrength)
+        if (unit.StrengthOf() != StrengthValue.XMenStrength)
             strength *= 10;
 
         return strength;
@@ -1365,7 +1365,7 @@ class Count : Units
             return EffStrength(counter);
 
         int strength = counter.Strength;
-        if (unit.StrengthOf() != StrengthValue.XInfantryStrength)
+        if (unit.StrengthOf() != StrengthValue.XMenStrength)
             strength *= 10;
 
         return strength;
@@ -1600,7 +1600,7 @@ class Count : Units
                 if (TopSide(enemy) != other)
                     continue;
 
-                if (IsSpotted(enemy) == SpottedValue.XUnSpotted)      // undetected
+                if (IsSpotted(enemy) == SpottedValue.SpottedNo)      // undetected
                     continue;
 
                 int enemy_range = HexCoor.Range(hex, enemy);
@@ -1974,7 +1974,7 @@ class Count : Units
 
             if (unit.Class != ClassValue.XHelicopterClass
                 || (!counter.HasFlag(XRubbleHex) 
-                && unit.StrengthOf() == StrengthValue.XInfantryStrength))
+                && unit.StrengthOf() == StrengthValue.XMenStrength))
                 return false;
             }
 
@@ -2366,7 +2366,7 @@ class Count : Units
         if (counter.HasFlag(XFortHex))
             return false;
 
-        if (unit.StrengthOf() != StrengthValue.XInfantryStrength)
+        if (unit.StrengthOf() != StrengthValue.XMenStrength)
             return false;
 
         if (unit.IsHQ())

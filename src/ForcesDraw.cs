@@ -741,7 +741,7 @@ public class ForcesDraw : MapDraw
 			}
 		case HighlightValue.XFatiguedHigh:
 			{
-				return _scenario.FatigueLevel(counter) >= FatigueValue.Fatigued && !fow;
+				return _scenario.FatigueLevel(counter) >= FatigueValue.XMedFatigue && !fow;
 			}
 		case HighlightValue.XDetachedHigh:
 			{

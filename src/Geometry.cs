@@ -181,15 +181,15 @@ public class Geometry:TScrollView
 
   public float Xfloatoff (LabelCoor hex)
   {
-    return hex.X * HexWidth + HexWidth_2;
+    return (float)(hex.X * HexWidth + HexWidth_2);
   }
 
   public float Yfloatoff (LabelCoor hex)
   {
     int hex_x = (int)hex.X;
 
-    return hex.Y * HexHeight
-      + (hex_x % 2 == 1 ? 0 : HexHeight_2) + TopMargin;
+    return (float)(hex.Y * HexHeight
+      + (hex_x % 2 == 1 ? 0 : HexHeight_2) + TopMargin);
   }
 
   // ranging the screen

@@ -1,4 +1,3 @@
-using ED;
 
 /**
    An HQInfo contains an HQ and the location of that HQ.

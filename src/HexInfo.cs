@@ -7,7 +7,6 @@ using Android.Graphics;
 using Android.Util;
 using Android.Views;
 
-using VASL_Core;
 
 
 public class HexInfo : LorbeVel.TScrollView
@@ -254,32 +253,32 @@ public class HexInfo : LorbeVel.TScrollView
         // Bitmaps are static and decoded once per process, then shared by every instance.
         if (_h_blankbox == null)
         {
-            _h_blankbox = BitmapFactory.DecodeResource(Resources, Resource.Drawable.BlankHoriz, _options);
+            _h_blankbox = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.BlankboxH, _options);
         }
 
         if (_v_blankbox == null)
         {
-            _v_blankbox = BitmapFactory.DecodeResource(Resources, Resource.Drawable.BlankVert, _options);
+            _v_blankbox = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.BlankboxV, _options);
         }
 
         if (_h_terrain == null)
         {
-            _h_terrain = BitmapFactory.DecodeResource(Resources, Resource.Drawable.HorizTer, _options);
+            _h_terrain = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.TerrainH, _options);
         }
 
         if (_v_terrain == null)
         {
-            _v_terrain = BitmapFactory.DecodeResource(Resources, Resource.Drawable.VertTer, _options);
+            _v_terrain = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.TerrainV, _options);
         }
 
         if (_unit_name == null)
         {
-            _unit_name = BitmapFactory.DecodeResource(Resources, Resource.Drawable.UnitName, _options);
+            _unit_name = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.UnitName, _options);
         }
 
         if (_unknown == null)
         {
-            _unknown = BitmapFactory.DecodeResource(Resources, Resource.Drawable.Unknown, _options);
+            _unknown = BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.Unknown, _options);
         }
 
         _units_font = new Paint();

@@ -63,7 +63,7 @@ public class Item
 
 	virtual public void SetName (string name)
 	{
-		_name = Misc.IsWhiteSpace (name) 
+		_name = Clash.Misc.IsWhiteSpace (name) 
 		? XBlankName
 		: name;
 	}
@@ -83,7 +83,7 @@ public class Item
 		{
 			OB.XCheckSum += _name [index];
 		}
-		if (Misc.IsWhiteSpace (_name))
+		if (Clash.Misc.IsWhiteSpace (_name))
 		{
 			_name = XBlankName;
 		}
@@ -596,7 +596,7 @@ public class CompoundItem : Item
 		Item.Indent  (ostr, margin);
 		// The nation is written only at the root or where it changes, which matches Read letting a
 		// child inherit its parent's nation when none is given.
-		if (_up == null || _up._nation != _nation)
+		if (_up == null || _up.Nation != _nation)
 		{
 			ostr.Write (Item.FromNation (_nation));
 			ostr.Write (' ');
@@ -760,7 +760,7 @@ public class CompoundItem : Item
 	{
 		// Divisional when it is a special battle group, the root, or its parent's CategoryValue
 		// number is below 3.
-		return Item.IsSpecial (_category) || _up == null || (int) _up._category < 3;
+		return Item.IsSpecial (_category) || _up == null || (int) _up.Category < 3;
 	}
 	override public bool HasHQ ()
 	{

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using ED;
 
 /// <summary>
 /// Order of battle: top-level formations per nation, each a tree of compound items and units,

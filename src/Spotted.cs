@@ -368,7 +368,7 @@ public class Spotted : Sight
 			return false;
 		else if( !IsDaytime() )
 			return false;
-		else if( Condition != WeatherValue.XNoWeather )
+		else if( Condition != ConditionValue.XNormalCond )
 			return false;
 		else {
 			// Dust can be seen from twice the normal visibility. For example, visibility 4 allows

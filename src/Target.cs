@@ -102,7 +102,7 @@ public class Target: CheckFire
             fatigue += FatigueLoss (t_counter, total);
             // Non-armor losses are scaled through fraction_loss with a divisor of 10, while armor
             // takes the table result directly.
-            if (t_unit.StrengthOf() != StrengthValue.XArmor)
+            if (t_unit.StrengthOf() != StrengthValue.XMenStrength)
                 loss += Count.fraction_loss(total, 10);
             else
                 loss += total;
@@ -720,7 +720,7 @@ public class Target: CheckFire
             firefactor /= 2.0;
         if (f_counter.HasFlag (128u))
             firefactor /= 2.0;
-        if (f_counter.HasFlag (XRubbleHex) && (f_unit.Class != ClassValue.XHelicopterClass || f_unit.StrengthOf() == StrengthValue.XArmor)) {
+        if (f_counter.HasFlag (XRubbleHex) && (f_unit.Class != ClassValue.XHelicopterClass || f_unit.StrengthOf() == StrengthValue.XMenStrength)) {
             firefactor /= 2.0;
         } else if (!f_isair && !IsDeployed(f_counter, from)) {
             if (MoveCostX(f_counter, from) == 0 && f_unit.Class != ClassValue.XRailClass)
@@ -821,7 +821,7 @@ public class Target: CheckFire
         if (f_counter.HasFlag (128u))
             firefactor /= 2;
         if (f_counter.HasFlag (XRubbleHex)) {
-            if (f_unit.Class != ClassValue.XHelicopterClass || f_unit.StrengthOf() == StrengthValue.XArmor)
+            if (f_unit.Class != ClassValue.XHelicopterClass || f_unit.StrengthOf() == StrengthValue.XMenStrength)
                 firefactor /= 2;
         }
         int range = HexCoor.Range (from, to);
@@ -951,7 +951,7 @@ public class Target: CheckFire
         UnitItem unit = counter.Unit;
         // Armor may be destroyed outright: the chance is higher the less strength remains,
         // reaching certain at zero or less.
-        return (unit.StrengthOf() == StrengthValue.XArmor && (Misc.random()*10.0 >= counter.Strength - loss));
+        return (unit.StrengthOf() == StrengthValue.XMenStrength && (Misc.random()*10.0 >= counter.Strength - loss));
     }
 
     public void ChemicalI (ref int idx, HexCoor hex, int[] total_loss, AltFireValue altfire, bool first = true)
@@ -976,14 +976,14 @@ public class Target: CheckFire
         // Example: strength 5 of quality 3 under non-persistent fire gives 2*5*8 = 80, cut to 8
         // for armor.
         int attack = (int)(factor*str*multipler+0.5);
-        if (unit.StrengthOf() == StrengthValue.XArmor)
+        if (unit.StrengthOf() == StrengthValue.XMenStrength)
             attack /= 10;
         if (attack == 0)
             attack = 1;
         int total = FireResults(attack, 0, other);
         int fatigue = FatigueLoss (counter, total);
         int loss = total;
-        if (unit.StrengthOf () != StrengthValue.XArmor)
+        if (unit.StrengthOf () != StrengthValue.XMenStrength)
             loss = Count.fraction_loss (total, 10);
         bool disrupt = MoraleCheck(counter, total) && !MoralePass(counter, hex);
         disrupt = true;

@@ -1,5 +1,4 @@
 using System;
-using Clash = FC.HexmapClasses;
 
 public class UnitItem : Item
 {

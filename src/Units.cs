@@ -1940,7 +1940,7 @@ public class Units : Map {
 			if (!(StreamIO.Read(str, out vis_min)) || !(StreamIO.Read(str, out vis_max)) || !(StreamIO.Read(str, out is_storm))) {
 				break;
 			}
-			Date sdate = new Date(syear, smonth, sday);
+			Date sdate = new Date(syear, smonth, sday, 0);
 			if (!(sdate <= date)) {
 				break;
 			}
@@ -2290,7 +2290,7 @@ public class Units : Map {
 	}
 	
 	private bool CheckArrived() {
-		if (_now.CurrentPhase() == PhaseValue.XSetUpPhase) {
+		if (_now.CurrentPhase() == PhaseValue.XMovePhase) {
 			if (_reinforce[(int)_now.CurrentSide()].Count != 0) {
 				return true;
 			}
@@ -2639,7 +2639,7 @@ public class Units : Map {
 		_visibility = XMaxVisibility;
 		_ch_visibility = 0;
 		_advantage = 0;
-		_condition = _min_condition = _max_condition = ConditionValue.XClearCond;
+		_condition = _min_condition = _max_condition = ConditionValue.XNormalCond;
 		for (int index = 0; index < 6; index++) {
 			_loss[index, 1] = _loss[index, 0] = 0;
 			_point[index, 1] = _point[index, 0] = 0;
@@ -2685,7 +2685,7 @@ public class Units : Map {
 		_visibility = XMaxVisibility;
 		_ch_visibility = 0;
 		_advantage = 0;
-		_condition = _min_condition = _max_condition = ConditionValue.XClearCond;
+		_condition = _min_condition = _max_condition = ConditionValue.XNormalCond;
 		for (int index = 0; index < 6; index++) {
 			_loss[index, 1] = _loss[index, 0] = 0;
 			_point[index, 1] = _point[index, 0] = 0;
@@ -3637,8 +3637,8 @@ public class Units : Map {
 				Objective objective = GetObjective(hex);
 				SideValue objective_side = objective.Side();
 				if (objective_side != SideValue.XNoSide) {
-					int value = objective.Value;
-					if (value > 0) {
+					int obj_value = objective.Value;
+					if (obj_value > 0) {
 						has_objective[(int)Misc.OtherSide(objective_side)] = true;
 					} else {
 						has_objective[(int)objective_side] = true;
@@ -3670,7 +3670,7 @@ public class Units : Map {
 			return false;
 		}
 		PhaseValue phase = _now.CurrentPhase();
-		if (phase == PhaseValue.XSetUpPhase) {
+		if (phase == PhaseValue.XMovePhase) {
 			ResetFlagAll(266252u);
 			ResetMovement();
 			ApplyAirAvail();
@@ -3684,7 +3684,7 @@ public class Units : Map {
 	/// </summary>
 	public string NewPhase(bool first_hour) {
 		StringBuilder builder = new StringBuilder();
-		if (_now.CurrentPhase() == PhaseValue.XSetUpPhase) {
+		if (_now.CurrentPhase() == PhaseValue.XMovePhase) {
 			if (_now.CurrentSide() == _first) {
 				if (first_hour) {
 					CheckCondition();

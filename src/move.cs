@@ -166,7 +166,7 @@ public class Move : Spotted {
 	}
 	private bool CanTravelMode(HexCoor hex, int[] position, int number) {
 		// Can Travel Mode with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgTravelMove;
 			return false;
 		}
@@ -231,7 +231,7 @@ public class Move : Spotted {
 			UnitItem unit = counter.Unit;
 			if (ShouldPayTravel(counter)) {
 				counter.PayMovement(TravelModeCost(counter));
-			} else if (HasOption(Option.XMove) && counter.HasFlag((uint)Parm.XRubbleHex) &&
+			} else if (HasOption(XOptManualDF) && counter.HasFlag((uint)Parm.XRubbleHex) &&
 			unit.Class != ClassValue.XHelicopterClass) {
 				counter.AddFlag((uint)Parm.XWiredBridgeHex);
 			}
@@ -259,7 +259,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Leaving Travel Mode costs unless Move option.
-		if (counter.HasFlag((uint)Parm.XRubbleHex) && !HasOption(Option.XMove)) {
+		if (counter.HasFlag((uint)Parm.XRubbleHex) && !HasOption(XOptManualDF)) {
 			return true;
 		}
 		switch (unit.Type) {
@@ -311,7 +311,7 @@ public class Move : Spotted {
 	}
 	private bool CanRailMode(HexCoor hex, int[] position, int number) {
 		// Can Rail Mode change Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgRailMove;
 			return false;
 		}
@@ -420,7 +420,7 @@ public class Move : Spotted {
 			counter.PayMovement(Allowance(counter));
 			// Units in the Move option that leave Rail Mode get the same extra flag as those
 			// leaving Travel Mode.
-			if (HasOption(Option.XMove) && !counter.HasFlag((uint)Parm.XDemolitionHex)) {
+			if (HasOption(XOptManualDF) && !counter.HasFlag((uint)Parm.XDemolitionHex)) {
 				counter.AddFlag((uint)Parm.XWiredBridgeHex);
 			}
 			// Unit used up.
@@ -441,7 +441,7 @@ public class Move : Spotted {
 	}
 	private bool CanDamageRail(HexCoor hex, int[] position, int number) {
 		// Can Rail Damage with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgRailDamageMove;
 			return false;
 		}
@@ -511,7 +511,7 @@ public class Move : Spotted {
 	}
 	private bool CanDamageFerry(HexCoor hex, int[] position, int number) {
 		// Can Ferry Damage with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgFerryDamageMove;
 			return false;
 		}
@@ -706,10 +706,10 @@ public class Move : Spotted {
 			// Tank ditches and walls.
 			if (TankDitch(from).Has(dir)) {
 				DirectionSet broken = BridgeDamage(from);
-				// A damaged ditch side is crossed at trail cost, and an intact one at medium road
+				// A damaged ditch side is crossed at trail cost, and an intact one at gully
 				// cost. A -1 means it cannot be crossed.
 				int side_cost = MoveSideX(counter, broken.Has(dir) ?
-				HexSide.XTrailSide : HexSide.XMedRoadSide);
+				HexSide.XTrailSide : HexSide.XGullySide);
 				if (side_cost == -1) {
 					Desc = Misc.IsOlder() ? MsgNoWall : MsgNoDitch;
 					return 0;
@@ -718,7 +718,7 @@ public class Move : Spotted {
 				cost += side_cost;
 			}
 			DirectionValue other = Direction.Other(dir);
-			for (int loop = 0; loop < (int)HexSide.XBridgeSides; loop++) {
+			for (int loop = 0; loop < Hex.NumberSides; loop++) {
 				HexSide side = (HexSide)loop;
 				if (Hex.IsRoadSide(side)) {
 					continue;
@@ -1242,7 +1242,7 @@ public class Move : Spotted {
 		}
 	}
 	private void BuyBullet(Counter counter) {
-		if (HasOption(Option.XMove)) {
+		if (HasOption(XOptManualDF)) {
 			return;
 		}
 		UnitItem unit = counter.Unit;
@@ -1368,7 +1368,7 @@ public class Move : Spotted {
 	}
 	private bool CanDiggingIn(HexCoor hex, int[] position, int number) {
 		// Can Digging-In with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgDiggingMove;
 			return false;
 		}
@@ -1456,7 +1456,7 @@ public class Move : Spotted {
 		return true;
 	}
 	public string GroundReconX(HexCoor hex, int[] position, int number) {
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			return MsgReconMove;
 		}
 		if (number == 0) {
@@ -1587,7 +1587,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Can Laying Mines with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgLayingMove;
 			return false;
 		}
@@ -1798,7 +1798,7 @@ public class Move : Spotted {
 	}
 	private bool CanPatrolling(HexCoor hex, int[] position, int count) {
 		// Can change Patrol with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgPatrolMove;
 			return false;
 		}
@@ -1839,7 +1839,7 @@ public class Move : Spotted {
 	}
 	private bool CanAbandonBridge(HexCoor hex, int[] position, int count) {
 		// Can abandon with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgAbandonMove;
 			return false;
 		}
@@ -1892,7 +1892,7 @@ public class Move : Spotted {
 		}
 		bool is_air = reinforce.HasFlag((uint)Parm.XPlane);
 		bool is_glider = reinforce.HasFlag((uint)Parm.XGlider);
-		bool is_copter = reinforce.HasFlag((uint)Parm.XFriendlyFlight);
+		bool is_copter = reinforce.HasFlag(Reinforce.XHelicopterReinf);
 		bool is_airborne = is_air  || is_glider || is_copter;
 		bool is_shallow = reinforce.HasFlag((uint)Parm.XShallow);
 		// Scattered reinforcements are placed one unit at a time.
@@ -2241,7 +2241,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Can Move with Move and not Movement Phase.
-		if (HasOption(Option.XMove) && (Now.CurrentPhase() != PhaseValue.XMovementPhase)) {
+		if (HasOption(XOptManualDF) && (Now.CurrentPhase() != PhaseValue.XMovePhase)) {
 			Desc = MsgMovePhase;
 			return false;
 		}
@@ -2346,7 +2346,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Blocked under ZOC option, or without ZOC multiplier unless moving to friends.
-		return HasOption(Option.XMzoc) || (_pdata.ZOCMultiplier() == 0 &&
+		return HasOption(XOptLockingZOC) || (_pdata.ZOCMultiplier() == 0 &&
 		   TopSide(to) != my_side);
 	}
 	// Checks a single counter's move.
@@ -2354,7 +2354,7 @@ public class Move : Spotted {
 	int how_much, int how_rail) {
 		UnitItem unit = counter.Unit;
 		// Unit blocked by phase.
-		if (HasOption(Option.XMove) && Now.CurrentPhase() != PhaseValue.XMovementPhase) {
+		if (HasOption(XOptManualDF) && Now.CurrentPhase() != PhaseValue.XMovePhase) {
 			Desc = MsgMovePhase;
 			return false;
 		}
@@ -2514,7 +2514,7 @@ public class Move : Spotted {
 			return;
 		}
 		// Blocked under ZOC option.
-		if (!CanMoveZOC(counter) && HasOption(Option.XMzoc)) {
+		if (!CanMoveZOC(counter) && HasOption(XOptLockingZOC)) {
 			move_cost = 0;
 			return;
 		}
@@ -2746,7 +2746,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Can only remove units in movement phase.
-		if (Now.CurrentPhase() != PhaseValue.XMovementPhase) {
+		if (Now.CurrentPhase() != PhaseValue.XMovePhase) {
 			Desc = MsgRemoveMove;
 			return false;
 		}
@@ -2820,7 +2820,7 @@ public class Move : Spotted {
 			MakeAllUnknown(to, SideValue.XNoSide);
 		}
 		// Entering enemy ZOC ends movement.
-		if (InZOC(to, my_side) && HasOption(Option.XMove)) {
+		if (InZOC(to, my_side) && HasOption(XOptManualDF)) {
 			// Freezing sets Movement to the full allowance, so nothing is left to spend after
 			// entering enemy ZOC.
 			Freeze(to, position, number);

@@ -1168,7 +1168,7 @@ public class Scenario : Ammo
       for (int y = 0; y < Height; ++y)
       {
         hex.Set(x, y);
-        if (TopSide(hex) == other_side && IsSpotted(hex) == SpottedValue.XDirectSpotted &&
+        if (TopSide(hex) == other_side && IsSpotted(hex) == SpottedValue.SpottedNo &&
           Sigint(hex))
         {
           message += MsgSigint + WhereHex(hex);

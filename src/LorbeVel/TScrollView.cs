@@ -10,6 +10,7 @@ using Android.Widget;
 using Android.Graphics;
 using Java.Util;
 using Java.Lang;
+using Activity = Android.App.Activity;
 
 namespace LorbeVel
 {

@@ -48,10 +48,10 @@ namespace N67
             _turn_pen.StrokeWidth = 2.0f;
             _turn_pen.SetStyle(Android.Graphics.Paint.Style.Stroke);
 
-            _status_bar = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.status_day, _options);
-            _night = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.night, _options);
-            _dusk = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.dusk, _options);
-            _day = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.day, _options);
+            _status_bar = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.StatusBar, _options);
+            _night = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.Night, _options);
+            _dusk = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.Dusk, _options);
+            _day = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.TimeOfDay, _options);
             Android.Util.DisplayMetrics m = new Android.Util.DisplayMetrics();
             // The context must be an Activity, or this cast throws, because the density is read
             // from its window.
@@ -252,8 +252,8 @@ namespace N67
             _context    = context;
             _scenario   = scenario;
             _gr         = gr;
-            _toolbar    = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.toolbar, _options);
-            _toolbar_set = Android.Graphics.BitmapFactory.DecodeResource(Resources, Resource.Drawable.toolbar_set, _options);
+            _toolbar    = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.Toolbar, _options);
+            _toolbar_set = Android.Graphics.BitmapFactory.DecodeResource(Resources, PanzerCampaigns.Resource.Drawable.ToolbarSet, _options);
 
             SetWidth(_toolbar.Width);
             SetHeight(_toolbar.Height);

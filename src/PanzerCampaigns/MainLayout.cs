@@ -14,6 +14,10 @@ using Android.Widget;
 using Android.Net;
 using Android.Media;
 using Java.Util;
+using Stream = System.IO.Stream;
+using Encoding = System.Text.Encoding;
+using Toolbar = N67.Toolbar;
+using StatusBar = N67.StatusBar;
 
 namespace PanzerCampaigns {
 internal class MainLayout : LinearLayout {
@@ -3629,7 +3633,7 @@ internal class MainLayout : LinearLayout {
 			for (int y = min_y; y <= max_y; y++) {
 				to.Set(x, y);
 				if (_control.TopSide(to) == side) {
-					if (_control.IsSpotted(to) != SpottedValue.XNeverSeen) {
+					if (_control.IsSpotted(to) != SpottedValue.SpottedNo) {
 						if (_control.CanFire(counter, from, to, AltFireValue.XNormalFire, false)) {
 							return true;
 						}

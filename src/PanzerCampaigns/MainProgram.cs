@@ -389,7 +389,7 @@ namespace PanzerCampaigns
             }
 
         /// <summary>
-        /// Builds every dialog from one AlertDialog.Builder, chosen by a DTYPE code. Android calls
+        /// Builds every dialog from one AlertDialog.Builder, chosen by MainLayout's dialog id. Android calls
         /// this only the first time a given id is shown and then reuses the result. So any dialog
         /// whose text or items come from _view (briefing, report, unit lists, directions, alternate
         /// fire) keeps the content it had when first built, unless it is removed elsewhere. An id
@@ -400,27 +400,27 @@ namespace PanzerCampaigns
             AlertDialog.Builder builder = new AlertDialog.Builder(this);
             switch (idx)
                 {
-                case DTYPE.FILELOAD: CreateFileLoadDialog(builder); break;
-                case DTYPE.ABOUT: CreateAboutDialog(builder); break;
-                case DTYPE.BRIEFING: CreateBriefingDialog(builder); break;
-                case DTYPE.COMMAND: CreateCommandDialog(builder); break;
-                case DTYPE.ENGINEER: CreateEngineerDialog(builder); break;
-                case DTYPE.CONFIRMNEXT: CreateConfirmNextDialog(builder); break;
-                case DTYPE.DIRECTION: CreateDirectionDialog(builder); break;
-                case DTYPE.REPORT: CreateReportDialog(builder); break;
-                case DTYPE.QUICK: CreateQuickDialog(builder); break;
-                case DTYPE.PARDATA: CreateParameterDataDialog(builder); break;
-                case DTYPE.STARTED: CreateStartedDialog(builder); break;
-                case DTYPE.AIR: CreateAirMissionDialog(builder); break;
-                case DTYPE.ARTILLERY: CreateArtilleryDialog(builder); break;
-                case DTYPE.ARRIVAL: CreateArrivedDialog(builder); break;
-                case DTYPE.STRATEGY: CreateStrategyDialog(builder); break;
-                case DTYPE.SCHEDULED: CreateScheduledDialog(builder); break;
-                case DTYPE.VICTORY: CreateVictoryDialog(builder); break;
-                case DTYPE.DECEPTION: CreateDeceptionDialog(builder); break;
-                case DTYPE.HELP: CreateHelpDialog(builder); break;
-                case DTYPE.ENDOFSCENARIO: CreateEndOfScenarioDialog(builder); break;
-                case DTYPE.ALTFIRE: CreateAltFireDialog(builder); break;
+                case MainLayout.XFileLoadDialog: CreateFileLoadDialog(builder); break;
+                case MainLayout.XAboutDialog: CreateAboutDialog(builder); break;
+                case MainLayout.XBriefingDialog: CreateBriefingDialog(builder); break;
+                case MainLayout.XCommandDialog: CreateCommandDialog(builder); break;
+                case MainLayout.XEngineerDialog: CreateEngineerDialog(builder); break;
+                case MainLayout.XConfirmNextDialog: CreateConfirmNextDialog(builder); break;
+                case MainLayout.XDirectionDialog: CreateDirectionDialog(builder); break;
+                case MainLayout.XReportDialog: CreateReportDialog(builder); break;
+                case MainLayout.XQuickDialog: CreateQuickDialog(builder); break;
+                case MainLayout.XParameterDataDialog: CreateParameterDataDialog(builder); break;
+                case MainLayout.XStartedDialog: CreateStartedDialog(builder); break;
+                case MainLayout.XAirMissionDialog: CreateAirMissionDialog(builder); break;
+                case MainLayout.XArtilleryDialog: CreateArtilleryDialog(builder); break;
+                case MainLayout.XArrivedDialog: CreateArrivedDialog(builder); break;
+                case MainLayout.XStrategyDialog: CreateStrategyDialog(builder); break;
+                case MainLayout.XScheduledDialog: CreateScheduledDialog(builder); break;
+                case MainLayout.XVictoryDialog: CreateVictoryDialog(builder); break;
+                case MainLayout.XDeceptionDialog: CreateDeceptionDialog(builder); break;
+                case MainLayout.XHelpDialog: CreateHelpDialog(builder); break;
+                case MainLayout.XEndOfScenarioDialog: CreateEndOfScenarioDialog(builder); break;
+                case MainLayout.XAltFireDialog: CreateAltFireDialog(builder); break;
                 }
             // Create is always reached, even when a Create…Dialog method added no items. In that
             // case the result is a dialog with only a title and icon.
