@@ -18,6 +18,8 @@ internal static class Example
 	private static ViewGroup _content;
 	private static bool _paused;
 	private static long _last_time, _last_down;
+	private static View _held;
+	private static float _held_x, _held_y;
 
 	private static int Main(string[] args)
 	{
@@ -105,6 +107,13 @@ internal static class Example
 				else if (!Dialog.Top.Ok())
 					Console.WriteLine("the dialog has no button");
 				return true;
+			case "release" when w.Length == 1:
+				if (_held == null)
+					Console.WriteLine("no finger is held");
+				else
+					Touch(_held, MotionEventActions.Up, _held_x, _held_y);
+				_held = null;
+				return true;
 			case "cancel" when w.Length == 1:
 				if (Dialog.Top == null)
 					Console.WriteLine("no dialog is shown");
@@ -127,7 +136,7 @@ internal static class Example
 					_activity.OnOptionsItemSelected(OptionsMenu.FindItem(id));
 				return true;
 		}
-		string[] gesture = { "tap", "double", "long", "drag", "scroll", "pinch" };
+		string[] gesture = { "tap", "double", "long", "hold", "drag", "scroll", "swipe", "pinch" };
 		if (!gesture.Contains(w[0]) || w.Length < 3)
 			return false;
 		string[] name = Names.FirstOrDefault(n => n[0] == w[1]);
@@ -141,19 +150,32 @@ internal static class Example
 				if (!Busy())
 					Tap(v, p[0], p[1], 0);
 				return true;
-			case "double" when p.Length == 2:
+			case "double" when p.Length >= 2 && p.Length % 2 == 0:
 				if (!Busy())
 				{
 					Tap(v, p[0], p[1], 40);
 					Looper.RunFor(40);
 					Touch(v, MotionEventActions.Down, p[0], p[1]);
-					Looper.RunFor(40);
-					Touch(v, MotionEventActions.Up, p[0], p[1]);
+					// With more points the second touch is held as a long press and dragged through them.
+					Looper.RunFor(p.Length == 2 ? 40 : 600);
+					for (int i = 2; i < p.Length; i += 2)
+					{
+						Touch(v, MotionEventActions.Move, p[i], p[i + 1]);
+						Looper.RunFor(50);
+					}
+					Touch(v, MotionEventActions.Up, p[p.Length - 2], p[p.Length - 1]);
 				}
 				return true;
 			case "long" when p.Length == 2:
 				if (!Busy())
 					Tap(v, p[0], p[1], 600);
+				return true;
+			case "hold" when p.Length == 2:
+				if (Busy())
+					return true;
+				Down(v, p[0], p[1]);
+				Looper.RunFor(600);
+				_held = v; _held_x = p[0]; _held_y = p[1];
 				return true;
 			case "drag" when p.Length >= 4 && p.Length % 2 == 0:
 				if (Busy())
@@ -167,16 +189,17 @@ internal static class Example
 				}
 				Touch(v, MotionEventActions.Up, p[p.Length - 2], p[p.Length - 1]);
 				return true;
-			case "scroll" when p.Length == 2:
+			case "scroll" or "swipe" when p.Length == 2:
 				if (Busy())
 					return true;
-				// Steps longer than the touch slop (10 px per density), about 0.5 px/ms, so it scrolls without a fling.
+				// Steps longer than the touch slop (10 px per density), about 0.5 px/ms, so it scrolls without a fling;
+				// a swipe moves at about 4 px/ms, so the view coasts on after the release.
 				float cx = v.Width / 2f, cy = v.Height / 2f, step = 20 * Android.Util.DisplayMetrics.HostDensity;
 				int steps = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(p[0] * p[0] + p[1] * p[1]) / step));
 				Down(v, cx, cy);
 				for (int i = 1; i <= steps; i++)
 				{
-					Looper.RunFor((long)(2 * step));
+					Looper.RunFor((long)((w[0] == "swipe" ? 0.25f : 2) * step));
 					Touch(v, MotionEventActions.Move, cx - p[0] * i / steps, cy - p[1] * i / steps);
 				}
 				Touch(v, MotionEventActions.Up, cx - p[0], cy - p[1]);
@@ -209,7 +232,9 @@ internal static class Example
 			Console.WriteLine("the activity is paused");
 		else if (Dialog.Top != null)
 			Console.WriteLine("a dialog is shown: pick, ok or cancel it first");
-		return _paused || Dialog.Top != null;
+		else if (_held != null)
+			Console.WriteLine("a finger is held: release it first");
+		return _paused || Dialog.Top != null || _held != null;
 	}
 
 	/// <summary>Down, hold for ms of real time, up.</summary>

@@ -112,9 +112,9 @@ public class Assault : AirMine {
 	// Properties
     HexCoor _def = new HexCoor(-1, -1);
     Clash.Selection _pick = new Clash.Selection();
-    int[] _def_actual = new int[(int)StrengthValue.XShipStrength + 1];
-    int[] _att_actual = new int[(int)StrengthValue.XShipStrength + 1];
-    int[] _actual = new int[(int)StrengthValue.XShipStrength + 1];
+    int[] _def_actual = new int[UnitItem.NumberStrengths + 1];
+    int[] _att_actual = new int[UnitItem.NumberStrengths + 1];
+    int[] _actual = new int[UnitItem.NumberStrengths];
     int[] _position = new int[128];
     HexCoor _thex = new HexCoor(-1, -1);
     HexCoor _tinf = new HexCoor(-1, -1);
@@ -705,7 +705,7 @@ public class Assault : AirMine {
             return;
         }
         //	Tally losses
-        for (int i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
+        for (int i = 0; i < UnitItem.NumberStrengths; ++i) {
             _actual[i] = 0;
         }
         // The loop walks backwards so that Delete at idx never shifts counters that have not yet
@@ -1060,7 +1060,7 @@ public class Assault : AirMine {
      */
     private void DefendLoss(int loss, int[] actual) {
         int i;
-        for (i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
+        for (i = 0; i <= UnitItem.NumberStrengths; ++i) {
             actual[i] = 0;
         }
         int left = 0;
@@ -1133,7 +1133,7 @@ public class Assault : AirMine {
      */
     private void AttackLoss(int loss, int[] actual) {
         int i;
-        for (i = 0; i <= (int)StrengthValue.XShipStrength; ++i) {
+        for (i = 0; i <= UnitItem.NumberStrengths; ++i) {
             actual[i] = 0;
         }
         int left = 0;

@@ -2520,7 +2520,7 @@ internal class MainLayout : LinearLayout {
 		int count; _info.GetSelected(_position, out count);
 		AltFireValue fire_value = AltFireValue.XNormalFire;
 		int idxx = _control.GetChemNukeIndex(_position, count, hot, ref fire_value);
-		_position[0] = idxx;
+		_position[0] = _position[idxx];
 		if (_control.IsHex(dir, hot, ref _thex)) {
 			ResolveFire(hot, _position, 1, _thex, fire_value);
 		}
@@ -3566,6 +3566,7 @@ internal class MainLayout : LinearLayout {
 	private void OnParameterData() {
 		try {
 			Activity a = (Activity)_context;
+			a.RemoveDialog(XParameterDataDialog);
 			a.ShowDialog(XParameterDataDialog);
 		}
 		catch {
