@@ -165,6 +165,10 @@ public class AirMine: Target {
       Desc = MsgAirSpotted;	
       return false;
     }
+    if (!SomethingInHex(hex)) {
+      Desc = MsgEmpty;
+      return false;
+    }
     if (TopSide(hex) == Now.CurrentSide()) {
       Desc = MsgAirSame;
       return false;

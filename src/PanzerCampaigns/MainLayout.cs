@@ -2111,12 +2111,17 @@ internal class MainLayout : LinearLayout {
 	}
 
 	/// <summary>
-	/// With no saved battle, the first scenario starts and the getting-started dialog opens.
-	/// Otherwise the saved battle is restored without a briefing. Startup runs either way.
+	/// With no saved battle, or one that cannot be read (after the error toast), the first scenario
+	/// starts and the getting-started dialog opens. Otherwise the saved battle is restored without
+	/// a briefing. Startup runs either way.
 	/// </summary>
 	private void StartNewScenario() {
 		_description = "";
 		TextReader istr = InternalFileRead("battle.btl");
+		if (istr != null && !_control.Read(istr, true)) {
+			ErrorMessage(MsgErrRead);
+			istr = null;
+		}
 		if (istr == null) {
 			istr = AssetsFileRead(_scenario_list[0]);
 			if (istr != null) {
@@ -2140,9 +2145,6 @@ internal class MainLayout : LinearLayout {
 				OnScenarioBrief();
 			}
 			OnGettingStarted();
-		}
-		else if (!_control.Read(istr, true)) {
-			ErrorMessage(MsgErrRead);
 		}
 		else {
 			ReadDescription(istr);

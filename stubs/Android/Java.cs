@@ -6,9 +6,12 @@ namespace Java.Lang
 {
 	public class Object : Android.Runtime.IJavaObject
 	{
-		public IntPtr Handle => IntPtr.Zero;
+		private IntPtr _handle = (IntPtr)1;
 
-		public void Dispose() { }
+		/// <summary>The peer's handle, as in Xamarin: non-zero until Dispose releases it.</summary>
+		public IntPtr Handle => _handle;
+
+		public void Dispose() { _handle = IntPtr.Zero; }
 	}
 }
 

@@ -1,0 +1,245 @@
+// The lifecycle: first start, saving on pause, resuming (in the same activity and in a new run), teardown,
+// layout and the status bar, through the activity as Android drives it.
+using System;
+using System.IO;
+using System.Linq;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Android.Views;
+using N67;
+using Xunit;
+
+public class LifecycleTests : IDisposable
+{
+	private static long _time = 100000;
+
+	public void Dispose()
+	{
+		if (Host.Layout.Handle != IntPtr.Zero)
+			Host.Stop();
+	}
+
+	private static string Battle => File.ReadAllText(Path.Combine(Context.DataDir, "battle.btl"));
+
+	private static ForcesDraw Map => Host.Get<ForcesDraw>(Host.Layout, "_draw");
+
+	private static View View(string field) => Host.Get<View>(Host.Layout, field);
+
+	/// <summary>What Control.Write gives for the game now in the activity.</summary>
+	private static string Written()
+	{
+		StringWriter text = new StringWriter();
+		Host.Control.Write(text);
+		return text.ToString();
+	}
+
+	private static void Touch(View view, MotionEventActions action, params float[] xy)
+	{
+		view.OnTouchEvent(new MotionEvent(_time += 50, action, xy.Where((_, i) => i % 2 == 0).ToArray(), xy.Where((_, i) => i % 2 == 1).ToArray()));
+		Looper.Drain();
+	}
+
+	/// <summary>Long press on hex (x, y) of the map, drag to hex (tx, ty) next to it, release.</summary>
+	private static void MoveOnMap(int x, int y, int tx, int ty)
+	{
+		float[] from = { Map.Scale * Map.Xoffset(new HexCoor(x, y)) - Map.LeftEdge, Map.Scale * Map.Yoffset(new HexCoor(x, y)) - Map.TopEdge };
+		float[] to = { Map.Scale * Map.Xoffset(new HexCoor(tx, ty)) - Map.LeftEdge, Map.Scale * Map.Yoffset(new HexCoor(tx, ty)) - Map.TopEdge };
+		Touch(Map, MotionEventActions.Down, from);
+		Looper.RunFor(900);
+		Touch(Map, MotionEventActions.Move, to);
+		Touch(Map, MotionEventActions.Up, to);
+	}
+
+	private static void Pinch(View view, float factor)
+	{
+		float x = view.Width / 2f, y = view.Height / 2f, d = Math.Min(view.Width, view.Height) / 4f;
+		Touch(view, MotionEventActions.Down, x - d / 2, y);
+		Touch(view, MotionEventActions.Pointer2Down, x - d / 2, y, x + d / 2, y);
+		Touch(view, MotionEventActions.Move, x - d * factor / 2, y, x + d * factor / 2, y);
+		Touch(view, MotionEventActions.Pointer2Up, x - d * factor / 2, y, x + d * factor / 2, y);
+		Touch(view, MotionEventActions.Up, x - d * factor / 2, y);
+	}
+
+	private static void CloseDialogs()
+	{
+		while (Dialog.Top != null)
+		{
+			Dialog.Top.Cancel();
+			Looper.Drain();
+		}
+	}
+
+	private static void NextTurn()
+	{
+		Host.Layout.OnConfirmNext();
+		Dialog.Top.Ok();
+		Looper.Drain();
+	}
+
+	private static string Status => View("_status").LastTexts[0];
+
+	[Fact]
+	public void FirstStartWithoutASavedBattleStartsTheFirstScenarioWithSide1UnderTheAI()
+	{
+		Host.Start();
+		Assert.False(File.Exists(Path.Combine(Context.DataDir, "battle.btl")));
+		Assert.Equal("Getting Started: Test Battle", Host.Control.Title);
+		Assert.False(Host.Control.IsAI(SideValue.XAlliedSide) || Host.Control.IsFOW(SideValue.XAlliedSide));
+		Assert.True(Host.Control.IsAI(SideValue.XAxisSide) && Host.Control.IsFOW(SideValue.XAxisSide));
+		Assert.Equal("Getting Started", Dialog.Top.Title);
+	}
+
+	[Fact]
+	public void PauseStopsTheTimersAndWritesTheBattleAndThePreferences()
+	{
+		Host.Start();
+		CloseDialogs();
+		MoveOnMap(2, 4, 3, 4);
+		Host.Call("OnPause");
+		foreach (string view in new[] { "_draw", "_info", "_toolbar" })
+			Assert.False(Host.Get<bool>(View(view), "_is_running"));
+		Assert.Null(Host.Get<Java.Util.Timer>(Host.Layout, "_ai_timer"));
+		Assert.Equal(Written() + "Test Author\n" + Host.Get<string>(Host.Layout, "_description") + "\n", Battle);
+		ISharedPreferences prefs = Host.Activity.GetSharedPreferences("PzcPrefsFile", FileCreationMode.Private);
+		Assert.Equal(3, prefs.GetInt("center_x", -1));
+		Assert.Equal(4, prefs.GetInt("center_y", -1));
+		Assert.Equal(Map.Scale, prefs.GetFloat("draw_scale", 0));
+	}
+
+	[Fact]
+	public void ResumeAndANewRunReadTheBattleBackWithTheMovedUnitAndNoBriefing()
+	{
+		Host.Start();
+		CloseDialogs();
+		MoveOnMap(2, 4, 3, 4);
+		Host.Call("OnPause");
+		string saved = Battle;
+		Host.Call("OnResume");
+		Assert.Empty(Dialog.Shown);
+		Assert.StartsWith(Written(), saved);
+		Assert.True(Host.Control.ForcesInHex(new HexCoor(3, 4)));
+		Assert.False(Host.Control.ForcesInHex(new HexCoor(2, 4)));
+		Host.Stop();
+
+		Host.Start(keep_data: true);
+		Assert.Empty(Dialog.Shown);
+		Assert.Equal("Getting Started: Test Battle", Host.Activity.Title);
+		Assert.StartsWith(Written(), saved);
+		Assert.Equal(new HexCoor(3, 4), Map.Hot);
+		Assert.Equal(4, Host.Control.TopCounter(new HexCoor(3, 4)).Unit.Index);
+		Assert.Equal(1, Host.Control.Now.CurrentTurn());
+		Assert.Equal(PhaseValue.XMovePhase, Host.Control.Now.CurrentPhase());
+		Assert.Equal("Test Author", Host.Get<string>(Host.Layout, "_author"));
+	}
+
+	[Fact]
+	public void APauseInTheAITurnIsResumedWithTheAIMovingAgain()
+	{
+		Host.Start();
+		CloseDialogs();
+		NextTurn();
+		Looper.RunFor(2500);
+		Host.Call("OnPause");
+		Assert.False(Map.AIRunning);
+		string saved = Battle;
+		Host.Stop();
+
+		Host.Start(keep_data: true);
+		Assert.StartsWith(Written(), saved);
+		Assert.True(Host.Control.IsAI(SideValue.XNoSide));
+		Assert.True(Map.AIRunning && Map.IsBlocked);
+	}
+
+	[Fact]
+	public void ThePreferencesComeBackOnResumeAndInANewRun()
+	{
+		Host.Start();
+		CloseDialogs();
+		Menu menu = new Menu();
+		Host.Activity.OnCreateOptionsMenu(menu);
+		Host.Activity.OnOptionsItemSelected(menu.FindItem(12));
+		Host.Activity.OnOptionsItemSelected(menu.FindItem(9));
+		Host.Layout.OnToolbar(12, false);
+		Map.SetHighlight(HighlightValue.XSpottedHigh);
+		Pinch(View("_toolbar"), 1.5f);
+		float toolbar_scale = Host.Get<Toolbar>(Host.Layout, "_toolbar").Scale;
+		Host.Call("OnPause");
+		Host.Call("OnResume");
+		Assert.Equal(HighlightValue.XSpottedHigh, Map.Highlight);
+		Host.Stop();
+
+		Host.Start(keep_data: true);
+		Assert.True(Host.Layout.AltFire);
+		Assert.False(Host.Layout.SoundOn());
+		Assert.True(Map.IsDivision);
+		Assert.Equal(HighlightValue.XSpottedHigh, Map.Highlight);
+		Assert.Equal(toolbar_scale, Host.Get<Toolbar>(Host.Layout, "_toolbar").Scale);
+		Assert.Equal(60, View("_toolbar").Height);
+	}
+
+	[Fact]
+	public void DestroyDisposesTheView()
+	{
+		Host.Start();
+		Host.Stop();
+		Assert.Equal(IntPtr.Zero, Host.Layout.Handle);
+	}
+
+	[Fact]
+	public void PortraitAndLandscapePlaceTheFourViewsAndAPinchRelaysThemOut()
+	{
+		Host.Start();
+		int[] Place(string view) => new[] { "_left", "_top", "_right", "_bottom" }.Select(f => Host.Get<int>(View(view), f)).ToArray();
+		Assert.Equal(new[] { 0, 0, 480, 40 }, Place("_toolbar"));
+		Assert.Equal(new[] { 0, 40, 480, 590 }, Place("_draw"));
+		Assert.Equal(new[] { 0, 590, 480, 770 }, Place("_info"));
+		Assert.Equal(new[] { 0, 770, 480, 800 }, Place("_status"));
+		Pinch(View("_info"), 0.7f);
+		Assert.Equal(Place("_draw")[3], Place("_info")[1]);
+		Assert.True(Place("_info")[1] > 590);
+		Host.Stop();
+
+		Host.Start(landscape: true);
+		Assert.Equal(new[] { 0, 0, 800, 40 }, Place("_toolbar"));
+		Assert.Equal(new[] { 0, 40, 315, 450 }, Place("_info"));
+		Assert.Equal(new[] { 315, 40, 800, 450 }, Place("_draw"));
+		Assert.Equal(new[] { 0, 450, 800, 480 }, Place("_status"));
+		Pinch(View("_toolbar"), 1.5f);
+		Assert.Equal(new[] { 0, 60, 315, 450 }, Place("_info"));
+	}
+
+	[Fact]
+	public void TheStatusBarShowsDateTurnConditionDaylightAndHexAndAIWhileTheAIMoves()
+	{
+		Host.Start();
+		CloseDialogs();
+		Assert.Equal("08:00 5/6/1967 Israel Turn 1 of 6, Normal, Day (2, 4)", Status);
+		NextTurn();
+		Assert.Equal("08:00 5/6/1967 Arab Turn 1 of 6, Normal, Day A/I (2, 4)", Status);
+	}
+
+	[Theory]
+	[InlineData(false)]
+	[InlineData(true)]
+	public void AnEmptyOrCutBattleGivesTheReadErrorToastAndTheFirstScenario(bool cut_in_the_units)
+	{
+		Host.Start();
+		Host.Stop();
+		File.WriteAllText(Path.Combine(Context.DataDir, "battle.btl"), cut_in_the_units ? string.Join("\n", Battle.Split('\n').Take(15)) + "\n1 2" : "");
+		TextWriter console = Console.Out;
+		StringWriter output = new StringWriter();
+		Console.SetOut(output);
+		try
+		{
+			Host.Start(keep_data: true);
+		}
+		finally
+		{
+			Console.SetOut(console);
+		}
+		Assert.Contains("[toast] Error reading scenario or battle file", output.ToString());
+		Assert.Equal("Getting Started", Dialog.Top.Title);
+		Assert.True(Host.Control.ForcesInHex(new HexCoor(2, 4)));
+	}
+}
