@@ -13,15 +13,6 @@ public class AITests : IDisposable
 
 	private static readonly HexCoor[] NoHexes = new HexCoor[0];
 
-	private static void CloseDialogs()
-	{
-		while (Dialog.Top != null)
-		{
-			Dialog.Top.Cancel();
-			Looper.Drain();
-		}
-	}
-
 	private static IEnumerable<HexCoor> Hexes(Control control, SideValue side)
 	{
 		for (int x = 0; x < control.Width; x++)
@@ -43,7 +34,7 @@ public class AITests : IDisposable
 	private static Control AITurn(string scenario)
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		Control control = Host.NewControl(scenario, out _);
 		Assert.True(control.NextPhase());
 		control.NewPhase();
@@ -55,9 +46,9 @@ public class AITests : IDisposable
 	public void AfterTheHumansNextTheAIActsPhaseByPhaseAndHandsTheTurnBackWithTheReport()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		Control control = Host.Control;
-		ForcesDraw map = Host.Get<ForcesDraw>(Host.Layout, "_draw");
+		ForcesDraw map = Host.Map;
 		Host.Layout.OnConfirmNext();
 		Dialog.Top.Ok();
 		Assert.Equal("08:00 5/6/1967 Arab Turn 1 of 6", control.Now.Formatted(false));
@@ -93,9 +84,8 @@ public class AITests : IDisposable
 	public void TheAIWaitsWhileTheBriefingIsOpenAndWhileReactionFireResolves()
 	{
 		Host.Start();
-		CloseDialogs();
-		Host.Layout.LoadFile(4);
-		CloseDialogs();
+		Host.CloseDialogs();
+		Host.Load(4);
 		Control control = Host.Control;
 		Host.Layout.OnConfirmNext();
 		Assert.Equal("Arrival Selection", Dialog.Top.Title);
@@ -111,7 +101,7 @@ public class AITests : IDisposable
 		Looper.RunFor(1000);               // eight ticks
 		Assert.Equal(AIPhase.XAIIndirectFire, Host.Get<AIPhase>(Host.Layout, "_ai_phase"));
 		Assert.Equal(0, Acted(control));
-		CloseDialogs();
+		Host.CloseDialogs();
 
 		// Reaction fire (at the AI's firing or moving units, or at its aircraft) stops the ticks until it is resolved.
 		int reactions = 0;
@@ -119,7 +109,7 @@ public class AITests : IDisposable
 		{
 			if (turn > 0)
 			{
-				CloseDialogs();
+				Host.CloseDialogs();
 				Host.Layout.OnConfirmNext();
 				while (Dialog.Top?.Title == "Arrival Selection")
 				{

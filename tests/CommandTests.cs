@@ -4,57 +4,27 @@
 // engineer eligibility and the directions offered.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Android.App;
 using Android.OS;
-using Android.Views;
 using Xunit;
 
 public class CommandTests : IDisposable
 {
-	private readonly TextWriter _console = Console.Out;
-	private readonly StringWriter _printed = new StringWriter();
-	private readonly Menu _menu = new Menu();
-	private readonly ForcesDraw _map;
-	private readonly HexInfo _info;
-	private long _time = 100000;
-
 	public CommandTests()
 	{
 		Misc.SetSeed(1);
 		Host.Start();
-		Host.Activity.OnCreateOptionsMenu(_menu);
-		CloseDialogs();
-		Select(2);
+		Host.CloseDialogs();
+		Host.Select(2);
 		Dialog.Top.Pick(4);  // Tal's Division; cancelling the strategy dialog applies its first operation
-		CloseDialogs();
-		_map = Host.Get<ForcesDraw>(Host.Layout, "_draw");
-		_info = Host.Get<HexInfo>(Host.Layout, "_info");
-		Console.SetOut(_printed);
+		Host.CloseDialogs();
+		Host.Capture();
 	}
 
-	public void Dispose()
-	{
-		Console.SetOut(_console);
-		Host.Stop();
-	}
+	public void Dispose() { Host.Stop(); }
 
 	// --- how the user does it -------------------------------------------------------------------------------------
-
-	private static void CloseDialogs()
-	{
-		while (Dialog.Top != null)
-			Dialog.Top.Cancel();
-		Looper.Drain();
-	}
-
-	private void Select(int id)
-	{
-		Host.Activity.OnPrepareOptionsMenu(_menu);
-		Host.Activity.OnOptionsItemSelected(_menu.FindItem(id));
-		Looper.Drain();
-	}
 
 	/// <summary>Menu 3 (Unit Commands) or menu 4 (Engineer Operations), then item n of its dialog.</summary>
 	private void Command(int item) => Pick(3, "Unit Commands", item);
@@ -63,51 +33,20 @@ public class CommandTests : IDisposable
 
 	private void Pick(int menu, string title, int item)
 	{
-		Select(menu);
+		Host.Select(menu);
 		Assert.Equal(title, Dialog.Top.Title);
 		Dialog.Top.Pick(item);
 		Looper.Drain();
 	}
 
-	private void Tap(View view, float x, float y)
-	{
-		_time += 1000;
-		view.OnTouchEvent(new MotionEvent(_time, MotionEventActions.Down, new[] { x }, new[] { y }));
-		view.OnTouchEvent(new MotionEvent(_time + 20, MotionEventActions.Up, new[] { x }, new[] { y }));
-		Looper.Drain();
-	}
-
 	/// <summary>A tap on hex (x, y): it becomes hot with all its units selected.</summary>
-	private void TapMap(int x, int y)
+	private static void TapMap(int x, int y)
 	{
-		HexCoor hex = new HexCoor(x, y);
-		Tap(_map, _map.Xoffset(hex) * _map.Scale - _map.LeftEdge, _map.Yoffset(hex) * _map.Scale - _map.TopEdge);
-		Assert.Equal(hex, _map.Hot);
+		Host.TapMap(x, y);
+		Assert.Equal(new HexCoor(x, y), Host.Map.Hot);
 	}
 
-	/// <summary>A tap on counter slot k of the info panel toggles that unit's selection.</summary>
-	private void TapSlot(int k) => Tap(_info, (140 + 210 * k + 105) * _info.Scale - _info.LeftEdge, _info.Height / 2f);
-
-	/// <summary>Lets the delayed fire resolve, then any reaction fire it set off.</summary>
-	private void Resolve()
-	{
-		Looper.RunFor(2100);
-		for (int i = 0; i < 600 && _map.IsBlocked; i++)
-			Looper.RunFor(10);
-		Assert.False(_map.IsBlocked);
-	}
-
-	private string Printed()
-	{
-		string text = _printed.ToString();
-		_printed.GetStringBuilder().Clear();
-		return text;
-	}
-
-	private string[] Toasts() => Printed().Split('\n').Where(l => l.StartsWith("[toast] ")).Select(l => l.Substring(8).TrimEnd()).ToArray();
-
-	/// <summary>The text last shown by the toast that MainLayout places over the hot hex.</summary>
-	private static string HexToast() => Host.Get<string>(Host.Get<Android.Widget.Toast>(Host.Layout, "_hex_message"), "_text");
+	private static string[] Toasts() => Host.Printed().Split('\n').Where(l => l.StartsWith("[toast] ")).Select(l => l.Substring(8).TrimEnd()).ToArray();
 
 	// --- what the game holds ----------------------------------------------------------------------------------------
 
@@ -213,15 +152,15 @@ public class CommandTests : IDisposable
 		// The tanks join the 175mm battery at (1,6) in front of it; only the battery, the second counter, is selected.
 		Assert.Equal("", Game.MoveX(new HexCoor(2, 5), new HexCoor(1, 6), new[] { 0 }, 1));
 		TapMap(1, 6);
-		TapSlot(0);
+		Host.TapSlot(0);
 		Counter battery = At(1, 6, 1);
 		Assert.Equal("B Battery", battery.Unit.Name);
 		Command(7);
 		Assert.Equal("Direction Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "Up", "Up Right", "Down Right", "Down", "Down Left", "Up Left" }, Dialog.Top.Items);
 		Dialog.Top.Pick(3);  // Down: (1,7)
-		Resolve();
-		Assert.Contains("[sound] Chemical", Printed());
+		Host.Resolve(2100);
+		Assert.Contains("[sound] Chemical", Host.Printed());
 		Assert.True(HexFlag(1, 7, Units.XPersistentHex));
 		Assert.Equal(0u, XFlags(battery) & Counter.XXHasPersistent);
 		Assert.Equal(Counter.XXHasNonPersist | Counter.XXHasNuclear, XFlags(battery) & Counter.XXWMDFlags);
@@ -234,7 +173,7 @@ public class CommandTests : IDisposable
 		Command(7);
 		Assert.Null(Dialog.Top);
 		Assert.Equal(new[] { "No valid units with chemical or nuclear weapons have been selected" }, Toasts());
-		Assert.Equal("No valid units with chemical or nuclear weapons have been selected", HexToast());
+		Assert.Equal("No valid units with chemical or nuclear weapons have been selected", Host.HexToast());
 	}
 
 	// --- D5: engineer operations ------------------------------------------------------------------------------------
@@ -282,8 +221,8 @@ public class CommandTests : IDisposable
 		Engineer(3);
 		Assert.Equal(new[] { "Up Right", "Down Right" }, Dialog.Top.Items);
 		Dialog.Top.Pick(1);  // the bridge to (6,6)
-		Assert.Contains("[sound] Mine", Printed());
-		Resolve();
+		Assert.Contains("[sound] Mine", Host.Printed());
+		Host.Resolve(2100);
 		Assert.Equal(DirectionValue.DownRightDir, (DirectionValue)Game.BridgeDamage(new HexCoor(5, 6)).Value);
 		Assert.Equal(Game.Allowance(At(5, 6)), At(5, 6).Movement);
 		Assert.Equal(DirectionValue.UpRightDir, (DirectionValue)Game.StartDamage(new HexCoor(5, 6)).Value);
@@ -368,17 +307,17 @@ public class CommandTests : IDisposable
 			"No valid bridge or AT ditch exists adjacent to current Hot Spot hex",
 			"Cannot abandon bridge of units from other side",
 		}, Toasts());
-		Assert.Equal("Cannot abandon bridge of units from other side", HexToast());
+		Assert.Equal("Cannot abandon bridge of units from other side", Host.HexToast());
 		Assert.Null(Dialog.Top);
 
 		// On a side under A/I control the commands are refused with a centred toast.
 		TapMap(2, 1);
 		Game.SetAI(SideValue.XAlliedSide, true);
 		Command(0);
-		Select(4);
+		Host.Select(4);
 		Assert.Null(Dialog.Top);
 		Assert.Equal(new[] { "This turn is under A/I control", "This turn is under A/I control" }, Toasts());
-		Assert.Equal("Cannot abandon bridge of units from other side", HexToast());
+		Assert.Equal("Cannot abandon bridge of units from other side", Host.HexToast());
 		Assert.False(At(2, 1).HasFlag(Counter.XRailMode));
 	}
 
@@ -409,8 +348,8 @@ public class CommandTests : IDisposable
 		TapMap(5, 6);
 		Engineer(3);
 		Dialog.Top.Pick(0);  // the ditch
-		Resolve();
-		Printed();
+		Host.Resolve(2100);
+		Host.Printed();
 		Engineer(2);
 		Assert.Equal(new[] { "Units which have moved or fired cannot initiate Laying Mines" }, Toasts());
 		Assert.False(At(5, 6).HasFlag(Counter.XLayingMines));

@@ -2,47 +2,23 @@
 // delivers them, with real waits where TScrollView measures real time (long press); toasts and sounds are read from
 // what the stand-in prints.
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Android.OS;
 using Android.Views;
-using PanzerCampaigns;
 using Xunit;
 
 public class GestureTests : IDisposable
 {
-	private readonly TextWriter _console = Console.Out;
-	private readonly StringWriter _printed = new StringWriter();
-	private readonly MainLayout _layout;
-	private readonly ForcesDraw _map;
-	private readonly HexInfo _info;
-	private long _time = 100000;
-
 	public GestureTests()
 	{
 		Misc.SetSeed(1);
-		_layout = Host.Start();
-		_map = Host.Get<ForcesDraw>(_layout, "_draw");
-		_info = Host.Get<HexInfo>(_layout, "_info");
-		Console.SetOut(_printed);
+		Host.Start();
+		Host.Capture();
 	}
 
-	public void Dispose()
-	{
-		Console.SetOut(_console);
-		Host.Stop();
-	}
+	public void Dispose() { Host.Stop(); }
 
 	// --- gestures -------------------------------------------------------------------------------------------------
-
-	/// <summary>One event with pointers at (x, y) pairs, its EventTime ms after the last one; then the UI looper runs.</summary>
-	private void Touch(View view, MotionEventActions action, long ms, params float[] xy)
-	{
-		_time += ms;
-		view.OnTouchEvent(new MotionEvent(_time, action, xy.Where((_, i) => i % 2 == 0).ToArray(), xy.Where((_, i) => i % 2 == 1).ToArray()));
-		Looper.Drain();
-	}
 
 	/// <summary>Holds the finger still in real time until the view's timer has raised the long press.</summary>
 	private static void Hold(View view)
@@ -53,36 +29,30 @@ public class GestureTests : IDisposable
 	}
 
 	// A new gesture's down comes 1000 ms after the last event; the second down of a double tap 100 ms after the first.
-	private void Tap(View view, float x, float y)
-	{
-		Touch(view, MotionEventActions.Down, 1000, x, y);
-		Touch(view, MotionEventActions.Up, 20, x, y);
-	}
-
 	private void Double(View view, float x, float y)
 	{
-		Tap(view, x, y);
-		Touch(view, MotionEventActions.Down, 100, x, y);
-		Touch(view, MotionEventActions.Up, 20, x, y);
+		Host.Tap(view, x, y);
+		Host.Touch(view, MotionEventActions.Down, 100, x, y);
+		Host.Touch(view, MotionEventActions.Up, 20, x, y);
 	}
 
 	private void Long(View view, float x, float y)
 	{
-		Touch(view, MotionEventActions.Down, 1000, x, y);
+		Host.Touch(view, MotionEventActions.Down, 1000, x, y);
 		Hold(view);
-		Touch(view, MotionEventActions.Up, 20, x, y);
+		Host.Touch(view, MotionEventActions.Up, 20, x, y);
 	}
 
 	/// <summary>Long press on the first hex (after a tap there when double), moves through the others, release on the last.</summary>
 	private void Drag(bool double_tap, params (int x, int y)[] hexes)
 	{
 		if (double_tap)
-			Tap(_map, X(hexes[0]), Y(hexes[0]));
-		Touch(_map, MotionEventActions.Down, double_tap ? 100 : 1000, X(hexes[0]), Y(hexes[0]));
-		Hold(_map);
+			Host.Tap(Host.Map, Host.X(hexes[0]), Host.Y(hexes[0]));
+		Host.Touch(Host.Map, MotionEventActions.Down, double_tap ? 100 : 1000, Host.X(hexes[0]), Host.Y(hexes[0]));
+		Hold(Host.Map);
 		foreach ((int x, int y) hex in hexes.Skip(1))
-			Touch(_map, MotionEventActions.Move, 50, X(hex), Y(hex));
-		Touch(_map, MotionEventActions.Up, 20, X(hexes[^1]), Y(hexes[^1]));
+			Host.Touch(Host.Map, MotionEventActions.Move, 50, Host.X(hex), Host.Y(hex));
+		Host.Touch(Host.Map, MotionEventActions.Up, 20, Host.X(hexes[^1]), Host.Y(hexes[^1]));
 	}
 
 	/// <summary>A one-finger drag by (dx, dy) in 20-pixel steps, each ms apart.</summary>
@@ -90,68 +60,34 @@ public class GestureTests : IDisposable
 	{
 		float x = view.Width / 2f, y = view.Height / 2f;
 		int steps = (int)Math.Ceiling(Math.Sqrt(dx * dx + dy * dy) / 20);
-		Touch(view, MotionEventActions.Down, 1000, x, y);
+		Host.Touch(view, MotionEventActions.Down, 1000, x, y);
 		for (int i = 1; i <= steps; i++)
-			Touch(view, MotionEventActions.Move, ms, x - dx * i / steps, y - dy * i / steps);
-		Touch(view, MotionEventActions.Up, ms, x - dx, y - dy);
+			Host.Touch(view, MotionEventActions.Move, ms, x - dx * i / steps, y - dy * i / steps);
+		Host.Touch(view, MotionEventActions.Up, ms, x - dx, y - dy);
 	}
 
 	/// <summary>Two fingers around the view's centre, from 100 px apart to factor * 100 px apart.</summary>
 	private void Pinch(View view, float factor)
 	{
 		float x = view.Width / 2f, y = view.Height / 2f, d = 50;
-		Touch(view, MotionEventActions.Down, 1000, x - d, y);
-		Touch(view, MotionEventActions.Pointer2Down, 20, x - d, y, x + d, y);
+		Host.Touch(view, MotionEventActions.Down, 1000, x - d, y);
+		Host.Touch(view, MotionEventActions.Pointer2Down, 20, x - d, y, x + d, y);
 		for (int i = 1; i <= 5; i++)
 		{
 			d = 50 + (50 * factor - 50) * i / 5;
-			Touch(view, MotionEventActions.Move, 20, x - d, y, x + d, y);
+			Host.Touch(view, MotionEventActions.Move, 20, x - d, y, x + d, y);
 		}
-		Touch(view, MotionEventActions.Pointer2Up, 20, x - d, y, x + d, y);
-		Touch(view, MotionEventActions.Up, 20, x - d, y);
+		Host.Touch(view, MotionEventActions.Pointer2Up, 20, x - d, y, x + d, y);
+		Host.Touch(view, MotionEventActions.Up, 20, x - d, y);
 	}
-
-	// --- where things are -----------------------------------------------------------------------------------------
-
-	private float X((int x, int y) hex) => _map.Xoffset(new HexCoor(hex.x, hex.y)) * _map.Scale - _map.LeftEdge;
-	private float Y((int x, int y) hex) => _map.Yoffset(new HexCoor(hex.x, hex.y)) * _map.Scale - _map.TopEdge;
-
-	private void TapMap(int x, int y) => Tap(_map, X((x, y)), Y((x, y)));
-
-	/// <summary>A tap on counter slot k of the info panel (portrait: slots follow the terrain box).</summary>
-	private void TapSlot(int k)
-	{
-		float x = 140 + 210 * k + 105;
-		Tap(_info, x * _info.Scale - _info.LeftEdge, _info.Height / 2f);
-	}
-
-	private static List<Counter> Counters(int x, int y) => Host.Control.Counters(new HexCoor(x, y));
 
 	private int Selected()
 	{
-		_info.GetSelected(new int[128], out int count);
+		Host.Info.GetSelected(new int[128], out int count);
 		return count;
 	}
 
-	private string Printed()
-	{
-		string text = _printed.ToString();
-		_printed.GetStringBuilder().Clear();
-		return text;
-	}
-
-	private string Message() => Host.Get<string>(_map, "_message");
-
-	private string Status() => Host.Get<View>(_layout, "_status").LastTexts[0];
-
-	/// <summary>Lets the delayed fire resolve (ms of real time), then any reaction fire it set off.</summary>
-	private void Resolve(long ms)
-	{
-		Looper.RunFor(ms);
-		for (int i = 0; i < 600 && _map.IsBlocked; i++)
-			Looper.RunFor(10);
-		Assert.False(_map.IsBlocked);
-	}
+	private string Status() => Host.Get<View>(Host.Layout, "_status").LastTexts[0];
 
 	/// <summary>Set-up through the model: the tank company steps from (2,4) along the given hexes.</summary>
 	private static void MoveTanks(params (int x, int y)[] hexes)
@@ -170,37 +106,37 @@ public class GestureTests : IDisposable
 	[Fact]
 	public void ScrollPansTheMapAndASwipeCoastsOn()
 	{
-		Pinch(_map, 2);
-		float left = _map.LeftEdge, top = _map.TopEdge;
-		Scroll(_map, 60, 30, 50);
-		Assert.Equal(left + 60, _map.LeftEdge, 1);
-		Assert.Equal(top + 30, _map.TopEdge, 1);
-		Scroll(_map, -40, 0, 5);
-		left = _map.LeftEdge;
+		Pinch(Host.Map, 2);
+		float left = Host.Map.LeftEdge, top = Host.Map.TopEdge;
+		Scroll(Host.Map, 60, 30, 50);
+		Assert.Equal(left + 60, Host.Map.LeftEdge, 1);
+		Assert.Equal(top + 30, Host.Map.TopEdge, 1);
+		Scroll(Host.Map, -40, 0, 5);
+		left = Host.Map.LeftEdge;
 		Looper.RunFor(600);
-		Assert.True(_map.LeftEdge < left - 20);
+		Assert.True(Host.Map.LeftEdge < left - 20);
 	}
 
 	[Fact]
 	public void PinchZoomsTheMapWithinItsScaleLimits()
 	{
 		float fit = 550f / 345;
-		Assert.Equal(fit, _map.Scale, 3);
-		Pinch(_map, 1.5f);
-		Assert.Equal(fit * 1.5f, _map.Scale, 2);
-		Pinch(_map, 4);
-		Assert.Equal(3.0f, _map.Scale, 3);
-		Pinch(_map, 0.1f);
-		Assert.Equal(fit, _map.Scale, 3);
+		Assert.Equal(fit, Host.Map.Scale, 3);
+		Pinch(Host.Map, 1.5f);
+		Assert.Equal(fit * 1.5f, Host.Map.Scale, 2);
+		Pinch(Host.Map, 4);
+		Assert.Equal(3.0f, Host.Map.Scale, 3);
+		Pinch(Host.Map, 0.1f);
+		Assert.Equal(fit, Host.Map.Scale, 3);
 	}
 
 	[Fact]
 	public void TapMakesTheHexHotWithAllItsUnitsSelectedAndItsCoordinates()
 	{
-		TapMap(1, 5);
-		Assert.Equal(new HexCoor(1, 5), _map.Hot);
-		Assert.Equal(new HexCoor(1, 5), Host.Get<HexCoor>(_info, "_hex"));
-		Assert.Equal(Counters(1, 5).Count, Selected());
+		Host.TapMap(1, 5);
+		Assert.Equal(new HexCoor(1, 5), Host.Map.Hot);
+		Assert.Equal(new HexCoor(1, 5), Host.Get<HexCoor>(Host.Info, "_hex"));
+		Assert.Equal(Host.Counters(1, 5).Count, Selected());
 		Assert.Contains("(1, 5)", Status());
 	}
 
@@ -210,8 +146,8 @@ public class GestureTests : IDisposable
 		MoveTanks((3, 4), (4, 4));
 		Assert.Equal("", Host.Control.SetDefend(new HexCoor(5, 4)));
 		Assert.Equal("", Host.Control.AddAttack(new HexCoor(4, 4), new[] { 0 }, 1));
-		Double(_map, X((5, 4)), Y((5, 4)));
-		Assert.Equal(new HexCoor(5, 4), _map.Hot);
+		Double(Host.Map, Host.X((5, 4)), Host.Y((5, 4)));
+		Assert.Equal(new HexCoor(5, 4), Host.Map.Hot);
 		Assert.Equal(0, Selected());
 		Assert.False(Host.Control.Defend.IsValid());
 		Assert.False(Host.Control.HasAttackers(new HexCoor(4, 4)));
@@ -220,123 +156,123 @@ public class GestureTests : IDisposable
 	[Fact]
 	public void LongPressOnAStackTurnsFireModeAndItsRangeOnThenOff()
 	{
-		Long(_map, X((2, 4)), Y((2, 4)));
-		Assert.True(_map.FireMode);
-		Assert.Equal(HighlightValue.XRangeHigh, _map.Highlight);
-		Long(_map, X((2, 4)), Y((2, 4)));
-		Assert.False(_map.FireMode);
-		Assert.Equal(HighlightValue.XNoHigh, _map.Highlight);
+		Long(Host.Map, Host.X((2, 4)), Host.Y((2, 4)));
+		Assert.True(Host.Map.FireMode);
+		Assert.Equal(HighlightValue.XRangeHigh, Host.Map.Highlight);
+		Long(Host.Map, Host.X((2, 4)), Host.Y((2, 4)));
+		Assert.False(Host.Map.FireMode);
+		Assert.Equal(HighlightValue.XNoHigh, Host.Map.Highlight);
 	}
 
 	[Fact]
 	public void FireFlashesThenResolvesAndFireModeLastsWhileTheUnitsCanFire()
 	{
 		MoveTanks((3, 4));
-		TapMap(3, 4);
-		Long(_map, X((3, 4)), Y((3, 4)));
-		TapMap(5, 4);
-		Assert.Contains("[sound] _2Weapon", Printed());
-		Assert.True(_map.IsBlocked);
+		Host.TapMap(3, 4);
+		Long(Host.Map, Host.X((3, 4)), Host.Y((3, 4)));
+		Host.TapMap(5, 4);
+		Assert.Contains("[sound] _2Weapon", Host.Printed());
+		Assert.True(Host.Map.IsBlocked);
 		Assert.Equal(new HexCoor(5, 4), Host.Control.Flash);
-		Assert.Equal("", Message());
+		Assert.Equal("", Host.MapMessage);
 		Looper.RunFor(2100);
-		Assert.Contains("[sound] _2Explosion", Printed());
-		Assert.NotEqual("", Message());
-		Assert.True(_map.FireMode);
-		Resolve(0);
-		TapMap(5, 4);
-		Resolve(2100);
-		Assert.False(_map.FireMode);
-		Assert.Equal(HighlightValue.XNoHigh, _map.Highlight);
+		Assert.Contains("[sound] _2Explosion", Host.Printed());
+		Assert.NotEqual("", Host.MapMessage);
+		Assert.True(Host.Map.FireMode);
+		Host.Resolve(0);
+		Host.TapMap(5, 4);
+		Host.Resolve(2100);
+		Assert.False(Host.Map.FireMode);
+		Assert.Equal(HighlightValue.XNoHigh, Host.Map.Highlight);
 	}
 
 	[Fact]
 	public void FireIgnoresAnEmptyHexAndRefusesOutOfRangeBlockedSightAndTheWrongPhase()
 	{
-		Long(_map, X((2, 4)), Y((2, 4)));
-		TapMap(4, 4);
-		Assert.Equal("", Printed());
-		Assert.True(_map.FireMode);
-		TapMap(5, 4);
-		Assert.Equal("[toast] Maximum range exceed by 1 hex", Printed().Trim());
-		Assert.False(_map.IsBlocked);
+		Long(Host.Map, Host.X((2, 4)), Host.Y((2, 4)));
+		Host.TapMap(4, 4);
+		Assert.Equal("", Host.Printed());
+		Assert.True(Host.Map.FireMode);
+		Host.TapMap(5, 4);
+		Assert.Equal("[toast] Maximum range exceed by 1 hex", Host.Printed().Trim());
+		Assert.False(Host.Map.IsBlocked);
 		Drag(false, (2, 4), (2, 3));
-		Printed();
-		Long(_map, X((2, 3)), Y((2, 3)));
-		TapMap(5, 4);
-		Assert.Equal("[toast] Line-Of-Sight is blocked by terrain at (4, 3) near Bir Test", Printed().Trim());
+		Host.Printed();
+		Long(Host.Map, Host.X((2, 3)), Host.Y((2, 3)));
+		Host.TapMap(5, 4);
+		Assert.Equal("[toast] Line-Of-Sight is blocked by terrain at (4, 3) near Bir Test", Host.Printed().Trim());
 		Host.Control.Options |= Units.XOptManualDF;
-		TapMap(5, 4);
-		Assert.Equal("[toast] Can only fire during fire phases", Printed().Trim());
-		Assert.True(_map.FireMode);
+		Host.TapMap(5, 4);
+		Assert.Equal("[toast] Can only fire during fire phases", Host.Printed().Trim());
+		Assert.True(Host.Map.FireMode);
 	}
 
 	[Fact]
 	public void DragMovesTheSelectedUnitsHexByHexAndTheHotHexFollows()
 	{
 		Drag(false, (1, 5), (0, 5), (0, 6));
-		Assert.Empty(Counters(1, 5));
-		Assert.True(Counters(0, 6).Single().Unit.IsHQ());
-		Assert.Equal(new HexCoor(0, 6), _map.Hot);
-		Assert.Equal(new HexCoor(0, 6), Host.Get<HexCoor>(_info, "_hex"));
+		Assert.Empty(Host.Counters(1, 5));
+		Assert.True(Host.Counters(0, 6).Single().Unit.IsHQ());
+		Assert.Equal(new HexCoor(0, 6), Host.Map.Hot);
+		Assert.Equal(new HexCoor(0, 6), Host.Get<HexCoor>(Host.Info, "_hex"));
 		Assert.Equal(1, Selected());
 		Assert.Contains("(0, 6)", Status());
-		Assert.Equal(2, Printed().Split("[sound] _0Movement").Length - 1);
+		Assert.Equal(2, Host.Printed().Split("[sound] _0Movement").Length - 1);
 	}
 
 	[Fact]
 	public void AWalkBackToItsStartIsDroppedAndOnlyAFirstStepReportsTheAllowance()
 	{
 		Drag(false, (1, 5), (0, 5), (1, 5));
-		Assert.Single(Counters(1, 5));
-		Assert.Equal("", Printed());
+		Assert.Single(Host.Counters(1, 5));
+		Assert.Equal("", Host.Printed());
 		// 12 points: three clear hexes cost 9, the sand at (0,8) 5 more, so the walk stops at (0,7) silently.
 		Drag(false, (1, 5), (0, 5), (0, 6), (0, 7), (0, 8));
-		Assert.Single(Counters(0, 7));
-		Assert.Equal(new HexCoor(0, 7), _map.Hot);
-		Assert.DoesNotContain("[toast]", Printed());
+		Assert.Single(Host.Counters(0, 7));
+		Assert.Equal(new HexCoor(0, 7), Host.Map.Hot);
+		Assert.DoesNotContain("[toast]", Host.Printed());
 		Drag(false, (0, 7), (0, 8));
-		Assert.Single(Counters(0, 7));
-		Assert.Equal("[toast] Movement allowance exceeded", Printed().Trim());
+		Assert.Single(Host.Counters(0, 7));
+		Assert.Equal("[toast] Movement allowance exceeded", Host.Printed().Trim());
 	}
 
 	[Fact]
 	public void DragOntoAnAdjacentEnemyRegistersTheAssaultAndToolbarTenResolvesIt()
 	{
 		MoveTanks((3, 4), (4, 4));
-		TapMap(4, 4);
+		Host.TapMap(4, 4);
 		Drag(false, (4, 4), (5, 4));
 		Assert.Equal(new HexCoor(5, 4), Host.Control.Defend);
 		Assert.True(Host.Control.HasAttackers(new HexCoor(4, 4)));
-		Resolve(0);
-		Printed();
-		N67.Toolbar toolbar = Host.Get<N67.Toolbar>(_layout, "_toolbar");
-		Tap(toolbar, (27 * 10 + 13) * toolbar.Scale - toolbar.LeftEdge, toolbar.Height / 2f);
-		Assert.Contains("[sound] Assault", Printed());
+		Host.Resolve(0);
+		Host.Printed();
+		N67.Toolbar toolbar = Host.Toolbar;
+		Host.Tap(toolbar, (27 * 10 + 13) * toolbar.Scale - toolbar.LeftEdge, toolbar.Height / 2f);
+		Assert.Contains("[sound] Assault", Host.Printed());
 		Assert.False(Host.Control.Defend.IsValid());
-		Assert.False(_map.AssaultOn);
-		Assert.Contains("/", Message());
-		Assert.Equal(new HexCoor(5, 4), _map.Hot);
+		Assert.False(Host.Map.AssaultOn);
+		Assert.Contains("/", Host.MapMessage);
+		Assert.Equal(new HexCoor(5, 4), Host.Map.Hot);
 	}
 
 	[Fact]
 	public void AssaultRefusalsAreShownOverTheHex()
 	{
-		N67.Toolbar toolbar = Host.Get<N67.Toolbar>(_layout, "_toolbar");
-		Tap(toolbar, (27 * 10 + 13) * toolbar.Scale - toolbar.LeftEdge, toolbar.Height / 2f);
-		Assert.Equal("[toast] No defending hex has been specified", Printed().Trim());
+		N67.Toolbar toolbar = Host.Toolbar;
+		Host.Tap(toolbar, (27 * 10 + 13) * toolbar.Scale - toolbar.LeftEdge, toolbar.Height / 2f);
+		Assert.Equal("[toast] No defending hex has been specified", Host.Printed().Trim());
 		MoveTanks((3, 4), (4, 4));
-		Double(_map, X((4, 4)), Y((4, 4)));
+		Double(Host.Map, Host.X((4, 4)), Host.Y((4, 4)));
 		Drag(false, (4, 4), (5, 4));
-		Assert.Equal("[toast] No attacking units have been selected", Printed().Trim());
+		Assert.Equal("[toast] No attacking units have been selected", Host.Printed().Trim());
 		Assert.False(Host.Control.HasAttackers(new HexCoor(4, 4)));
-		TapSlot(0);
+		Host.TapSlot(0);
 		Drag(false, (4, 4), (5, 4));
 		Assert.True(Host.Control.HasAttackers(new HexCoor(4, 4)));
-		Resolve(0);
-		Printed();
+		Host.Resolve(0);
+		Host.Printed();
 		Drag(false, (4, 4), (5, 4));
-		Assert.Equal("[toast] Unit is already commited to assault", Printed().Trim());
+		Assert.Equal("[toast] Unit is already commited to assault", Host.Printed().Trim());
 		Assert.Equal(new HexCoor(5, 4), Host.Control.Defend);
 	}
 
@@ -344,10 +280,10 @@ public class GestureTests : IDisposable
 	public void DoubleTapAndLongDragMovesTheColumnAndRefillsTheHexesItLeaves()
 	{
 		Drag(true, (1, 5), (0, 5));
-		Assert.True(Counters(0, 5).Single().Unit.IsHQ());
-		Assert.Equal("A Company", Counters(1, 5).Single().Unit.Name);
-		Assert.Empty(Counters(2, 4));
-		Assert.Equal(new HexCoor(0, 5), _map.Hot);
+		Assert.True(Host.Counters(0, 5).Single().Unit.IsHQ());
+		Assert.Equal("A Company", Host.Counters(1, 5).Single().Unit.Name);
+		Assert.Empty(Host.Counters(2, 4));
+		Assert.Equal(new HexCoor(0, 5), Host.Map.Hot);
 	}
 
 	// --- C: the info panel ----------------------------------------------------------------------------------------
@@ -355,39 +291,39 @@ public class GestureTests : IDisposable
 	[Fact]
 	public void PinchOnTheInfoPanelRelaysOutTheScreenAndADragScrollsIt()
 	{
-		Assert.Equal((550, 180), (_map.Height, _info.Height));
-		Pinch(_info, 1.2f);
-		Assert.InRange(_info.Height, 215, 216);
-		Assert.Equal(730 - _info.Height, _map.Height);
-		float left = _info.LeftEdge;
-		Scroll(_info, 50, 0, 50);
-		Assert.Equal(left + 50, _info.LeftEdge, 1);
+		Assert.Equal((550, 180), (Host.Map.Height, Host.Info.Height));
+		Pinch(Host.Info, 1.2f);
+		Assert.InRange(Host.Info.Height, 215, 216);
+		Assert.Equal(730 - Host.Info.Height, Host.Map.Height);
+		float left = Host.Info.LeftEdge;
+		Scroll(Host.Info, 50, 0, 50);
+		Assert.Equal(left + 50, Host.Info.LeftEdge, 1);
 	}
 
 	[Fact]
 	public void TapOnACounterSlotTogglesItsSelection()
 	{
 		Assert.Equal(1, Selected());
-		TapSlot(0);
+		Host.TapSlot(0);
 		Assert.Equal(0, Selected());
-		TapSlot(0);
+		Host.TapSlot(0);
 		Assert.Equal(1, Selected());
-		Tap(_info, 70 * _info.Scale, _info.Height / 2f);
+		Host.Tap(Host.Info, 70 * Host.Info.Scale, Host.Info.Height / 2f);
 		Assert.Equal(1, Selected());
 	}
 
 	[Fact]
 	public void LongPressOnTheInfoPanelShowsTheAlternativeInformationUntilRelease()
 	{
-		float x = 245 * _info.Scale, y = _info.Height / 2f;
-		Touch(_info, MotionEventActions.Down, 1000, x, y);
-		Hold(_info);
+		float x = 245 * Host.Info.Scale, y = Host.Info.Height / 2f;
+		Host.Touch(Host.Info, MotionEventActions.Down, 1000, x, y);
+		Hold(Host.Info);
 		Looper.RunFor(100);
-		Assert.Contains("M60A1", _info.LastTexts);
-		Assert.DoesNotContain("10 Vehicles (100%)", _info.LastTexts);
-		Touch(_info, MotionEventActions.Up, 20, x, y);
+		Assert.Contains("M60A1", Host.Info.LastTexts);
+		Assert.DoesNotContain("10 Vehicles (100%)", Host.Info.LastTexts);
+		Host.Touch(Host.Info, MotionEventActions.Up, 20, x, y);
 		Looper.RunFor(100);
-		Assert.Contains("10 Vehicles (100%)", _info.LastTexts);
-		Assert.DoesNotContain("M60A1", _info.LastTexts);
+		Assert.Contains("10 Vehicles (100%)", Host.Info.LastTexts);
+		Assert.DoesNotContain("M60A1", Host.Info.LastTexts);
 	}
 }

@@ -7,13 +7,10 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
-using N67;
 using Xunit;
 
 public class LifecycleTests : IDisposable
 {
-	private static long _time = 100000;
-
 	public void Dispose()
 	{
 		if (Host.Layout.Handle != IntPtr.Zero)
@@ -21,8 +18,6 @@ public class LifecycleTests : IDisposable
 	}
 
 	private static string Battle => File.ReadAllText(Path.Combine(Context.DataDir, "battle.btl"));
-
-	private static ForcesDraw Map => Host.Get<ForcesDraw>(Host.Layout, "_draw");
 
 	private static View View(string field) => Host.Get<View>(Host.Layout, field);
 
@@ -34,40 +29,25 @@ public class LifecycleTests : IDisposable
 		return text.ToString();
 	}
 
-	private static void Touch(View view, MotionEventActions action, params float[] xy)
-	{
-		view.OnTouchEvent(new MotionEvent(_time += 50, action, xy.Where((_, i) => i % 2 == 0).ToArray(), xy.Where((_, i) => i % 2 == 1).ToArray()));
-		Looper.Drain();
-	}
-
 	/// <summary>Long press on hex (x, y) of the map, drag to hex (tx, ty) next to it, release.</summary>
 	private static void MoveOnMap(int x, int y, int tx, int ty)
 	{
-		float[] from = { Map.Scale * Map.Xoffset(new HexCoor(x, y)) - Map.LeftEdge, Map.Scale * Map.Yoffset(new HexCoor(x, y)) - Map.TopEdge };
-		float[] to = { Map.Scale * Map.Xoffset(new HexCoor(tx, ty)) - Map.LeftEdge, Map.Scale * Map.Yoffset(new HexCoor(tx, ty)) - Map.TopEdge };
-		Touch(Map, MotionEventActions.Down, from);
+		float[] from = { Host.X((x, y)), Host.Y((x, y)) };
+		float[] to = { Host.X((tx, ty)), Host.Y((tx, ty)) };
+		Host.Touch(Host.Map, MotionEventActions.Down, 50, from);
 		Looper.RunFor(900);
-		Touch(Map, MotionEventActions.Move, to);
-		Touch(Map, MotionEventActions.Up, to);
+		Host.Touch(Host.Map, MotionEventActions.Move, 50, to);
+		Host.Touch(Host.Map, MotionEventActions.Up, 50, to);
 	}
 
 	private static void Pinch(View view, float factor)
 	{
 		float x = view.Width / 2f, y = view.Height / 2f, d = Math.Min(view.Width, view.Height) / 4f;
-		Touch(view, MotionEventActions.Down, x - d / 2, y);
-		Touch(view, MotionEventActions.Pointer2Down, x - d / 2, y, x + d / 2, y);
-		Touch(view, MotionEventActions.Move, x - d * factor / 2, y, x + d * factor / 2, y);
-		Touch(view, MotionEventActions.Pointer2Up, x - d * factor / 2, y, x + d * factor / 2, y);
-		Touch(view, MotionEventActions.Up, x - d * factor / 2, y);
-	}
-
-	private static void CloseDialogs()
-	{
-		while (Dialog.Top != null)
-		{
-			Dialog.Top.Cancel();
-			Looper.Drain();
-		}
+		Host.Touch(view, MotionEventActions.Down, 50, x - d / 2, y);
+		Host.Touch(view, MotionEventActions.Pointer2Down, 50, x - d / 2, y, x + d / 2, y);
+		Host.Touch(view, MotionEventActions.Move, 50, x - d * factor / 2, y, x + d * factor / 2, y);
+		Host.Touch(view, MotionEventActions.Pointer2Up, 50, x - d * factor / 2, y, x + d * factor / 2, y);
+		Host.Touch(view, MotionEventActions.Up, 50, x - d * factor / 2, y);
 	}
 
 	private static void NextTurn()
@@ -94,7 +74,7 @@ public class LifecycleTests : IDisposable
 	public void PauseStopsTheTimersAndWritesTheBattleAndThePreferences()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		MoveOnMap(2, 4, 3, 4);
 		Host.Call("OnPause");
 		foreach (string view in new[] { "_draw", "_info", "_toolbar" })
@@ -104,14 +84,14 @@ public class LifecycleTests : IDisposable
 		ISharedPreferences prefs = Host.Activity.GetSharedPreferences("PzcPrefsFile", FileCreationMode.Private);
 		Assert.Equal(3, prefs.GetInt("center_x", -1));
 		Assert.Equal(4, prefs.GetInt("center_y", -1));
-		Assert.Equal(Map.Scale, prefs.GetFloat("draw_scale", 0));
+		Assert.Equal(Host.Map.Scale, prefs.GetFloat("draw_scale", 0));
 	}
 
 	[Fact]
 	public void ResumeAndANewRunReadTheBattleBackWithTheMovedUnitAndNoBriefing()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		MoveOnMap(2, 4, 3, 4);
 		Host.Call("OnPause");
 		string saved = Battle;
@@ -126,7 +106,7 @@ public class LifecycleTests : IDisposable
 		Assert.Empty(Dialog.Shown);
 		Assert.Equal("Getting Started: Test Battle", Host.Activity.Title);
 		Assert.StartsWith(Written(), saved);
-		Assert.Equal(new HexCoor(3, 4), Map.Hot);
+		Assert.Equal(new HexCoor(3, 4), Host.Map.Hot);
 		Assert.Equal(4, Host.Control.TopCounter(new HexCoor(3, 4)).Unit.Index);
 		Assert.Equal(1, Host.Control.Now.CurrentTurn());
 		Assert.Equal(PhaseValue.XMovePhase, Host.Control.Now.CurrentPhase());
@@ -137,44 +117,44 @@ public class LifecycleTests : IDisposable
 	public void APauseInTheAITurnIsResumedWithTheAIMovingAgain()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		NextTurn();
 		Looper.RunFor(2500);
 		Host.Call("OnPause");
-		Assert.False(Map.AIRunning);
+		Assert.False(Host.Map.AIRunning);
 		string saved = Battle;
 		Host.Stop();
 
 		Host.Start(keep_data: true);
 		Assert.StartsWith(Written(), saved);
 		Assert.True(Host.Control.IsAI(SideValue.XNoSide));
-		Assert.True(Map.AIRunning && Map.IsBlocked);
+		Assert.True(Host.Map.AIRunning && Host.Map.IsBlocked);
 	}
 
 	[Fact]
 	public void ThePreferencesComeBackOnResumeAndInANewRun()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		Menu menu = new Menu();
 		Host.Activity.OnCreateOptionsMenu(menu);
 		Host.Activity.OnOptionsItemSelected(menu.FindItem(12));
 		Host.Activity.OnOptionsItemSelected(menu.FindItem(9));
 		Host.Layout.OnToolbar(12, false);
-		Map.SetHighlight(HighlightValue.XSpottedHigh);
+		Host.Map.SetHighlight(HighlightValue.XSpottedHigh);
 		Pinch(View("_toolbar"), 1.5f);
-		float toolbar_scale = Host.Get<Toolbar>(Host.Layout, "_toolbar").Scale;
+		float toolbar_scale = Host.Toolbar.Scale;
 		Host.Call("OnPause");
 		Host.Call("OnResume");
-		Assert.Equal(HighlightValue.XSpottedHigh, Map.Highlight);
+		Assert.Equal(HighlightValue.XSpottedHigh, Host.Map.Highlight);
 		Host.Stop();
 
 		Host.Start(keep_data: true);
 		Assert.True(Host.Layout.AltFire);
 		Assert.False(Host.Layout.SoundOn());
-		Assert.True(Map.IsDivision);
-		Assert.Equal(HighlightValue.XSpottedHigh, Map.Highlight);
-		Assert.Equal(toolbar_scale, Host.Get<Toolbar>(Host.Layout, "_toolbar").Scale);
+		Assert.True(Host.Map.IsDivision);
+		Assert.Equal(HighlightValue.XSpottedHigh, Host.Map.Highlight);
+		Assert.Equal(toolbar_scale, Host.Toolbar.Scale);
 		Assert.Equal(60, View("_toolbar").Height);
 	}
 
@@ -213,7 +193,7 @@ public class LifecycleTests : IDisposable
 	public void TheStatusBarShowsDateTurnConditionDaylightAndHexAndAIWhileTheAIMoves()
 	{
 		Host.Start();
-		CloseDialogs();
+		Host.CloseDialogs();
 		Assert.Equal("08:00 5/6/1967 Israel Turn 1 of 6, Normal, Day (2, 4)", Status);
 		NextTurn();
 		Assert.Equal("08:00 5/6/1967 Arab Turn 1 of 6, Normal, Day A/I (2, 4)", Status);

@@ -11,42 +11,25 @@ using Xunit;
 public class MenuTests : IDisposable
 {
 	private const string Tal = "Tal's Division: Rafah Junction (ALT)";
-	private readonly Menu _menu = new Menu();
-	private long _time = 100000;
 
 	public MenuTests()
 	{
 		Host.Start();
-		CloseDialogs();
-		Host.Activity.OnCreateOptionsMenu(_menu);
+		Host.CloseDialogs();
 	}
 
 	public void Dispose() { Host.Stop(); }
 
-	private static void CloseDialogs()
+	private static string Title(int id)
 	{
-		while (Dialog.Top != null)
-			Dialog.Top.Cancel();
-		Looper.Drain();
-	}
-
-	private void Select(int id)
-	{
-		Host.Activity.OnPrepareOptionsMenu(_menu);
-		Host.Activity.OnOptionsItemSelected(_menu.FindItem(id));
-		Looper.Drain();
-	}
-
-	private string Title(int id)
-	{
-		Host.Activity.OnPrepareOptionsMenu(_menu);
-		return ((MenuItem)_menu.FindItem(id)).Title;
+		Host.Activity.OnPrepareOptionsMenu(Host.Menu);
+		return ((MenuItem)Host.Menu.FindItem(id)).Title;
 	}
 
 	/// <summary>Loads scenario idx through menu 2; the strategy dialog (under the report and briefing) takes option choice.</summary>
 	private void Load(int idx, int choice = -1)
 	{
-		Select(2);
+		Host.Select(2);
 		Dialog.Top.Pick(idx);
 		Looper.Drain();
 		while (Dialog.Top != null && Dialog.Top.Title != "Strategy Selection")
@@ -68,30 +51,18 @@ public class MenuTests : IDisposable
 
 	private static string[] Titles => Dialog.Shown.Select(d => d.Title).ToArray();
 
-	private static ForcesDraw Draw => Host.Get<ForcesDraw>(Host.Layout, "_draw");
-
-	/// <summary>A tap on a view of the layout (0 map, 2 toolbar) at view pixels x, y.</summary>
-	private void Tap(int view, float x, float y)
-	{
-		View v = Host.Layout.GetChildAt(view);
-		_time += 1000;
-		v.OnTouchEvent(new MotionEvent(_time, MotionEventActions.Down, new[] { x }, new[] { y }));
-		v.OnTouchEvent(new MotionEvent(_time + 50, MotionEventActions.Up, new[] { x }, new[] { y }));
-		Looper.Drain();
-	}
-
 	[Fact]
 	public void MenuListsTwelveItemsAndTheTogglesShowTheirActionAndFlip()
 	{
-		Host.Activity.OnPrepareOptionsMenu(_menu);
-		Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 12, 8, 9, 10, 11 }, _menu.Items.Select(i => i.ItemId));
+		Host.Activity.OnPrepareOptionsMenu(Host.Menu);
+		Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7, 12, 8, 9, 10, 11 }, Host.Menu.Items.Select(i => i.ItemId));
 		Assert.Equal(new[] { "Alternate Fire On", "Labels On", "Highlight On" }, new[] { 12, 8, 10 }.Select(Title));
 		Looper.RunFor(100);
 		Assert.DoesNotContain("Bir Test", Host.Layout.GetChildAt(0).LastTexts);
 
-		Select(12);
-		Select(8);
-		Select(10);
+		Host.Select(12);
+		Host.Select(8);
+		Host.Select(10);
 		Assert.Equal(new[] { "Alternate Fire Off", "Labels Off", "Highlight Off" }, new[] { 12, 8, 10 }.Select(Title));
 		Assert.True(Host.Layout.AltFire);
 		Assert.True(Host.Layout.AltHighlight());
@@ -104,14 +75,14 @@ public class MenuTests : IDisposable
 	{
 		Load(4, 0);
 		Assert.Equal("Sound Off", Title(9));
-		Select(9);
+		Host.Select(9);
 		Assert.Equal("Sound On", Title(9));
-		Select(1);
+		Host.Select(1);
 		Assert.DoesNotContain("[sound]", Printed(() => Dialog.Top.Pick(0)));
 
-		Select(9);
+		Host.Select(9);
 		Load(4, 0);
-		Select(1);
+		Host.Select(1);
 		Assert.Contains("[sound]", Printed(() => Dialog.Top.Pick(0)));
 	}
 
@@ -119,10 +90,10 @@ public class MenuTests : IDisposable
 	public void AlternateFireOnMakesFireInFireModeOpenTheAlternateFireSelection()
 	{
 		Load(4, 0);
-		Select(12);
-		Tap(0, 78, 315);   // hex (1, 6): the 175mm battery that can fire chemicals, nukes and mines
-		Tap(2, 19, 20);    // toolbar 0: fire mode
-		Tap(0, 312, 225);  // hex (7, 4): the Egyptian infantry
+		Host.Select(12);
+		Host.Tap(Host.Map, 78, 315);     // hex (1, 6): the 175mm battery that can fire chemicals, nukes and mines
+		Host.Tap(Host.Toolbar, 19, 20);  // toolbar 0: fire mode
+		Host.Tap(Host.Map, 312, 225);    // hex (7, 4): the Egyptian infantry
 		Assert.Equal("Alternate Fire Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "Normal Fire", "Persistent Chemicals", "Non-Persistent Chemicals", "Tactical Nukes", "Artillery Mines" }, Dialog.Top.Items);
 	}
@@ -130,7 +101,7 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void LoadListsTheScenarioNamesAndLoadsEitherBattle()
 	{
-		Select(2);
+		Host.Select(2);
 		string[] names = Dialog.Top.Items;
 		Assert.Equal("New Scenario Selection", Dialog.Top.Title);
 		Assert.Equal(14, names.Length);
@@ -146,7 +117,7 @@ public class MenuTests : IDisposable
 		Assert.StartsWith("Author: Scenario Test Author", Dialog.Shown[2].Message);
 		Assert.Contains("(4, 5)", Host.Layout.GetChildAt(3).LastTexts[0]);
 
-		CloseDialogs();
+		Host.CloseDialogs();
 		Load(0);
 		Assert.Equal("Getting Started: Test Battle", Host.Activity.Title);
 		Assert.Equal(10, Host.Control.Width);
@@ -156,7 +127,7 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void LoadOfAMissingScenarioShowsTheReadErrorAndKeepsTheBattle()
 	{
-		Select(2);
+		Host.Select(2);
 		Assert.Equal("", Dialog.Top.Items[1]);
 		string printed = Printed(() => Dialog.Top.Pick(1));
 		Assert.Contains("[toast] Error reading scenario or battle file", printed);
@@ -186,7 +157,7 @@ public class MenuTests : IDisposable
 	public void NextTurnAsksThenSavesAndHandsTheTurnToTheAIAndBackWithTheReport()
 	{
 		string saved = Path.Combine(Context.DataDir, "battle.btl");
-		Select(1);
+		Host.Select(1);
 		Assert.Equal("Next Turn", Dialog.Top.Title);
 		Assert.Equal("OK to advance to next turn?", Dialog.Top.Message);
 		Dialog.Top.Cancel();
@@ -194,11 +165,11 @@ public class MenuTests : IDisposable
 		Assert.Equal(SideValue.XAlliedSide, Host.Control.Now.CurrentSide());
 		Assert.False(File.Exists(saved));
 
-		Select(1);
+		Host.Select(1);
 		Dialog.Top.Ok();
 		Assert.True(File.Exists(saved));
 		Assert.Equal(SideValue.XAxisSide, Host.Control.Now.CurrentSide());
-		Assert.True(Draw.AIRunning && Draw.IsBlocked);
+		Assert.True(Host.Map.AIRunning && Host.Map.IsBlocked);
 
 		for (int i = 0; i < 3; i++)
 			Host.Layout.OnAI(false);  // toolbar 3: fast forward
@@ -207,19 +178,19 @@ public class MenuTests : IDisposable
 		Assert.Equal("Israel Command Report", Dialog.Top?.Title);
 		Assert.Equal(SideValue.XAlliedSide, Host.Control.Now.CurrentSide());
 		Assert.Equal(2, Host.Control.Now.CurrentTurn());
-		Assert.False(Draw.AIRunning || Draw.IsBlocked);
+		Assert.False(Host.Map.AIRunning || Host.Map.IsBlocked);
 	}
 
 	[Fact]
 	public void NextTurnWithArrivalsWaitingOpensTheArrivalSelectionFirst()
 	{
 		Load(4, 0);
-		Select(1);
+		Host.Select(1);
 		Assert.Equal("Arrival Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "Reserve Tank Company at (0, 3) near Khan Yunis Road" }, Dialog.Top.Items);
 		Dialog.Top.Pick(0);
 		Assert.Empty(Host.Control.Reinforcements(SideValue.XNoSide));
-		Select(1);
+		Host.Select(1);
 		Assert.Equal("Next Turn", Dialog.Top.Title);
 	}
 
@@ -260,13 +231,13 @@ public class MenuTests : IDisposable
 		Assert.Contains("Outcome: Draw", Dialog.Shown[0].Message);
 		Assert.False(control.IsAI(SideValue.XAlliedSide) || control.IsAI(SideValue.XAxisSide));
 		Assert.False(control.IsFOW(SideValue.XAlliedSide) || control.IsFOW(SideValue.XAxisSide));
-		Assert.False(Draw.AIRunning || Draw.IsBlocked);
+		Assert.False(Host.Map.AIRunning || Host.Map.IsBlocked);
 	}
 
 	[Fact]
 	public void VictoryStatusShowsPointsLevelsOutcomeAndLosses()
 	{
-		Select(7);
+		Host.Select(7);
 		Assert.Equal("Victory Dialog", Dialog.Top.Title);
 		string[] lines = Dialog.Top.Message.Split('\n');
 		Assert.Equal(new[] { "Israel Victory Points: 10", "Victory Levels: -10 10 30 50", "Outcome: Draw" }, lines.Take(3));
@@ -279,34 +250,34 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void HelpOffersItsSixItems()
 	{
-		Select(11);
+		Host.Select(11);
 		Assert.Equal(new[] { "Quick Reference", "Scenario Briefing", "Getting Started", "User Manual", "Parameter Data", "About" }, Dialog.Top.Items);
 		Dialog.Top.Pick(0);
 		Assert.Equal("Quick Reference", Dialog.Top.Title);
-		CloseDialogs();
+		Host.CloseDialogs();
 
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(1);
 		Assert.StartsWith("Author: Test Author\n\nA small 10x10 test battle.\n", Dialog.Top.Message);
 		Assert.True(Host.Get<bool>(Host.Layout, "_in_briefing"));
-		CloseDialogs();
+		Host.CloseDialogs();
 		Assert.False(Host.Get<bool>(Host.Layout, "_in_briefing"));
 
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(2);
 		Assert.Equal("[web] loaded Hlp/started.html", ((Android.Webkit.WebView)Dialog.Top.View).Page);
-		CloseDialogs();
+		Host.CloseDialogs();
 
-		Select(11);
+		Host.Select(11);
 		Assert.Contains("[intent] android.intent.action.VIEW http://www.campaign-publisher.example/ModernCampaigns/user/index.html", Printed(() => Dialog.Top.Pick(3)));
 
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(4);
 		Assert.Equal("Parameter Data", Dialog.Top.Title);
 		Assert.Contains("Dawn: 5:00", Dialog.Top.Message);
-		CloseDialogs();
+		Host.CloseDialogs();
 
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(5);
 		Assert.Equal("About MC: Mideast '67", Dialog.Top.Title);
 	}
@@ -314,13 +285,13 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void ParameterDataShowsTheScenarioLoadedSinceItWasLastOpened()
 	{
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(4);
 		Assert.Contains("Israel Air Availability: 10%", Dialog.Top.Message);
-		CloseDialogs();
+		Host.CloseDialogs();
 
 		Load(4, 0);
-		Select(11);
+		Host.Select(11);
 		Dialog.Top.Pick(4);
 		Assert.Contains("Israel Air Availability: 50%", Dialog.Top.Message);
 	}

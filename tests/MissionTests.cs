@@ -2,113 +2,43 @@
 // scenario, Tal's Division, through MainLayout as the toolbar, the menu and the dialogs call it; then the rules of
 // Control they rest on: air strikes, placement, arrival dates, air availability and the deception range.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Android.App;
 using Android.OS;
-using Android.Views;
-using PanzerCampaigns;
 using Xunit;
 
 public class MissionTests : IDisposable
 {
 	private const string Tal = "MDC_67_Tal_Div_ALT.scn";
-	private readonly TextWriter _console = Console.Out;
-	private readonly StringWriter _printed = new StringWriter();
-	private readonly Menu _menu = new Menu();
-	private readonly MainLayout _layout;
-	private readonly ForcesDraw _map;
-	private long _time = 100000;
 
 	public MissionTests()
 	{
 		Misc.SetSeed(1);
-		_layout = Host.Start();
-		_map = Host.Get<ForcesDraw>(_layout, "_draw");
-		Host.Activity.OnCreateOptionsMenu(_menu);
-		Load(4);
-		Console.SetOut(_printed);
+		Host.Start();
+		Host.Load(4);
+		Host.Capture();
 	}
 
-	public void Dispose()
-	{
-		Console.SetOut(_console);
-		Host.Stop();
-	}
+	public void Dispose() { Host.Stop(); }
 
 	// --- helpers --------------------------------------------------------------------------------------------------
-
-	/// <summary>Loads scenario idx as the load dialog does; cancelling its strategy dialog applies option 0.</summary>
-	private void Load(int idx)
-	{
-		_layout.LoadFile(idx);
-		while (Dialog.Top != null)
-			Dialog.Top.Cancel();
-		Looper.Drain();
-	}
-
-	private static void Press(int button)
-	{
-		Host.Layout.OnToolbar(button, false);
-		Looper.Drain();
-	}
-
-	private void Select(int id)
-	{
-		Host.Activity.OnPrepareOptionsMenu(_menu);
-		Host.Activity.OnOptionsItemSelected(_menu.FindItem(id));
-		Looper.Drain();
-	}
 
 	/// <summary>Picks item of the dialog on top; what was printed before is dropped.</summary>
 	private void Pick(int item)
 	{
-		Printed();
+		Host.Printed();
 		Dialog.Top.Pick(item);
-		Looper.Drain();
-	}
-
-	/// <summary>A tap on hex (x, y) with real MotionEvents: it becomes hot, or in fire mode the target.</summary>
-	private void TapMap(int x, int y)
-	{
-		HexCoor hex = new HexCoor(x, y);
-		float ex = _map.Xoffset(hex) * _map.Scale - _map.LeftEdge, ey = _map.Yoffset(hex) * _map.Scale - _map.TopEdge;
-		_time += 1000;
-		_map.OnTouchEvent(new MotionEvent(_time, MotionEventActions.Down, new[] { ex }, new[] { ey }));
-		_map.OnTouchEvent(new MotionEvent(_time + 20, MotionEventActions.Up, new[] { ex }, new[] { ey }));
 		Looper.Drain();
 	}
 
 	/// <summary>Lets the delayed fire, trip and AA resolutions run until the map takes input again.</summary>
 	private void Settle()
 	{
-		for (int i = 0; i < 300 && _map.IsBlocked; i++)
+		for (int i = 0; i < 300 && Host.Map.IsBlocked; i++)
 			Looper.RunFor(100);
-		Assert.False(_map.IsBlocked);
+		Assert.False(Host.Map.IsBlocked);
 	}
-
-	private string Printed()
-	{
-		string text = _printed.ToString().Replace("\r", "").Trim();
-		_printed.GetStringBuilder().Clear();
-		return text;
-	}
-
-	private string MapMessage => Host.Get<string>(_map, "_message");
-
-	private static List<Counter> Counters(int x, int y) => Host.Control.Counters(new HexCoor(x, y));
-
-	/// <summary>The texts view k of the layout draws now (1 info, 3 status).</summary>
-	private static List<string> Drawn(int k)
-	{
-		View view = Host.Layout.GetChildAt(k);
-		view.PostInvalidate();
-		Looper.Drain();
-		return view.LastTexts;
-	}
-
-	private static string Status() => Drawn(3)[0];
 
 	private static int[] Interception => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interception");
 	private static int[] SAM => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_sam_interception");
@@ -127,21 +57,21 @@ public class MissionTests : IDisposable
 	[Fact]
 	public void ArtilleryPickMakesTheBatteryHotInFireModeWithItsRangeAndATapOnATargetFires()
 	{
-		Press(7);
+		Host.Press(7);
 		Pick(0);
-		Counter battery = Counters(1, 4).Single();
-		Assert.Equal(new HexCoor(1, 4), _map.Hot);
-		Assert.Contains("(1, 4)", Status());
-		Assert.True(_map.FireMode);
-		Assert.Equal(HighlightValue.XRangeHigh, _map.Highlight);
-		Assert.Same(battery, Host.Get<Counter>(_map, "_counter"));
+		Counter battery = Host.Counters(1, 4).Single();
+		Assert.Equal(new HexCoor(1, 4), Host.Map.Hot);
+		Assert.Contains("(1, 4)", Host.Status());
+		Assert.True(Host.Map.FireMode);
+		Assert.Equal(HighlightValue.XRangeHigh, Host.Map.Highlight);
+		Assert.Same(battery, Host.Get<Counter>(Host.Map, "_counter"));
 		Assert.Equal(0, battery.Movement);
 
-		TapMap(7, 4);
-		Assert.StartsWith("[sound] _3Weapon", Printed());
-		Assert.True(_map.IsBlocked);
+		Host.TapMap(7, 4);
+		Assert.StartsWith("[sound] _3Weapon", Host.Printed());
+		Assert.True(Host.Map.IsBlocked);
 		Settle();
-		Assert.NotEqual("", MapMessage);
+		Assert.NotEqual("", Host.MapMessage);
 		Assert.True(battery.HasFlag(Counter.XHasFired));
 		Assert.NotEqual(0, battery.Movement);
 	}
@@ -153,51 +83,51 @@ public class MissionTests : IDisposable
 		// Every counter but the AA battery next to the target counts as having fired at aircraft already.
 		for (int x = 0; x < 12; x++)
 			for (int y = 0; y < 10; y++)
-				Counters(x, y).FindAll(c => c.Unit.Name != "AA Battery").ForEach(c => c.AddScratch(8u));
-		TapMap(7, 4);
-		Press(8);
+				Host.Counters(x, y).FindAll(c => c.Unit.Name != "AA Battery").ForEach(c => c.AddScratch(8u));
+		Host.TapMap(7, 4);
+		Host.Press(8);
 		Counter mirage = Host.Control.AirSupport[0];
 		Pick(0);
-		Assert.Matches(@"^\[sound\] JetFighter\n\[sound\] Bomb\n\[sound\] _9Weapon\d$", Printed());
-		Assert.NotEqual("", MapMessage);
+		Assert.Matches(@"^\[sound\] JetFighter\n\[sound\] Bomb\n\[sound\] _9Weapon\d$", Host.Printed());
+		Assert.NotEqual("", Host.MapMessage);
 		Assert.False(Host.Control.CanAirMission(mirage));
 		Assert.Equal(new HexCoor(8, 4), Host.Control.TripFrom);
-		Assert.True(_map.IsBlocked);
+		Assert.True(Host.Map.IsBlocked);
 		Settle();
-		Assert.StartsWith("[toast] ", Printed());
-		Assert.False(Counters(8, 4).Single().HasScratch(8u));
+		Assert.StartsWith("[toast] ", Host.Printed());
+		Assert.False(Host.Counters(8, 4).Single().HasScratch(8u));
 
-		Press(8);
+		Host.Press(8);
 		Assert.Equal(new[] { "110th Squadron (12 x Vautour IIA)" }, Dialog.Top.Items);
 	}
 
 	[Fact]
 	public void ArrivalPickPlacesTheGroupOnItsEntryHexAsMovedAndShowsIt()
 	{
-		Press(11);
+		Host.Press(11);
 		Pick(0);
-		Counter tank = Counters(0, 3).Single();
+		Counter tank = Host.Counters(0, 3).Single();
 		Assert.Equal("Reserve Tank Company", tank.Unit.Name);
 		Assert.True(tank.HasFlag(Counter.XHasMoved));
 		Assert.Empty(Host.Control.Reinforcements(SideValue.XAlliedSide));
-		Assert.StartsWith("[sound] _9Movement", Printed());
-		Assert.Contains("(0, 3)", Status());
-		Assert.Contains("Reserve Tank Company", Drawn(1));
+		Assert.StartsWith("[sound] _9Movement", Host.Printed());
+		Assert.Contains("(0, 3)", Host.Status());
+		Assert.Contains("Reserve Tank Company", Host.Drawn(Host.Info));
 	}
 
 	[Fact]
 	public void ScheduledUnitsListsDateUnitAndPlaceMarksTheDueOnesAndScrollsToThePick()
 	{
-		Select(5);
+		Host.Select(5);
 		Assert.Equal("Scheduled Units", Dialog.Top.Title);
 		Assert.Equal(new[] { "12:00 5 June 1967 Paratroop Company at (0, 5) near Khan Yunis Road", "10:00 5 June 1967 AMX-13 Recon Company at (0, 1) near Khan Yunis Road" }, Dialog.Top.Items);
 		Pick(1);
-		Assert.Equal(new HexCoor(0, 1), _map.Hot);
-		Assert.Contains("(0, 1)", Status());
+		Assert.Equal(new HexCoor(0, 1), Host.Map.Hot);
+		Assert.Contains("(0, 1)", Host.Status());
 
 		Host.Control.NextPhase();
 		Host.Control.NextPhase();
-		Select(5);
+		Host.Select(5);
 		Assert.Equal("* 10:00 5 June 1967 AMX-13 Recon Company at (0, 1) near Khan Yunis Road", Dialog.Top.Items[1]);
 		Assert.DoesNotContain("*", Dialog.Top.Items[0]);
 	}
@@ -205,46 +135,46 @@ public class MissionTests : IDisposable
 	[Fact]
 	public void DeceptionPickDeploysTheDecoyAtTheHotHexAndADeployedOneMayNotMoveNow()
 	{
-		TapMap(1, 7);
-		Select(6);
+		Host.TapMap(1, 7);
+		Host.Select(6);
 		Assert.Equal("Deception Unit Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "[Available] Decoy Company A, Deception Group at (0, 8)", "[Deployed] Decoy Company B, Deception Group at (3, 7)" }, Dialog.Top.Items);
 		Pick(0);
 		Assert.Equal("Decoy Company A", Host.Control.Deception(new HexCoor(1, 7)).Single().Unit.Name);
-		Assert.DoesNotContain(Counters(0, 8), c => c.Unit.Name == "Decoy Company A");
+		Assert.DoesNotContain(Host.Counters(0, 8), c => c.Unit.Name == "Decoy Company A");
 
-		Select(6);
+		Host.Select(6);
 		Assert.Equal("[Deployed Now] Decoy Company A, Deception Group at (1, 7)", Dialog.Top.Items[0]);
 		Pick(1);
-		Assert.Equal("[toast] Deception Unit redeployment is not possible at this time", Printed());
+		Assert.Equal("[toast] Deception Unit redeployment is not possible at this time", Host.Printed());
 		Assert.Single(Host.Control.Deception(new HexCoor(3, 7)));
 	}
 
 	[Fact]
 	public void ScheduledUnitsAndDeceptionSaySoWhenTheFirstBattleHasNone()
 	{
-		Load(0);
-		Printed();
-		Select(5);
-		Select(6);
+		Host.Load(0);
+		Host.Printed();
+		Host.Select(5);
+		Host.Select(6);
 		Assert.Null(Dialog.Top);
-		Assert.Equal("[toast] There are no reinforcements for this side in this scenario\n[toast] No Deception Units exist in this scenario", Printed());
+		Assert.Equal("[toast] There are no reinforcements for this side in this scenario\n[toast] No Deception Units exist in this scenario", Host.Printed());
 	}
 
 	[Fact]
 	public void AlternateFireMarksTheModesTheBatteryCannotFireAndFiresThePickedMode()
 	{
-		Select(12);
-		TapMap(1, 4);
-		Press(0);
-		TapMap(3, 6);
+		Host.Select(12);
+		Host.TapMap(1, 4);
+		Host.Press(0);
+		Host.TapMap(3, 6);
 		Assert.Equal("Alternate Fire Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "X Normal Fire", "X Persistent Chemicals", "X Non-Persistent Chemicals", "X Tactical Nukes", "Artillery Mines" }, Dialog.Top.Items);
-		Printed();
+		Host.Printed();
 		Pick(0);
-		Assert.Equal("[toast] Cannot fire on empty hex", Printed());
+		Assert.Equal("[toast] Cannot fire on empty hex", Host.Printed());
 
-		TapMap(3, 6);
+		Host.TapMap(3, 6);
 		Pick(4);
 		Settle();
 		Assert.True(Host.Control.HasHexFlag(new HexCoor(3, 6), Units.XMine1Hex));
@@ -257,35 +187,35 @@ public class MissionTests : IDisposable
 	public void AirStrikeIsRefusedOnAnEmptyHexAndOnOwnUnitsWithoutUsingTheSortie()
 	{
 		Counter mirage = Host.Control.AirSupport[0];
-		TapMap(3, 6);
-		Press(8);
+		Host.TapMap(3, 6);
+		Host.Press(8);
 		Pick(0);
-		Assert.Equal("[toast] Air strike target hex is empty or unknown", Printed());
-		TapMap(4, 5);
-		Press(8);
+		Assert.Equal("[toast] Air strike target hex is empty or unknown", Host.Printed());
+		Host.TapMap(4, 5);
+		Host.Press(8);
 		Pick(0);
-		Assert.Equal("[toast] Cannot call air strike on own units", Printed());
+		Assert.Equal("[toast] Cannot call air strike on own units", Host.Printed());
 		Assert.True(Host.Control.CanAirMission(mirage));
-		Assert.False(_map.IsBlocked);
+		Assert.False(Host.Map.IsBlocked);
 	}
 
 	[Fact]
 	public void InterceptedAirMissionsUseTheSortieButLeaveTheTargetAlone()
 	{
-		int strength = Counters(7, 4).Sum(c => c.Strength);
-		TapMap(7, 4);
+		int strength = Host.Counters(7, 4).Sum(c => c.Strength);
+		Host.TapMap(7, 4);
 		Interception[1] = 100;
-		Press(8);
+		Host.Press(8);
 		Pick(0);
-		Assert.Equal("[sound] JetFighter\n[sound] Interception\n[toast] Air mission intercepted by enemy air units", Printed());
+		Assert.Equal("[sound] JetFighter\n[sound] Interception\n[toast] Air mission intercepted by enemy air units", Host.Printed());
 		Interception[1] = 0;
 		SAM[1] = 100;
-		Press(8);
+		Host.Press(8);
 		Pick(0);
-		Assert.Equal("[sound] JetBomber\n[sound] SAM\n[toast] Air mission intercepted by enemy SAM units", Printed());
-		Assert.Equal(strength, Counters(7, 4).Sum(c => c.Strength));
+		Assert.Equal("[sound] JetBomber\n[sound] SAM\n[toast] Air mission intercepted by enemy SAM units", Host.Printed());
+		Assert.Equal(strength, Host.Counters(7, 4).Sum(c => c.Strength));
 		Assert.DoesNotContain(Host.Control.AirSupport.Take(2), Host.Control.CanAirMission);
-		Assert.False(_map.IsBlocked);
+		Assert.False(Host.Map.IsBlocked);
 	}
 
 	[Fact]
@@ -293,17 +223,17 @@ public class MissionTests : IDisposable
 	{
 		Reinforce group = Host.Control.Reinforcements(SideValue.XAlliedSide).Single();
 		group.Location = new HexCoor(7, 4);
-		Press(11);
+		Host.Press(11);
 		Pick(0);
-		Assert.Equal("[toast] Cannot place unit with enemy units", Printed());
+		Assert.Equal("[toast] Cannot place unit with enemy units", Host.Printed());
 		Assert.Single(group.UnitList);
-		Assert.Contains("(7, 4)", Status());
+		Assert.Contains("(7, 4)", Host.Status());
 
 		group.Location = new HexCoor(5, 4);
-		Press(11);
+		Host.Press(11);
 		Pick(0);
-		Assert.Contains("[sound] Mine", Printed());
-		Assert.NotEqual(0, Counters(5, 4).Single(c => c.Unit.Name == "Reserve Tank Company").Movement);
+		Assert.Contains("[sound] Mine", Host.Printed());
+		Assert.NotEqual(0, Host.Counters(5, 4).Single(c => c.Unit.Name == "Reserve Tank Company").Movement);
 		Settle();
 	}
 
