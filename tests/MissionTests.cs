@@ -98,7 +98,7 @@ public class MissionTests : IDisposable
 		Assert.False(Host.Counters(8, 4).Single().HasScratch(8u));
 
 		Host.Press(8);
-		Assert.Equal(new[] { "110th Squadron (12 x Vautour IIA)" }, Dialog.Top.Items);
+		Assert.Equal(new[] { "110th Squadron (12 x Vautour IIA)", "119th Squadron (4 x Mirage IIIR) RECON NIGHT", "69th Squadron (4 x B-17) CARPET SINGLE USE" }, Dialog.Top.Items);
 	}
 
 	[Fact]
@@ -285,7 +285,7 @@ public class MissionTests : IDisposable
 	[Fact]
 	public void AirAvailabilityRecordsTakeSquadronsOutAndBackAtTheirDates()
 	{
-		Control control = NewTal(text => text.Replace("\n14 2 31 32 1967 6 5 8 1", "\n14 2 31 32 1967 6 5 8 1\n14 2 31 32 1967 6 5 10 0\n14 1 31 1967 6 5 12 1"));
+		Control control = NewTal(text => text.Replace("\n14 4 31 32 33 34 1967 6 5 8 1", "\n14 4 31 32 33 34 1967 6 5 8 1\n14 4 31 32 33 34 1967 6 5 10 0\n14 1 31 1967 6 5 12 1"));
 		string Available() => string.Join(" ", control.AirSupport.Take(2).Select(control.CanAirMission));
 		Assert.Equal(("True True", ""), (Available(), control.CanAirMission()));
 		control.NextPhase();

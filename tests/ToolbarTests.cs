@@ -178,7 +178,7 @@ public class ToolbarTests : IDisposable
 
 		Host.Press(8);
 		Assert.Equal("Air Unit Selection", Dialog.Top.Title);
-		Assert.Equal(new[] { "101st Squadron (12 x Mirage IIIC)", "110th Squadron (12 x Vautour IIA)" }, Dialog.Top.Items);
+		Assert.Equal(new[] { "101st Squadron (12 x Mirage IIIC)", "110th Squadron (12 x Vautour IIA)", "119th Squadron (4 x Mirage IIIR) RECON NIGHT", "69th Squadron (4 x B-17) CARPET SINGLE USE" }, Dialog.Top.Items);
 	}
 
 	[Fact]
