@@ -792,9 +792,7 @@ public class AIAir : AI {
 		SideValue this_side = Now.CurrentSide ();
 		_is_carpet = false;
 		_pick.Reset (1);
-		// The index moves on by two each pass, so only every second entry of AirSupport is
-		// considered.
-		for (int n_air = 0; n_air < AirSupport.Count; n_air++, n_air++) {
+		for (int n_air = 0; n_air < AirSupport.Count; n_air++) {
 			Counter air_counter = AirSupport[n_air];
 			UnitItem unit = air_counter.Unit;
 			if (unit.Side () == this_side

@@ -178,6 +178,23 @@ public class AITests : IDisposable
 	}
 
 	[Fact]
+	public void TheAIsAirPhaseConsidersEverySquadronOfItsSide()
+	{
+		Control control = AITurn("MDC_67_Tal_Div_ALT.scn");
+		List<Counter> air = control.AirSupport;
+		int odd = Enumerable.Range(0, air.Count).First(i => i % 2 == 1 && air[i].Side() == SideValue.XAxisSide);
+		foreach (Counter other in air.Where((c, i) => i != odd && c.Side() == SideValue.XAxisSide))
+			other.AddFlag(Counter.XUnavailable);
+
+		// With the others out, the AI flies the squadron at the odd index of the list.
+		int flown = -1;
+		for (int i = 0; i < 40 && flown == -1; i++)
+			if (control.AirAI(out _, out int picked))
+				flown = picked;
+		Assert.Equal(odd, flown);
+	}
+
+	[Fact]
 	public void PathsStepFromHexToNeighbourRoundWaterAndMinesToTheGoal()
 	{
 		Control control = AITurn("MDC_Started.scn");
