@@ -139,7 +139,7 @@ internal static class Example
 		string[] gesture = { "tap", "double", "long", "hold", "drag", "scroll", "swipe", "pinch" };
 		if (!gesture.Contains(w[0]) || w.Length < 3)
 			return false;
-		string[] name = Names.FirstOrDefault(n => n[0] == w[1]);
+		string[] name = Names.Take(3).FirstOrDefault(n => n[0] == w[1]);   // the status bar takes no touches
 		View v = name == null ? null : Enumerable.Range(0, _content.ChildCount).Select(_content.GetChildAt).FirstOrDefault(c => c.GetType().Name == name[1]);
 		float[] p = w.Skip(2).Select(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : float.NaN).ToArray();
 		if (v == null || p.Any(float.IsNaN))
@@ -194,7 +194,7 @@ internal static class Example
 					return true;
 				// Steps longer than the touch slop (10 px per density), about 0.5 px/ms, so it scrolls without a fling;
 				// a swipe moves at about 4 px/ms, so the view coasts on after the release.
-				float cx = v.Width / 2f, cy = v.Height / 2f, step = 20 * Android.Util.DisplayMetrics.HostDensity;
+				float cx = v.Width / 2f, cy = v.Height / 2f, step = 20;
 				int steps = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(p[0] * p[0] + p[1] * p[1]) / step));
 				Down(v, cx, cy);
 				for (int i = 1; i <= steps; i++)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using Clash;
 
-
 public class  AIMove: AIFire {
 
 const string MsgRemoving = "Removing units from map";

@@ -1,4 +1,3 @@
-
 /**
    An HQInfo contains an HQ and the location of that HQ.
  **/

@@ -8,7 +8,6 @@ using Android.Util;
 using Android.Views;
 
 
-
 public class HexInfo : LorbeVel.TScrollView
 {
     // Special values 

@@ -7,7 +7,7 @@ using Clash;
 /// Base of the scenario chain (Units : Map). Odd columns sit half a hex higher than even ones.
 /// </summary>
 public class Map {
-  // The only map file version Read accepts (formats.md 6.3).
+  // The only map file version Read accepts.
   const int MapVersion = 1;
 
   /// <summary>
@@ -199,7 +199,7 @@ public class Map {
   /* Reading and clearing */
 
   /// <summary>
-  /// Reads a map file (formats.md 6.3): "version width height metres_per_level", height rows of
+  /// Reads a map file: "version width height metres_per_level", height rows of
   /// terrain, height rows of elevation, 17 blocks of height rows of hexside sets in HexSide order
   /// (one character per hex), then a label count and the labels. False on a bad header or a short
   /// file; after a good header Width and Height are the new size even if the rest fails.

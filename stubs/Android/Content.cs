@@ -214,7 +214,7 @@ namespace Android.Content.Res
 			{
 				if (_strings == null)
 					_strings = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "values", "Strings.xml")).Root.Elements("string")
-						.ToDictionary(e => (string)e.Attribute("name"), e => e.Value.Replace("\\'", "'").Replace("\\\"", "\"").Replace("\\n", "\n"));
+						.ToDictionary(e => (string)e.Attribute("name"), e => e.Value);
 				if (name == null || !_strings.TryGetValue(name, out string text))
 					throw new InvalidOperationException("no string resource " + (name ?? id.ToString()) + " in Resources/values/Strings.xml");
 				return text;

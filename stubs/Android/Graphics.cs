@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Android.Content.Res;
-using Android.Util;
 
 namespace Android.Graphics
 {
@@ -42,10 +41,9 @@ namespace Android.Graphics
 				return null;
 			}
 			int sample = opts == null ? 1 : Math.Max(1, opts.InSampleSize);
-			float scale = opts == null || opts.InScaled ? DisplayMetrics.HostDensity : 1.0f;
 			int width = head[16] << 24 | head[17] << 16 | head[18] << 8 | head[19];
 			int height = head[20] << 24 | head[21] << 16 | head[22] << 8 | head[23];
-			return new Bitmap(Math.Max(1, (int)(width / sample * scale)), Math.Max(1, (int)(height / sample * scale)));
+			return new Bitmap(Math.Max(1, width / sample), Math.Max(1, height / sample));
 		}
 	}
 
@@ -75,11 +73,7 @@ namespace Android.Graphics
 
 	public struct Color
 	{
-		private readonly int _argb;
-
-		private Color(int argb) { _argb = argb; }
-
-		public static Color Rgb(int red, int green, int blue) => new Color(unchecked((int)0xFF000000) | red << 16 | green << 8 | blue);
+		public static Color Rgb(int red, int green, int blue) => new Color();
 		public static Color Black => Rgb(0, 0, 0);
 		public static Color White => Rgb(255, 255, 255);
 	}

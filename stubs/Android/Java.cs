@@ -6,12 +6,7 @@ namespace Java.Lang
 {
 	public class Object : Android.Runtime.IJavaObject
 	{
-		private IntPtr _handle = (IntPtr)1;
-
-		/// <summary>The peer's handle, as in Xamarin: non-zero until Dispose releases it.</summary>
-		public IntPtr Handle => _handle;
-
-		public void Dispose() { _handle = IntPtr.Zero; }
+		public void Dispose() { }
 	}
 }
 

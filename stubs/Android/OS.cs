@@ -96,9 +96,6 @@ namespace Android.Util
 
 	public class DisplayMetrics
 	{
-		/// <summary>Host hook: the density every display reports (1.0 unless the host sets it).</summary>
-		public static float HostDensity { get; set; } = 1.0f;
-
 		public DisplayMetrics() { }
 
 		public float Density { get; set; }
@@ -157,10 +154,7 @@ namespace Android.Media
 
 namespace Android.Runtime
 {
-	public interface IJavaObject : IDisposable
-	{
-		IntPtr Handle { get; }
-	}
+	public interface IJavaObject : IDisposable { }
 
 	public static class ResourceIdManager
 	{

@@ -154,7 +154,7 @@ namespace Android.Views
 	{
 		internal Display() { }
 
-		public virtual void GetMetrics(DisplayMetrics outMetrics) { outMetrics.Density = DisplayMetrics.HostDensity; }
+		public virtual void GetMetrics(DisplayMetrics outMetrics) { outMetrics.Density = 1.0f; }
 	}
 
 	public interface IWindowManager
@@ -164,12 +164,10 @@ namespace Android.Views
 
 	public class Window
 	{
-		private WindowManagerFlags _flags;
-
 		internal Window() { }
 
-		public virtual void AddFlags(WindowManagerFlags flags) { _flags |= flags; }
-		public virtual void ClearFlags(WindowManagerFlags flags) { _flags &= ~flags; }
+		public virtual void AddFlags(WindowManagerFlags flags) { }
+		public virtual void ClearFlags(WindowManagerFlags flags) { }
 	}
 
 	[Flags]
