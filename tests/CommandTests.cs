@@ -1,4 +1,4 @@
-// The unit commands (menu 3, job D3) and the engineer operations (menu 4, job D5) on the second scenario: the hex is
+// The unit commands (menu 3) and the engineer operations (menu 4) on the second scenario: the hex is
 // made hot by a tap on the map, the item is picked in the dialog, and the result is read back from the game model;
 // refusals are read from the toasts the stand-in prints. Then the rules these rest on: phase and side checks,
 // engineer eligibility and the directions offered.
@@ -58,7 +58,7 @@ public class CommandTests : IDisposable
 
 	private static bool HexFlag(int x, int y, uint flag) => Game.HasHexFlag(new HexCoor(x, y), flag);
 
-	// --- D3: unit commands ------------------------------------------------------------------------------------------
+	// --- unit commands ----------------------------------------------------------------------------------------------
 
 	[Fact]
 	public void ChangeRailModePutsTheUnitOnTheRailForItsWholeAllowance()
@@ -176,7 +176,7 @@ public class CommandTests : IDisposable
 		Assert.Equal("No valid units with chemical or nuclear weapons have been selected", Host.HexToast());
 	}
 
-	// --- D5: engineer operations ------------------------------------------------------------------------------------
+	// --- engineer operations ----------------------------------------------------------------------------------------
 
 	[Fact]
 	public void BridgeOperationsOffersTheRiverSidesAndStartsTheBridgeInThePickedOne()

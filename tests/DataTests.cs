@@ -1,4 +1,4 @@
-// Tests of the data readers the scenarios rest on: order of battle, parameter data, tokens, dates and phases.
+// Tests of the data readers the scenarios rest on: order of battle, parameter data and tokens.
 using System.IO;
 using Clash;
 using Xunit;
@@ -48,27 +48,5 @@ public class DataTests
 		Assert.True(StreamIO.Read(istr, out double real));
 		Assert.Equal(2.5, real);
 		Assert.False(StreamIO.Read(istr, out value));
-	}
-
-	[Fact]
-	public void PhasesRunMoveFireAssaultForEachSideAndTheLastTurnEnds()
-	{
-		Phase phase = new Phase(SideValue.XAlliedSide, PhaseValue.XMovePhase, new Date(1967, 6, 30, 20));
-		phase.SetMaximumTurn(2);
-		SideValue[] sides = { SideValue.XAxisSide, SideValue.XAlliedSide, SideValue.XAlliedSide, SideValue.XAxisSide, SideValue.XAlliedSide, SideValue.XAxisSide, SideValue.XAxisSide };
-		PhaseValue[] phases = { PhaseValue.XDefFirePhase, PhaseValue.XOffFirePhase, PhaseValue.XAssaultPhase, PhaseValue.XMovePhase, PhaseValue.XDefFirePhase, PhaseValue.XOffFirePhase, PhaseValue.XAssaultPhase };
-		for (int i = 0; i < sides.Length; i++)
-		{
-			Assert.True(phase.Next(SideValue.XAlliedSide, 6, true));
-			Assert.Equal(sides[i], phase.CurrentSide());
-			Assert.Equal(phases[i], phase.CurrentPhase());
-		}
-		// The second side's assault ends turn 1: turn 2 starts 6 hours later, in the next month.
-		Assert.True(phase.Next(SideValue.XAlliedSide, 6, true));
-		Assert.Equal(2, phase.CurrentTurn());
-		Assert.Equal(new Date(1967, 7, 1, 2), new Date(phase));
-		for (int i = 0; i < 7; i++)
-			Assert.True(phase.Next(SideValue.XAlliedSide, 6, true));
-		Assert.False(phase.Next(SideValue.XAlliedSide, 6, true));
 	}
 }

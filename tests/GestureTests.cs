@@ -1,4 +1,4 @@
-// The map and info-panel gestures (jobs B1-B9, C1-C3): MotionEvents sent to the views as Android (and the example)
+// The map and info-panel gestures: MotionEvents sent to the views as Android (and the example)
 // delivers them, with real waits where TScrollView measures real time (long press); toasts and sounds are read from
 // what the stand-in prints.
 using System;
@@ -20,14 +20,6 @@ public class GestureTests : IDisposable
 
 	// --- gestures -------------------------------------------------------------------------------------------------
 
-	/// <summary>Holds the finger still in real time until the view's timer has raised the long press.</summary>
-	private static void Hold(View view)
-	{
-		for (int i = 0; i < 300 && !Host.Get<bool>(view, "_is_long"); i++)
-			Looper.RunFor(10);
-		Assert.True(Host.Get<bool>(view, "_is_long"));
-	}
-
 	// A new gesture's down comes 1000 ms after the last event; the second down of a double tap 100 ms after the first.
 	private void Double(View view, float x, float y)
 	{
@@ -39,20 +31,8 @@ public class GestureTests : IDisposable
 	private void Long(View view, float x, float y)
 	{
 		Host.Touch(view, MotionEventActions.Down, 1000, x, y);
-		Hold(view);
+		Host.Hold(view);
 		Host.Touch(view, MotionEventActions.Up, 20, x, y);
-	}
-
-	/// <summary>Long press on the first hex (after a tap there when double), moves through the others, release on the last.</summary>
-	private void Drag(bool double_tap, params (int x, int y)[] hexes)
-	{
-		if (double_tap)
-			Host.Tap(Host.Map, Host.X(hexes[0]), Host.Y(hexes[0]));
-		Host.Touch(Host.Map, MotionEventActions.Down, double_tap ? 100 : 1000, Host.X(hexes[0]), Host.Y(hexes[0]));
-		Hold(Host.Map);
-		foreach ((int x, int y) hex in hexes.Skip(1))
-			Host.Touch(Host.Map, MotionEventActions.Move, 50, Host.X(hex), Host.Y(hex));
-		Host.Touch(Host.Map, MotionEventActions.Up, 20, Host.X(hexes[^1]), Host.Y(hexes[^1]));
 	}
 
 	/// <summary>A one-finger drag by (dx, dy) in 20-pixel steps, each ms apart.</summary>
@@ -66,28 +46,11 @@ public class GestureTests : IDisposable
 		Host.Touch(view, MotionEventActions.Up, ms, x - dx, y - dy);
 	}
 
-	/// <summary>Two fingers around the view's centre, from 100 px apart to factor * 100 px apart.</summary>
-	private void Pinch(View view, float factor)
-	{
-		float x = view.Width / 2f, y = view.Height / 2f, d = 50;
-		Host.Touch(view, MotionEventActions.Down, 1000, x - d, y);
-		Host.Touch(view, MotionEventActions.Pointer2Down, 20, x - d, y, x + d, y);
-		for (int i = 1; i <= 5; i++)
-		{
-			d = 50 + (50 * factor - 50) * i / 5;
-			Host.Touch(view, MotionEventActions.Move, 20, x - d, y, x + d, y);
-		}
-		Host.Touch(view, MotionEventActions.Pointer2Up, 20, x - d, y, x + d, y);
-		Host.Touch(view, MotionEventActions.Up, 20, x - d, y);
-	}
-
 	private int Selected()
 	{
 		Host.Info.GetSelected(new int[128], out int count);
 		return count;
 	}
-
-	private string Status() => Host.Get<View>(Host.Layout, "_status").LastTexts[0];
 
 	/// <summary>Set-up through the model: the tank company steps from (2,4) along the given hexes.</summary>
 	private static void MoveTanks(params (int x, int y)[] hexes)
@@ -101,12 +64,12 @@ public class GestureTests : IDisposable
 		}
 	}
 
-	// --- B: the map -----------------------------------------------------------------------------------------------
+	// --- the map --------------------------------------------------------------------------------------------------
 
 	[Fact]
 	public void ScrollPansTheMapAndASwipeCoastsOn()
 	{
-		Pinch(Host.Map, 2);
+		Host.Pinch(Host.Map, 2);
 		float left = Host.Map.LeftEdge, top = Host.Map.TopEdge;
 		Scroll(Host.Map, 60, 30, 50);
 		Assert.Equal(left + 60, Host.Map.LeftEdge, 1);
@@ -122,11 +85,11 @@ public class GestureTests : IDisposable
 	{
 		float fit = 550f / 345;
 		Assert.Equal(fit, Host.Map.Scale, 3);
-		Pinch(Host.Map, 1.5f);
+		Host.Pinch(Host.Map, 1.5f);
 		Assert.Equal(fit * 1.5f, Host.Map.Scale, 2);
-		Pinch(Host.Map, 4);
+		Host.Pinch(Host.Map, 4);
 		Assert.Equal(3.0f, Host.Map.Scale, 3);
-		Pinch(Host.Map, 0.1f);
+		Host.Pinch(Host.Map, 0.1f);
 		Assert.Equal(fit, Host.Map.Scale, 3);
 	}
 
@@ -137,7 +100,7 @@ public class GestureTests : IDisposable
 		Assert.Equal(new HexCoor(1, 5), Host.Map.Hot);
 		Assert.Equal(new HexCoor(1, 5), Host.Get<HexCoor>(Host.Info, "_hex"));
 		Assert.Equal(Host.Counters(1, 5).Count, Selected());
-		Assert.Contains("(1, 5)", Status());
+		Assert.Contains("(1, 5)", Host.Status());
 	}
 
 	[Fact]
@@ -196,7 +159,7 @@ public class GestureTests : IDisposable
 		Host.TapMap(5, 4);
 		Assert.Equal("[toast] Maximum range exceed by 1 hex", Host.Printed().Trim());
 		Assert.False(Host.Map.IsBlocked);
-		Drag(false, (2, 4), (2, 3));
+		Host.Drag(false, (2, 4), (2, 3));
 		Host.Printed();
 		Long(Host.Map, Host.X((2, 3)), Host.Y((2, 3)));
 		Host.TapMap(5, 4);
@@ -210,28 +173,28 @@ public class GestureTests : IDisposable
 	[Fact]
 	public void DragMovesTheSelectedUnitsHexByHexAndTheHotHexFollows()
 	{
-		Drag(false, (1, 5), (0, 5), (0, 6));
+		Host.Drag(false, (1, 5), (0, 5), (0, 6));
 		Assert.Empty(Host.Counters(1, 5));
 		Assert.True(Host.Counters(0, 6).Single().Unit.IsHQ());
 		Assert.Equal(new HexCoor(0, 6), Host.Map.Hot);
 		Assert.Equal(new HexCoor(0, 6), Host.Get<HexCoor>(Host.Info, "_hex"));
 		Assert.Equal(1, Selected());
-		Assert.Contains("(0, 6)", Status());
+		Assert.Contains("(0, 6)", Host.Status());
 		Assert.Equal(2, Host.Printed().Split("[sound] _0Movement").Length - 1);
 	}
 
 	[Fact]
 	public void AWalkBackToItsStartIsDroppedAndOnlyAFirstStepReportsTheAllowance()
 	{
-		Drag(false, (1, 5), (0, 5), (1, 5));
+		Host.Drag(false, (1, 5), (0, 5), (1, 5));
 		Assert.Single(Host.Counters(1, 5));
 		Assert.Equal("", Host.Printed());
 		// 12 points: three clear hexes cost 9, the sand at (0,8) 5 more, so the walk stops at (0,7) silently.
-		Drag(false, (1, 5), (0, 5), (0, 6), (0, 7), (0, 8));
+		Host.Drag(false, (1, 5), (0, 5), (0, 6), (0, 7), (0, 8));
 		Assert.Single(Host.Counters(0, 7));
 		Assert.Equal(new HexCoor(0, 7), Host.Map.Hot);
 		Assert.DoesNotContain("[toast]", Host.Printed());
-		Drag(false, (0, 7), (0, 8));
+		Host.Drag(false, (0, 7), (0, 8));
 		Assert.Single(Host.Counters(0, 7));
 		Assert.Equal("[toast] Movement allowance exceeded", Host.Printed().Trim());
 	}
@@ -241,7 +204,7 @@ public class GestureTests : IDisposable
 	{
 		MoveTanks((3, 4), (4, 4));
 		Host.TapMap(4, 4);
-		Drag(false, (4, 4), (5, 4));
+		Host.Drag(false, (4, 4), (5, 4));
 		Assert.Equal(new HexCoor(5, 4), Host.Control.Defend);
 		Assert.True(Host.Control.HasAttackers(new HexCoor(4, 4)));
 		Host.Resolve(0);
@@ -263,15 +226,15 @@ public class GestureTests : IDisposable
 		Assert.Equal("[toast] No defending hex has been specified", Host.Printed().Trim());
 		MoveTanks((3, 4), (4, 4));
 		Double(Host.Map, Host.X((4, 4)), Host.Y((4, 4)));
-		Drag(false, (4, 4), (5, 4));
+		Host.Drag(false, (4, 4), (5, 4));
 		Assert.Equal("[toast] No attacking units have been selected", Host.Printed().Trim());
 		Assert.False(Host.Control.HasAttackers(new HexCoor(4, 4)));
 		Host.TapSlot(0);
-		Drag(false, (4, 4), (5, 4));
+		Host.Drag(false, (4, 4), (5, 4));
 		Assert.True(Host.Control.HasAttackers(new HexCoor(4, 4)));
 		Host.Resolve(0);
 		Host.Printed();
-		Drag(false, (4, 4), (5, 4));
+		Host.Drag(false, (4, 4), (5, 4));
 		Assert.Equal("[toast] Unit is already commited to assault", Host.Printed().Trim());
 		Assert.Equal(new HexCoor(5, 4), Host.Control.Defend);
 	}
@@ -279,20 +242,20 @@ public class GestureTests : IDisposable
 	[Fact]
 	public void DoubleTapAndLongDragMovesTheColumnAndRefillsTheHexesItLeaves()
 	{
-		Drag(true, (1, 5), (0, 5));
+		Host.Drag(true, (1, 5), (0, 5));
 		Assert.True(Host.Counters(0, 5).Single().Unit.IsHQ());
 		Assert.Equal("A Company", Host.Counters(1, 5).Single().Unit.Name);
 		Assert.Empty(Host.Counters(2, 4));
 		Assert.Equal(new HexCoor(0, 5), Host.Map.Hot);
 	}
 
-	// --- C: the info panel ----------------------------------------------------------------------------------------
+	// --- the info panel -------------------------------------------------------------------------------------------
 
 	[Fact]
 	public void PinchOnTheInfoPanelRelaysOutTheScreenAndADragScrollsIt()
 	{
 		Assert.Equal((550, 180), (Host.Map.Height, Host.Info.Height));
-		Pinch(Host.Info, 1.2f);
+		Host.Pinch(Host.Info, 1.2f);
 		Assert.InRange(Host.Info.Height, 215, 216);
 		Assert.Equal(730 - Host.Info.Height, Host.Map.Height);
 		float left = Host.Info.LeftEdge;
@@ -317,7 +280,7 @@ public class GestureTests : IDisposable
 	{
 		float x = 245 * Host.Info.Scale, y = Host.Info.Height / 2f;
 		Host.Touch(Host.Info, MotionEventActions.Down, 1000, x, y);
-		Hold(Host.Info);
+		Host.Hold(Host.Info);
 		Looper.RunFor(100);
 		Assert.Contains("M60A1", Host.Info.LastTexts);
 		Assert.DoesNotContain("10 Vehicles (100%)", Host.Info.LastTexts);

@@ -141,6 +141,41 @@ internal static class Host
 
 	public static void TapMap(int x, int y) => Tap(Map, X((x, y)), Y((x, y)));
 
+	/// <summary>Holds the finger still in real time until the view's timer has raised the long press.</summary>
+	public static void Hold(View view)
+	{
+		for (int i = 0; i < 300 && !Get<bool>(view, "_is_long"); i++)
+			Looper.RunFor(10);
+		Assert.True(Get<bool>(view, "_is_long"));
+	}
+
+	/// <summary>Long press on the first hex (after a tap there when double), moves through the others, release on the last.</summary>
+	public static void Drag(bool double_tap, params (int x, int y)[] hexes)
+	{
+		if (double_tap)
+			Tap(Map, X(hexes[0]), Y(hexes[0]));
+		Touch(Map, MotionEventActions.Down, double_tap ? 100 : 1000, X(hexes[0]), Y(hexes[0]));
+		Hold(Map);
+		foreach ((int x, int y) hex in hexes.Skip(1))
+			Touch(Map, MotionEventActions.Move, 50, X(hex), Y(hex));
+		Touch(Map, MotionEventActions.Up, 20, X(hexes[^1]), Y(hexes[^1]));
+	}
+
+	/// <summary>Two fingers around the view's centre, from 100 px apart to factor * 100 px apart.</summary>
+	public static void Pinch(View view, float factor)
+	{
+		float x = view.Width / 2f, y = view.Height / 2f, d = 50;
+		Touch(view, MotionEventActions.Down, 1000, x - d, y);
+		Touch(view, MotionEventActions.Pointer2Down, 20, x - d, y, x + d, y);
+		for (int i = 1; i <= 5; i++)
+		{
+			d = 50 + (50 * factor - 50) * i / 5;
+			Touch(view, MotionEventActions.Move, 20, x - d, y, x + d, y);
+		}
+		Touch(view, MotionEventActions.Pointer2Up, 20, x - d, y, x + d, y);
+		Touch(view, MotionEventActions.Up, 20, x - d, y);
+	}
+
 	/// <summary>A tap on counter slot k of the info panel (portrait: slots follow the terrain box).</summary>
 	public static void TapSlot(int k) => Tap(Info, (140 + 210 * k + 105) * Info.Scale - Info.LeftEdge, Info.Height / 2f);
 

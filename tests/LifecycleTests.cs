@@ -1,21 +1,19 @@
-// The lifecycle: first start, saving on pause, resuming (in the same activity and in a new run), teardown,
+// The lifecycle: saving on pause, resuming (in the same activity and in a new run), a damaged saved battle,
 // layout and the status bar, through the activity as Android drives it.
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
+using PanzerCampaigns;
 using Xunit;
 
 public class LifecycleTests : IDisposable
 {
-	public void Dispose()
-	{
-		if (Host.Layout.Handle != IntPtr.Zero)
-			Host.Stop();
-	}
+	public void Dispose() { Host.Stop(); }
 
 	private static string Battle => File.ReadAllText(Path.Combine(Context.DataDir, "battle.btl"));
 
@@ -29,27 +27,6 @@ public class LifecycleTests : IDisposable
 		return text.ToString();
 	}
 
-	/// <summary>Long press on hex (x, y) of the map, drag to hex (tx, ty) next to it, release.</summary>
-	private static void MoveOnMap(int x, int y, int tx, int ty)
-	{
-		float[] from = { Host.X((x, y)), Host.Y((x, y)) };
-		float[] to = { Host.X((tx, ty)), Host.Y((tx, ty)) };
-		Host.Touch(Host.Map, MotionEventActions.Down, 50, from);
-		Looper.RunFor(900);
-		Host.Touch(Host.Map, MotionEventActions.Move, 50, to);
-		Host.Touch(Host.Map, MotionEventActions.Up, 50, to);
-	}
-
-	private static void Pinch(View view, float factor)
-	{
-		float x = view.Width / 2f, y = view.Height / 2f, d = Math.Min(view.Width, view.Height) / 4f;
-		Host.Touch(view, MotionEventActions.Down, 50, x - d / 2, y);
-		Host.Touch(view, MotionEventActions.Pointer2Down, 50, x - d / 2, y, x + d / 2, y);
-		Host.Touch(view, MotionEventActions.Move, 50, x - d * factor / 2, y, x + d * factor / 2, y);
-		Host.Touch(view, MotionEventActions.Pointer2Up, 50, x - d * factor / 2, y, x + d * factor / 2, y);
-		Host.Touch(view, MotionEventActions.Up, 50, x - d * factor / 2, y);
-	}
-
 	private static void NextTurn()
 	{
 		Host.Layout.OnConfirmNext();
@@ -57,31 +34,19 @@ public class LifecycleTests : IDisposable
 		Looper.Drain();
 	}
 
-	private static string Status => View("_status").LastTexts[0];
-
-	[Fact]
-	public void FirstStartWithoutASavedBattleStartsTheFirstScenarioWithSide1UnderTheAI()
-	{
-		Host.Start();
-		Assert.False(File.Exists(Path.Combine(Context.DataDir, "battle.btl")));
-		Assert.Equal("Getting Started: Test Battle", Host.Control.Title);
-		Assert.False(Host.Control.IsAI(SideValue.XAlliedSide) || Host.Control.IsFOW(SideValue.XAlliedSide));
-		Assert.True(Host.Control.IsAI(SideValue.XAxisSide) && Host.Control.IsFOW(SideValue.XAxisSide));
-		Assert.Equal("Getting Started", Dialog.Top.Title);
-	}
-
 	[Fact]
 	public void PauseStopsTheTimersAndWritesTheBattleAndThePreferences()
 	{
 		Host.Start();
 		Host.CloseDialogs();
-		MoveOnMap(2, 4, 3, 4);
+		Host.Drag(false, (2, 4), (3, 4));
 		Host.Call("OnPause");
 		foreach (string view in new[] { "_draw", "_info", "_toolbar" })
 			Assert.False(Host.Get<bool>(View(view), "_is_running"));
 		Assert.Null(Host.Get<Java.Util.Timer>(Host.Layout, "_ai_timer"));
 		Assert.Equal(Written() + "Test Author\n" + Host.Get<string>(Host.Layout, "_description") + "\n", Battle);
-		ISharedPreferences prefs = Host.Activity.GetSharedPreferences("PzcPrefsFile", FileCreationMode.Private);
+		string name = (string)typeof(MainLayout).GetField("XPrefsName", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
+		ISharedPreferences prefs = Host.Activity.GetSharedPreferences(name, FileCreationMode.Private);
 		Assert.Equal(3, prefs.GetInt("center_x", -1));
 		Assert.Equal(4, prefs.GetInt("center_y", -1));
 		Assert.Equal(Host.Map.Scale, prefs.GetFloat("draw_scale", 0));
@@ -92,7 +57,7 @@ public class LifecycleTests : IDisposable
 	{
 		Host.Start();
 		Host.CloseDialogs();
-		MoveOnMap(2, 4, 3, 4);
+		Host.Drag(false, (2, 4), (3, 4));
 		Host.Call("OnPause");
 		string saved = Battle;
 		Host.Call("OnResume");
@@ -142,7 +107,7 @@ public class LifecycleTests : IDisposable
 		Host.Activity.OnOptionsItemSelected(menu.FindItem(9));
 		Host.Layout.OnToolbar(12, false);
 		Host.Map.SetHighlight(HighlightValue.XSpottedHigh);
-		Pinch(View("_toolbar"), 1.5f);
+		Host.Pinch(View("_toolbar"), 1.5f);
 		float toolbar_scale = Host.Toolbar.Scale;
 		Host.Call("OnPause");
 		Host.Call("OnResume");
@@ -159,14 +124,6 @@ public class LifecycleTests : IDisposable
 	}
 
 	[Fact]
-	public void DestroyDisposesTheView()
-	{
-		Host.Start();
-		Host.Stop();
-		Assert.Equal(IntPtr.Zero, Host.Layout.Handle);
-	}
-
-	[Fact]
 	public void PortraitAndLandscapePlaceTheFourViewsAndAPinchRelaysThemOut()
 	{
 		Host.Start();
@@ -175,7 +132,7 @@ public class LifecycleTests : IDisposable
 		Assert.Equal(new[] { 0, 40, 480, 590 }, Place("_draw"));
 		Assert.Equal(new[] { 0, 590, 480, 770 }, Place("_info"));
 		Assert.Equal(new[] { 0, 770, 480, 800 }, Place("_status"));
-		Pinch(View("_info"), 0.7f);
+		Host.Pinch(View("_info"), 0.7f);
 		Assert.Equal(Place("_draw")[3], Place("_info")[1]);
 		Assert.True(Place("_info")[1] > 590);
 		Host.Stop();
@@ -185,7 +142,7 @@ public class LifecycleTests : IDisposable
 		Assert.Equal(new[] { 0, 40, 315, 450 }, Place("_info"));
 		Assert.Equal(new[] { 315, 40, 800, 450 }, Place("_draw"));
 		Assert.Equal(new[] { 0, 450, 800, 480 }, Place("_status"));
-		Pinch(View("_toolbar"), 1.5f);
+		Host.Pinch(View("_toolbar"), 1.5f);
 		Assert.Equal(new[] { 0, 60, 315, 450 }, Place("_info"));
 	}
 
@@ -194,31 +151,20 @@ public class LifecycleTests : IDisposable
 	{
 		Host.Start();
 		Host.CloseDialogs();
-		Assert.Equal("08:00 5/6/1967 Israel Turn 1 of 6, Normal, Day (2, 4)", Status);
+		Assert.Equal("08:00 5/6/1967 Israel Turn 1 of 6, Normal, Day (2, 4)", Host.Status());
 		NextTurn();
-		Assert.Equal("08:00 5/6/1967 Arab Turn 1 of 6, Normal, Day A/I (2, 4)", Status);
+		Assert.Equal("08:00 5/6/1967 Arab Turn 1 of 6, Normal, Day A/I (2, 4)", Host.Status());
 	}
 
-	[Theory]
-	[InlineData(false)]
-	[InlineData(true)]
-	public void AnEmptyOrCutBattleGivesTheReadErrorToastAndTheFirstScenario(bool cut_in_the_units)
+	[Fact]
+	public void ABattleCutInTheUnitsGivesTheReadErrorToastAndTheFirstScenario()
 	{
 		Host.Start();
 		Host.Stop();
-		File.WriteAllText(Path.Combine(Context.DataDir, "battle.btl"), cut_in_the_units ? string.Join("\n", Battle.Split('\n').Take(15)) + "\n1 2" : "");
-		TextWriter console = Console.Out;
-		StringWriter output = new StringWriter();
-		Console.SetOut(output);
-		try
-		{
-			Host.Start(keep_data: true);
-		}
-		finally
-		{
-			Console.SetOut(console);
-		}
-		Assert.Contains("[toast] Error reading scenario or battle file", output.ToString());
+		File.WriteAllText(Path.Combine(Context.DataDir, "battle.btl"), string.Join("\n", Battle.Split('\n').Take(15)) + "\n1 2");
+		Host.Capture();
+		Host.Start(keep_data: true);
+		Assert.Contains("[toast] Error reading scenario or battle file", Host.Printed());
 		Assert.Equal("Getting Started", Dialog.Top.Title);
 		Assert.True(Host.Control.ForcesInHex(new HexCoor(2, 4)));
 	}

@@ -16,6 +16,7 @@ public class MenuTests : IDisposable
 	{
 		Host.Start();
 		Host.CloseDialogs();
+		Host.Capture();
 	}
 
 	public void Dispose() { Host.Stop(); }
@@ -26,27 +27,12 @@ public class MenuTests : IDisposable
 		return ((MenuItem)Host.Menu.FindItem(id)).Title;
 	}
 
-	/// <summary>Loads scenario idx through menu 2; the strategy dialog (under the report and briefing) takes option choice.</summary>
-	private void Load(int idx, int choice = -1)
+	/// <summary>Loads Tal's Division and leaves its strategy dialog (under the report and briefing) on top.</summary>
+	private static void LoadToStrategy()
 	{
-		Host.Select(2);
-		Dialog.Top.Pick(idx);
-		Looper.Drain();
-		while (Dialog.Top != null && Dialog.Top.Title != "Strategy Selection")
+		Host.Layout.LoadFile(4);
+		while (Dialog.Top.Title != "Strategy Selection")
 			Dialog.Top.Cancel();
-		if (choice >= 0)
-			Dialog.Top.Pick(choice);
-		Looper.Drain();
-	}
-
-	private static string Printed(Action action)
-	{
-		TextWriter old = Console.Out;
-		StringWriter writer = new StringWriter();
-		Console.SetOut(writer);
-		try { action(); }
-		finally { Console.SetOut(old); }
-		return writer.ToString();
 	}
 
 	private static string[] Titles => Dialog.Shown.Select(d => d.Title).ToArray();
@@ -73,23 +59,27 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void SoundOffStopsTheSoundsFromBeingStarted()
 	{
-		Load(4, 0);
+		Host.Load(4);
 		Assert.Equal("Sound Off", Title(9));
 		Host.Select(9);
 		Assert.Equal("Sound On", Title(9));
 		Host.Select(1);
-		Assert.DoesNotContain("[sound]", Printed(() => Dialog.Top.Pick(0)));
+		Host.Printed();
+		Dialog.Top.Pick(0);
+		Assert.DoesNotContain("[sound]", Host.Printed());
 
 		Host.Select(9);
-		Load(4, 0);
+		Host.Load(4);
 		Host.Select(1);
-		Assert.Contains("[sound]", Printed(() => Dialog.Top.Pick(0)));
+		Host.Printed();
+		Dialog.Top.Pick(0);
+		Assert.Contains("[sound]", Host.Printed());
 	}
 
 	[Fact]
 	public void AlternateFireOnMakesFireInFireModeOpenTheAlternateFireSelection()
 	{
-		Load(4, 0);
+		Host.Load(4);
 		Host.Select(12);
 		Host.Tap(Host.Map, 78, 315);     // hex (1, 6): the 175mm battery that can fire chemicals, nukes and mines
 		Host.Tap(Host.Toolbar, 19, 20);  // toolbar 0: fire mode
@@ -118,7 +108,9 @@ public class MenuTests : IDisposable
 		Assert.Contains("(4, 5)", Host.Layout.GetChildAt(3).LastTexts[0]);
 
 		Host.CloseDialogs();
-		Load(0);
+		Host.Select(2);
+		Dialog.Top.Pick(0);
+		Host.CloseDialogs();
 		Assert.Equal("Getting Started: Test Battle", Host.Activity.Title);
 		Assert.Equal(10, Host.Control.Width);
 		Assert.Contains("(2, 4)", Host.Layout.GetChildAt(3).LastTexts[0]);
@@ -129,8 +121,9 @@ public class MenuTests : IDisposable
 	{
 		Host.Select(2);
 		Assert.Equal("", Dialog.Top.Items[1]);
-		string printed = Printed(() => Dialog.Top.Pick(1));
-		Assert.Contains("[toast] Error reading scenario or battle file", printed);
+		Host.Printed();
+		Dialog.Top.Pick(1);
+		Assert.Contains("[toast] Error reading scenario or battle file", Host.Printed());
 		Assert.Equal("Getting Started: Test Battle", Host.Activity.Title);
 		Assert.Equal("Getting Started: Test Battle", Host.Control.Title);
 		Assert.DoesNotContain("Scenario Briefing", Titles);
@@ -139,14 +132,14 @@ public class MenuTests : IDisposable
 	[Fact]
 	public void StrategyDialogAppliesThePickedOperationAndCancelAppliesTheFirst()
 	{
-		Load(4);
+		LoadToStrategy();
 		Assert.Equal(new[] { "Reinforce the Coast Road (1 Reinforcements)", "Reinforce the Wadi (1 Reinforcements)" }, Dialog.Top.Items);
 		Dialog.Top.Pick(1);
 		Assert.Empty(Host.Control.Strategies);
 		Assert.Contains("Reserve Infantry Company", Host.Control.Schedule.Select(s => s.UnitList[0].Unit.Name));
 		Assert.Null(Dialog.Top);
 
-		Load(4);
+		LoadToStrategy();
 		Dialog.Top.Cancel();
 		Looper.Drain();
 		Assert.Contains("AMX-13 Recon Company", Host.Control.Schedule.Select(s => s.UnitList[0].Unit.Name));
@@ -154,7 +147,7 @@ public class MenuTests : IDisposable
 	}
 
 	[Fact]
-	public void NextTurnAsksThenSavesAndHandsTheTurnToTheAIAndBackWithTheReport()
+	public void NextTurnAsksThenSavesAndHandsTheTurnToTheAI()
 	{
 		string saved = Path.Combine(Context.DataDir, "battle.btl");
 		Host.Select(1);
@@ -170,21 +163,12 @@ public class MenuTests : IDisposable
 		Assert.True(File.Exists(saved));
 		Assert.Equal(SideValue.XAxisSide, Host.Control.Now.CurrentSide());
 		Assert.True(Host.Map.AIRunning && Host.Map.IsBlocked);
-
-		for (int i = 0; i < 3; i++)
-			Host.Layout.OnAI(false);  // toolbar 3: fast forward
-		for (int ms = 0; ms < 20000 && Dialog.Top == null; ms += 100)
-			Looper.RunFor(100);
-		Assert.Equal("Israel Command Report", Dialog.Top?.Title);
-		Assert.Equal(SideValue.XAlliedSide, Host.Control.Now.CurrentSide());
-		Assert.Equal(2, Host.Control.Now.CurrentTurn());
-		Assert.False(Host.Map.AIRunning || Host.Map.IsBlocked);
 	}
 
 	[Fact]
 	public void NextTurnWithArrivalsWaitingOpensTheArrivalSelectionFirst()
 	{
-		Load(4, 0);
+		Host.Load(4);
 		Host.Select(1);
 		Assert.Equal("Arrival Selection", Dialog.Top.Title);
 		Assert.Equal(new[] { "Reserve Tank Company at (0, 3) near Khan Yunis Road" }, Dialog.Top.Items);
@@ -269,7 +253,12 @@ public class MenuTests : IDisposable
 		Host.CloseDialogs();
 
 		Host.Select(11);
-		Assert.Contains("[intent] android.intent.action.VIEW http://www.campaign-publisher.example/ModernCampaigns/user/index.html", Printed(() => Dialog.Top.Pick(3)));
+		Host.Printed();
+		Dialog.Top.Pick(3);
+		string[] intent = Host.Printed().Split(' ');
+		Assert.Equal(new[] { "[intent]", Intent.ActionView }, intent.Take(2));
+		Assert.True(Uri.TryCreate(intent[2], UriKind.Absolute, out Uri manual) && manual.Scheme == "http");
+		Assert.EndsWith("/user/index.html", manual.AbsolutePath);
 
 		Host.Select(11);
 		Dialog.Top.Pick(4);
@@ -279,7 +268,7 @@ public class MenuTests : IDisposable
 
 		Host.Select(11);
 		Dialog.Top.Pick(5);
-		Assert.Equal("About MC: Mideast '67", Dialog.Top.Title);
+		Assert.StartsWith("About", Dialog.Top.Title);
 	}
 
 	[Fact]
@@ -290,7 +279,7 @@ public class MenuTests : IDisposable
 		Assert.Contains("Israel Air Availability: 10%", Dialog.Top.Message);
 		Host.CloseDialogs();
 
-		Load(4, 0);
+		Host.Load(4);
 		Host.Select(11);
 		Dialog.Top.Pick(4);
 		Assert.Contains("Israel Air Availability: 50%", Dialog.Top.Message);

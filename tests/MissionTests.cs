@@ -1,6 +1,7 @@
-// Artillery and air missions, arrivals, scheduled units, deception and alternate fire (jobs D6, D8-D12) on the second
-// scenario, Tal's Division, through MainLayout as the toolbar, the menu and the dialogs call it; then the rules of
-// Control they rest on: air strikes, placement, arrival dates, air availability and the deception range.
+// Artillery and air missions, air interdiction of a move, the wired bridge, arrivals, scheduled units, deception and
+// alternate fire on the second scenario, Tal's Division, through MainLayout as the toolbar, the menu, the map and the
+// dialogs call it; then the rules of Control they rest on: air strikes, placement, arrival dates, air availability
+// and the deception range.
 using System;
 using System.IO;
 using System.Linq;
@@ -42,6 +43,7 @@ public class MissionTests : IDisposable
 
 	private static int[] Interception => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interception");
 	private static int[] SAM => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_sam_interception");
+	private static int[] Interdiction => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interdiction");
 
 	/// <summary>Tal's Division as a new model, its scenario text changed by edit (the map, OOB and PDT as shipped).</summary>
 	private static Control NewTal(Func<string, string> edit)
@@ -99,6 +101,37 @@ public class MissionTests : IDisposable
 
 		Host.Press(8);
 		Assert.Equal(new[] { "110th Squadron (12 x Vautour IIA)", "119th Squadron (4 x Mirage IIIR) RECON NIGHT", "69th Squadron (4 x B-17) CARPET SINGLE USE" }, Dialog.Top.Items);
+	}
+
+	[Fact]
+	public void EnemyAirInterdictionBombsAUnitMovingInTravelModeAndStopsItsWalk()
+	{
+		Interdiction[1] = 100000;   // Egypt's, so high that every hex the tanks enter is hit
+		Host.TapMap(2, 5);
+		Host.Press(4);              // the tank company into travel mode
+		Host.Printed();
+		Host.Drag(false, (2, 5), (3, 5), (4, 5));
+		Assert.Contains("[sound] Bomb", Host.Printed());
+		Assert.Equal(new HexCoor(3, 5), Host.Map.Hot);
+		Assert.DoesNotContain(Host.Counters(4, 5), c => c.Unit.Name == "C Company");
+		Assert.NotEqual("", Host.MapMessage);
+		Settle();
+	}
+
+	[Fact]
+	public void EnteringTheWiredBridgeHexMayBlowTheBridgeAndTheWireIsGoneEitherWay()
+	{
+		HexCoor bridge = new HexCoor(6, 6);
+		Interdiction[1] = 0;
+		Assert.False(Host.Control.WiredBridge(bridge).IsEmpty());
+		Host.TapMap(5, 6);
+		Host.Press(4);              // the engineers into travel mode
+		Host.Drag(false, (5, 6), (6, 6));
+		string toast = Host.HexToast();
+		Assert.Contains(toast, new[] { "Demolition Triggered", "Demolition not Triggered" });
+		Assert.True(Host.Control.WiredBridge(bridge).IsEmpty());
+		Assert.Equal(toast == "Demolition Triggered", !Host.Control.BridgeDamage(bridge).IsEmpty());
+		Settle();
 	}
 
 	[Fact]

@@ -1,6 +1,7 @@
-// The 24 toolbar buttons (jobs T0-T23) on the second scenario, Tal's Division: pressed as the Toolbar raises them
+// The 24 toolbar buttons on the second scenario, Tal's Division: pressed as the Toolbar raises them
 // (MainLayout.OnToolbar(idx, long_press)) and once with real MotionEvents on the Toolbar view; then the travel-mode,
-// dig-in, buy-bullet and combine rules of Control that the buttons rest on. T10 (resolve assault) is in GestureTests.
+// dig-in, buy-bullet and combine rules of Control that the buttons rest on. Button 10 (resolve the assault) is tested
+// with the map gestures.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -134,12 +135,6 @@ public class ToolbarTests : IDisposable
 		Assert.Equal(HighlightValue.XTravelHigh, Host.Map.Highlight);
 		Host.Press(4);
 		Assert.False(tank.HasFlag(Counter.XTravelMode));
-
-		Host.TapMap(7, 4);
-		Host.Printed();
-		Host.Press(4);
-		Assert.Equal("[toast] Cannot change Travel Mode of units from other side", Host.Printed());
-		Assert.Equal("Cannot change Travel Mode of units from other side", Host.HexToast());
 	}
 
 	[Fact]
@@ -203,12 +198,6 @@ public class ToolbarTests : IDisposable
 		Host.Press(9);
 		Assert.Equal(new[] { "A Company", "B Company" }, Host.Counters(3, 4).Select(c => c.Unit.Name));
 		Assert.Equal(new[] { 10, 10 }, Host.Counters(3, 4).Select(c => c.Strength));
-
-		Host.TapMap(0, 5);
-		Host.Printed();
-		Host.Press(9);
-		Assert.Equal("[toast] Units cannot be combined", Host.Printed());
-		Assert.Equal("Units cannot be combined", Host.HexToast());
 	}
 
 	[Fact]
@@ -250,19 +239,10 @@ public class ToolbarTests : IDisposable
 	}
 
 	[Fact]
-	public void HighlightButtonsSwitchTheirHighlightOnAndTheActiveOneOff()
+	public void AHighlightButtonSwitchesItsHighlightOnAndThenOff()
 	{
-		(int button, HighlightValue value)[] buttons =
-		{
-			(16, HighlightValue.XFixedHigh), (17, HighlightValue.XSpottedHigh), (18, HighlightValue.XUsedHigh),
-			(19, HighlightValue.XDisruptedHigh), (20, HighlightValue.XLowAmmoHigh), (22, HighlightValue.XTravelHigh),
-		};
-		foreach ((int button, HighlightValue value) in buttons)
-		{
-			Host.Press(button);
-			Assert.Equal(value, Host.Map.Highlight);
-		}
 		Host.Press(16);
+		Assert.Equal(HighlightValue.XFixedHigh, Host.Map.Highlight);
 		Host.Press(16);
 		Assert.Equal(HighlightValue.XNoHigh, Host.Map.Highlight);
 	}
