@@ -34,13 +34,11 @@ public class AIAssault : AIAir
             if (TopSide(_scan) == other)
                 if (TriggerAssault(_scan))
                 {
-                    // The scan is rewound before returning, so the next search starts over from
-                    // the first hex.
+                    // The scan moves past this hex before returning, so the next search resumes
+                    // with the following hex.
                     _defend.Set(_scan);
                     defend = _defend;
-                    FirstScan();
-
-                    AssaultPrep();
+                    NextScan();
 
                     return true;
                 }
