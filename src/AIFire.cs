@@ -696,10 +696,11 @@ public class AIFire : AIAssault
             return false;
         // confirm at least 3 of six directions are hills
         int hills = 0;
+        HexCoor next = new HexCoor(-1, -1);
         for (DirectionValue direc = DirectionValue.UpDir; direc != DirectionValue.NoDir;
             direc = Direction.Next(direc))
-            if (IsHex(direc, to, ref _thex))
-                if (Ground(_thex) != Terrain.XClearHex)
+            if (IsHex(direc, to, ref next))
+                if (Ground(next) != Terrain.XClearHex)
                     ++hills;
         if (Ground(to) == Terrain.XClearHex)
             if (HasRoad(to) || HasRail(to))
