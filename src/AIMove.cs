@@ -277,7 +277,7 @@ for( int cx = 0; cx < Width; cx++ ) {
 			UnitItem unit = counter.Unit;
 
 			if( !counter.HasFlag( XPersistentHex ) ||
-			 HasAIOrder( counter ) || Danger( hex ) <= 1 ) {
+			 HasAIOrder( counter ) || Danger( hex ) > 1 ) {
 				continue;
 			}
 
@@ -1580,10 +1580,11 @@ return 0;
 }
 
 private bool EnemyToRiver( HexCoor hex ) {
+HexCoor next = new HexCoor( -1, -1 );
 for( DirectionValue dir = DirectionValue.UpDir; dir != DirectionValue.NoDir; 
  dir = Direction.Next( dir ) ) {
-	if( IsHex( dir, hex, ref _thex ) && HasRiver( hex, _thex ) &&
-	 Danger( _thex ) < Danger( hex ) ) {
+	if( IsHex( dir, hex, ref next ) && HasRiver( hex, next ) &&
+	 Danger( next ) < Danger( hex ) ) {
 		return true;
 	}
 }
@@ -1592,10 +1593,11 @@ return false;
 }
 
 private bool EnemyToDown( HexCoor hex ) {
+HexCoor next = new HexCoor( -1, -1 );
 for( DirectionValue dir = DirectionValue.UpDir; dir != DirectionValue.NoDir; 
  dir = Direction.Next( dir ) ) {
-	if( IsHex( dir, hex, ref _thex ) && Elevation( _thex ) < Elevation( hex ) &&
-	 Danger( _thex ) < Danger( hex ) ) {
+	if( IsHex( dir, hex, ref next ) && Elevation( next ) < Elevation( hex ) &&
+	 Danger( next ) < Danger( hex ) ) {
 		return true;
 	}
 }
@@ -3116,7 +3118,8 @@ return false;
 }
 
 private bool IsAdjacentBuilding( HexCoor from, HexCoor to ) {
-return IsBuilding( from, to ) || IsBuilding( to, from );
+HexCoor far = new HexCoor( to );
+return IsBuilding( from, far ) || IsBuilding( far, from );
 }
 
 private bool IsBuilding( HexCoor from, HexCoor to ) {
@@ -4072,15 +4075,15 @@ if( Danger( to ) < min_danger / 2 ) {
 	}
 }
 
-// Only the first hex of the foot path is kept as the target, and it counts only if it differs from
+// Only the first step of the foot path is kept as the target, and it counts only if it differs from
 // 'from'.
 if( to != from ) {
 	List <HexCoor> foot = new List <HexCoor>();
 	_position[0] = pos;
 	FastPath( from, to, _position, 1, foot, false, true );
 
-	if( foot.Count != 0 ) {
-		to.Set( foot[0] );
+	if( foot.Count > 1 ) {
+		to.Set( foot[1] );
 
 		if( to != from ) {
 			return true;
