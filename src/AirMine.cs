@@ -118,11 +118,11 @@ public class AirMine: Target {
       }
       CalcOnMap(mine_counter, ref loss, disrupt, 
                                       fatigue, total_loss);
-      // Setting idx to -1 must happen before ResolveFire, which receives idx and so sees the
-      // counter as removed.
-      if (loss == mine_counter.Strength)
-        idx = -1;
+      // Setting idx to -1 must happen after ResolveFire, which needs the counter's real index.
+      bool removed = loss == mine_counter.Strength;
       ResolveFire(loss, disrupt, fatigue, idx, hex);
+      if (removed)
+        idx = -1;
 	}
   }
 

@@ -41,6 +41,11 @@ public class MissionTests : IDisposable
 		Assert.False(Host.Map.IsBlocked);
 	}
 
+	private class NoLuck : Random
+	{
+		public override double NextDouble() { return 0; }
+	}
+
 	private static int[] Interception => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interception");
 	private static int[] SAM => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_sam_interception");
 	private static int[] Interdiction => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interdiction");
@@ -267,6 +272,21 @@ public class MissionTests : IDisposable
 		Pick(0);
 		Assert.Contains("[sound] Mine", Host.Printed());
 		Assert.NotEqual(0, Host.Counters(5, 4).Single(c => c.Unit.Name == "Reserve Tank Company").Movement);
+		Settle();
+	}
+
+	[Fact]
+	public void AnArrivalThatTheMinesWipeOutIsTakenOffTheMinefield()
+	{
+		Reinforce group = Host.Control.Reinforcements(SideValue.XAlliedSide).Single();
+		group.Location = new HexCoor(5, 4);
+		group.UnitList.Single().Strength = 1;
+		Host.Press(11);
+		Misc.randd = new NoLuck();  // every roll at its lowest: the mines hit
+		Pick(0);
+		Misc.SetSeed(1);
+		Assert.Contains("[sound] Mine", Host.Printed());
+		Assert.DoesNotContain(Host.Counters(5, 4), c => c.Unit.Name == "Reserve Tank Company");
 		Settle();
 	}
 
