@@ -751,7 +751,7 @@ public class Ammo: Isolation
 				}
 				else
 				{
-					Item	ait   = counter.Org();
+					Item	ait   = best.HQ.Org();
 
 					if (ait != null && ait.IsAbove(item) && item != ait)
 					{
