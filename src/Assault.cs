@@ -1440,7 +1440,7 @@ public class Assault : AirMine {
             return false;
         }
         // A ferry crossing allows a single attacking unit. _att_count counts units already
-        // committed, as of the AssaultCalc call in AddAttackI.
+        // committed.
         if ((FerryHas(hex).Has(dir)) && (_att_count != 0)) {
             _desc = MsgNoFerry;
             return false;
@@ -1465,6 +1465,8 @@ public class Assault : AirMine {
         // The scratch mark is what commits the unit. If a later unit in the same call fails, the
         // earlier units stay marked.
         counter.AddScratch(ScratchAssault);
+        _att_stack += stack;
+        _att_count++;
         return true;
     }
 
