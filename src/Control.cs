@@ -1150,18 +1150,17 @@ public class Control : AIMove
 	private void  ScanComponent(HexCoor hex, Matrix<int> components, int index)
 		{
 		components[hex.X, hex.Y] = index;
+		HexCoor next = new HexCoor(-1, -1);
 		for (DirectionValue dir = DirectionValue.UpDir;
 					 dir != DirectionValue.NoDir;
 					 dir = Direction.Next(dir))
 			{
-			// _thex is a shared scratch field overwritten by IsHex. Recursing before the next
-			// direction is tested is fine because hex, not _thex, is the centre of each test.
-			if (IsHex(dir, hex, ref _thex)
-					&& IsProblemHex(_thex)
-					&& components[_thex.X, _thex.Y] == 0
-					&& AdjacentTo(hex, _thex))
+			if (IsHex(dir, hex, ref next)
+					&& IsProblemHex(next)
+					&& components[next.X, next.Y] == 0
+					&& AdjacentTo(hex, next))
 				{
-				ScanComponent(_thex, components, index);
+				ScanComponent(next, components, index);
 				}
 			}
 		}
@@ -1172,14 +1171,15 @@ public class Control : AIMove
 		{
 		DirectionValue bypass_dir = Direction.FromTo(from, to);
 		DirectionValue bypass_dir_ccw = Direction.Counterclock(bypass_dir);
+		HexCoor bypass = new HexCoor(-1, -1);
 		// Two problem hexes count as linked only when a hex beside the step between them has zero
 		// frontline value, so the component follows a line rather than filling an area.
-		if (IsHex(bypass_dir_ccw, from, ref _thex) && Frontline(_thex) == 0.0)
+		if (IsHex(bypass_dir_ccw, from, ref bypass) && Frontline(bypass) == 0.0)
 			{
 			return (true);
 			}
 		DirectionValue bypass_dir_cw = Direction.Clockwise(bypass_dir);
-		if (IsHex(bypass_dir_cw, from, ref _thex) && Frontline(_thex) == 0.0)
+		if (IsHex(bypass_dir_cw, from, ref bypass) && Frontline(bypass) == 0.0)
 			{
 			return (true);
 			}
