@@ -1485,12 +1485,15 @@ public class Count : Units
     /// </summary>
     public string ReportName(Counter counter, HexCoor hex)     // so enemy units show optionally truncated name
         {
+        string mine = FOWName(counter, hex, true);      // this side's local reality
+        string theirs = FOWName(counter, hex, false);   // enemy's local reality
+
         _builder.Clear();
 
         _builder.Append("<");
-        _builder.Append(FOWName(counter, hex, true));   // this side's local reality
+        _builder.Append(mine);   // this side's local reality
         _builder.Append("|");
-        _builder.Append(FOWName(counter, hex, false));  // enemy's local reality
+        _builder.Append(theirs);  // enemy's local reality
         _builder.Append(">");
 
         return _builder.ToString();
