@@ -197,7 +197,9 @@ public class Date
 
     public static bool operator == (Date date1, Date date2)
     {
-      // A null operand throws here, including the null check in Equals, which calls this operator.
+      // Two nulls are equal; a null and a non-null date are not.
+      if (object.ReferenceEquals(date1, date2)) return true;
+      if (object.ReferenceEquals(date1, null) || object.ReferenceEquals(date2, null)) return false;
       return date1.Year == date2.Year && date1.Month == date2.Month && date1.Day == date2.Day && date1.Hour == date2.Hour;
     }
 
