@@ -284,7 +284,7 @@ public class Geometry:TScrollView
     {
       contour[count] = false;
       points[2 * count] = x_off - HexOff;
-      points[2 * count++ + 1] = y_off + HexHeight;
+      points[2 * count++ + 1] = y_off + HexHeight_2;
 
       // not at map perimeter
       contour[count] = _map.IsHex (DirectionValue.UpLeftDir, hex, ref _thex) ? 
