@@ -900,10 +900,10 @@ protected virtual void DrawAll(Canvas canvas,
          _hex.Set(-1,-1);
          _fire_mode = false;
          _path.Clear();
-         // This sets the view size from the bitmap itself. With downsampling in effect it can
-         // differ from the scaled size that SetMainBitmap sets.
-         SetWidth(_main_map.Width);
-         SetHeight(_main_map.Height);
+         // This sets the view size from the bitmap scaled back up to full resolution, matching
+         // the size that SetMainBitmap sets.
+         SetWidth(_chart_scaling*_main_map.Width);
+         SetHeight(_chart_scaling*_main_map.Height);
          SetScale(Scale, false);
          ScrollTo(_hot);
       }
