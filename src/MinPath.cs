@@ -102,8 +102,9 @@ public class MinPath : Scenario
             _counter = Counters(_from)[0];
             UnitItem unit = _counter.Unit;
 
-            // The spent cost is allowance minus movement left. For example, an allowance of 12
-            // with 5 left gives 7. Rail damage then reduces it by BulletCost.
+            // The cost limit is the movement left: the allowance less the movement spent. For
+            // example, an allowance of 12 with 5 spent gives 7. Bought bullets then reduce it by
+            // BulletCost.
             _cost = Allowance(_counter) - _counter.Movement;
             if (_counter.HasFlag(XRailDamageHex))
             {
@@ -174,7 +175,7 @@ public class MinPath : Scenario
         // expand node until can't advance locally or reach goal
         branch_hex = NextBranchHex(tree);
         // Branch growth stops once the cheapest next hex costs more than _cost. _cost is the
-        // movement already spent, taken from SetSpecs.
+        // movement left, taken from SetSpecs.
         while (branch_hex.IsValid() &&
                branch_hex.Distance <= _cost)
         {
@@ -592,7 +593,7 @@ public class MinPath : Scenario
         SideValue side = Now.CurrentSide();
 
         // always avoid visible mines and WMD
-        if (!IsVisibleHex(to) && !IsFOW(side))
+        if (!IsVisibleHex(to) && IsFOW(side))
         {
             return false;
         }

@@ -207,10 +207,14 @@ public class AITests : IDisposable
 		Assert.Equal(0, control.SlowPath(from, to, tank, path));
 		AssertPath(control, path, from, to, NoHexes);
 
-		// With nothing selected a foot unit stands in; the hex it would take is mined and so avoided.
+		// With nothing selected a foot unit stands in. The hex it would take is mined: under the AI's
+		// fog an unseen mine is not known, one in sight is avoided.
 		Assert.Equal(0, control.FastPath(from, to, new int[1], 0, path));
 		HexCoor mined = path[1];
 		control.AddHexFlag(mined, Units.XMine1Hex);
+		Assert.Equal(0, control.FastPath(from, to, new int[1], 0, path));
+		Assert.Equal(mined, path[1]);
+		control.SpotSet(mined, SideValue.XAlliedSide, SpottedValue.SpottedYes);
 		Assert.Equal(0, control.FastPath(from, to, new int[1], 0, path));
 		AssertPath(control, path, from, to, new[] { mined });
 
