@@ -81,6 +81,19 @@ public class AITests : IDisposable
 	}
 
 	[Fact]
+	public void FastForwardPressedOverAndOverStopsAtTheShortestTick()
+	{
+		Host.Start();
+		Host.CloseDialogs();
+		Host.Layout.OnConfirmNext();
+		Dialog.Top.Ok();
+		for (int press = 0; press < 12; press++)
+			Host.Layout.OnToolbar(3, false);    // faster: the tick halves down to 2000/1024 ms
+		Assert.True(Host.Map.AIRunning);
+		Assert.Equal(1024, Host.Get<long>(Host.Layout, "_ai_speed"));
+	}
+
+	[Fact]
 	public void TheAIWaitsWhileTheBriefingIsOpenAndWhileReactionFireResolves()
 	{
 		Host.Start();

@@ -267,7 +267,9 @@ internal class MainLayout : LinearLayout {
 				// Fast forward doubles the speed. The timer is stopped without a reset and started
 				// again, because a scheduled Timer keeps its period; a restart is the only way the
 				// shorter interval takes effect.
-				_ai_speed *= 2;
+				if (AIInterval() > 1) {
+					_ai_speed *= 2;
+				}
 				StopAI(false);
 				StartAI();
 			}

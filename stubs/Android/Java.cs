@@ -28,6 +28,8 @@ namespace Java.Util
 
 		public virtual void Schedule(TimerTask task, long delay, long period)
 		{
+			if (delay < 0 || period <= 0)
+				throw new ArgumentException("Negative delay or non-positive period.");
 			Thread thread = new Thread(() =>
 			{
 				if (_cancelled.Wait((int)delay))
