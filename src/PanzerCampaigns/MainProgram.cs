@@ -12,10 +12,10 @@ using Android.Content.PM;
 namespace PanzerCampaigns 
     {
     /// <summary>
-    /// With ConfigurationChanges set to Orientation, rotating the device does not recreate the
+    /// With ConfigurationChanges set to Orientation and ScreenSize, rotating the device does not recreate the
     /// activity. The same MainLayout and game state stay alive across rotation.
     /// </summary>
-    [Activity(Label = "MC: Mideast67", MainLauncher = true, Icon="@drawable/Icon", ConfigurationChanges=ConfigChanges.Orientation)]
+    [Activity(Label = "MC: Mideast67", MainLauncher = true, Icon="@drawable/Icon", ConfigurationChanges=ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
     internal class MainProgram: Activity
         {
         /// <summary>

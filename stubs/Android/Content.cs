@@ -156,7 +156,7 @@ namespace Android.Content
 namespace Android.Content.PM
 {
 	[Flags]
-	public enum ConfigChanges { Orientation = 128 }
+	public enum ConfigChanges { Orientation = 128, ScreenSize = 1024 }
 }
 
 namespace Android.Content.Res
