@@ -989,9 +989,9 @@ public class Target: CheckFire
         disrupt = true;
         CalcOnMap (counter, ref loss, disrupt, fatigue, total_loss);
         // When the unit is wiped out, idx becomes -1 so the caller knows it was removed.
-        if (loss == counter.Strength)
-            idx = -1;
         ResolveFire (loss, disrupt, fatigue, idx, hex);
+        if (counter.Strength == 0)
+            idx = -1;
     }
 
     public int ModDefense (Counter counter, HexCoor hex)
