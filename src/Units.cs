@@ -3490,7 +3490,7 @@ public class Units : Map {
 		}
 		for (int i = number - 1; i >= 0; i--) {
 			Counter counter = list[i];
-			_counters[hex.X, hex.Y].RemoveAt(position[i]);
+			_counters[hex.X, hex.Y].RemoveAt(position[i] + (number - 1 - i));
 			_counters[hex.X, hex.Y].Insert(0, counter);
 		}
 	}
@@ -3502,7 +3502,7 @@ public class Units : Map {
 		}
 		for (int i = 0; i < number; i++) {
 			Counter counter = list[i];
-			_counters[hex.X, hex.Y].RemoveAt(position[i]);
+			_counters[hex.X, hex.Y].RemoveAt(position[i] - i);
 			_counters[hex.X, hex.Y].Add(counter);
 		}
 	}
@@ -3865,30 +3865,46 @@ public class Units : Map {
 			ostr.Write(_bridge_damage[x, y].Value);
 			ostr.Write(' ');
 			ostr.Write(_hex_flags[x, y]);
-			ostr.Write(' ');
-			ostr.Write(_tank_ditch[x, y].Value);
-			ostr.Write(' ');
-			ostr.Write(_hex_fire[x, y]);
-			ostr.Write(' ');
-			ostr.Write(_deception[x, y].Count);
-			foreach (Counter counter in _deception[x, y]) {
+			if (_version >= 4) {
 				ostr.Write(' ');
-				counter.Write(ostr);
+				ostr.Write(_tank_ditch[x, y].Value);
 			}
-			ostr.Write(' ');
-			ostr.Write(_pontoon0[x, y]);
-			ostr.Write(' ');
-			ostr.Write(_pontoon1[x, y]);
-			ostr.Write(' ');
-			ostr.Write(_air_strikes[x, y]);
-			ostr.Write(' ');
-			ostr.Write(_wired_bridge[x, y].Value);
-			ostr.Write(' ');
-			ostr.Write(_ferry_has[x, y].Value);
-			ostr.Write(' ');
-			ostr.Write(_ferry_use[x, y].Value);
-			ostr.Write(' ');
-			ostr.Write(_expiration[x, y]);
+			if (_version >= 7) {
+				ostr.Write(' ');
+				ostr.Write(_hex_fire[x, y]);
+			}
+			if (_version >= 8) {
+				ostr.Write(' ');
+				ostr.Write(_deception[x, y].Count);
+				foreach (Counter counter in _deception[x, y]) {
+					ostr.Write(' ');
+					counter.Write(ostr);
+				}
+			}
+			if (_version >= 9) {
+				ostr.Write(' ');
+				ostr.Write(_pontoon0[x, y]);
+				ostr.Write(' ');
+				ostr.Write(_pontoon1[x, y]);
+			}
+			if (_version >= 11) {
+				ostr.Write(' ');
+				ostr.Write(_air_strikes[x, y]);
+			}
+			if (_version >= 16) {
+				ostr.Write(' ');
+				ostr.Write(_wired_bridge[x, y].Value);
+			}
+			if (_version >= 17) {
+				ostr.Write(' ');
+				ostr.Write(_ferry_has[x, y].Value);
+				ostr.Write(' ');
+				ostr.Write(_ferry_use[x, y].Value);
+			}
+			if (_version >= 18) {
+				ostr.Write(' ');
+				ostr.Write(_expiration[x, y]);
+			}
 		}
 	}
 	/// <summary>
@@ -4018,26 +4034,30 @@ public class Units : Map {
 	/// </summary>
 	public void CopyOutValues(System.IO.TextWriter ostr) {
 		WriteLosses(ostr);
-		ostr.Write(' ');
-		ostr.Write(_gm_exp[0]);
-		ostr.Write(' ');
-		ostr.Write(_gm_exp[1]);
-		ostr.Write(' ');
-		ostr.Write(_persistent_limit[0]);
-		ostr.Write(' ');
-		ostr.Write(_persistent_limit[1]);
-		ostr.Write(' ');
-		ostr.Write(_mine_limit[0]);
-		ostr.Write(' ');
-		ostr.Write(_mine_limit[1]);
-		ostr.Write(' ');
-		ostr.Write(_nonpersist_limit[0]);
-		ostr.Write(' ');
-		ostr.Write(_nonpersist_limit[1]);
-		ostr.Write(' ');
-		ostr.Write(_nuclear_limit[0]);
-		ostr.Write(' ');
-		ostr.Write(_nuclear_limit[1]);
+		if (_version >= 12) {
+			ostr.Write(' ');
+			ostr.Write(_gm_exp[0]);
+			ostr.Write(' ');
+			ostr.Write(_gm_exp[1]);
+			ostr.Write(' ');
+			ostr.Write(_persistent_limit[0]);
+			ostr.Write(' ');
+			ostr.Write(_persistent_limit[1]);
+			ostr.Write(' ');
+			ostr.Write(_mine_limit[0]);
+			ostr.Write(' ');
+			ostr.Write(_mine_limit[1]);
+		}
+		if (_version >= 21) {
+			ostr.Write(' ');
+			ostr.Write(_nonpersist_limit[0]);
+			ostr.Write(' ');
+			ostr.Write(_nonpersist_limit[1]);
+			ostr.Write(' ');
+			ostr.Write(_nuclear_limit[0]);
+			ostr.Write(' ');
+			ostr.Write(_nuclear_limit[1]);
+		}
 	}
 	/// <summary>
 	/// Limits added in later versions are read only when _version is at least 12 or 21.
