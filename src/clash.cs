@@ -313,16 +313,18 @@ public class Pdata {
     if(!StreamIO.Read(istr, out _digging_ok))
       return false;
 
-    // Version 17 and later store bunker and mine values. The mine value read here is always
-    // replaced by the next statement.
+    // Version 17 and later store bunker and mine values. The mine value read here is kept as
+    // stored.
     if(_version >= 17)
       if(!StreamIO.Read(istr, out _bunker_ok) || !StreamIO.Read(istr, out _mine_ok))
         return false;
 
-    // The mine value depends on Misc.IsOlder(): zero when it is true, otherwise half of
+    // For older files the mine value depends on Misc.IsOlder(): zero when it is true, otherwise half of
     // _digging_ok using integer division, so 10 gives 5.
-    if(Misc.IsOlder()) _mine_ok = 0;
-    else _mine_ok = _digging_ok/2 ;
+    if(_version < 17) {
+      if(Misc.IsOlder()) _mine_ok = 0;
+      else _mine_ok = _digging_ok/2 ;
+    }
 
     if(!StreamIO.Read(istr, out _rest) || !StreamIO.Read(istr, out _zoc_multiplier))
       return false;
