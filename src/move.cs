@@ -1710,7 +1710,7 @@ public class Move : Spotted {
 		bool hit;
 		do {
 			hit = false;
-			for (int loop = 1; loop <= Counters(hex).Count; ++loop) {
+			for (int loop = 0; loop < Counters(hex).Count; ++loop) {
 				Counter counter = Counters(hex)[loop];
 				UnitItem unit = counter.Unit;
 				// Each combine changes the hex's counter list, so the scan restarts until a full
@@ -1730,7 +1730,7 @@ public class Move : Spotted {
 		Counter afrom = Counters(hex)[idx];
 		UnitItem aunit = afrom.Unit;
 		int found = 0;
-		for (int loop = 1; loop <= Counters(hex).Count; ++loop) {
+		for (int loop = 0; loop < Counters(hex).Count; ++loop) {
 			Counter counter = Counters(hex)[loop];
 			UnitItem unit = counter.Unit;
 			if (loop != idx && !unit.CanCombine(aunit)) {
@@ -1929,7 +1929,7 @@ public class Move : Spotted {
 		return true;
 	}
 	private int DropScatter(ref HexCoor hex, int scatter, bool is_infiltration) {
-		HexCoor from = hex;
+		HexCoor from = new HexCoor(hex);
 		// Try to land somewhere in circle of radius scatter-hexes.
 		while (scatter-- > 0) {
 			// Center means no change of direction.
