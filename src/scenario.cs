@@ -988,8 +988,8 @@ public class Scenario : Ammo
   {
     int count = 0;
     var side = Now.CurrentSide();
-    // The loop steps by two, so only even slots are repaired.
-    for (int idx = 0; idx<AirSupport.Count; idx+=2) // to skip `single' air
+    // Every slot of the air support list is examined.
+    for (int idx = 0; idx<AirSupport.Count; ++idx)
     {
       var counter = AirSupport[idx];
       var unit_no = counter.Unit;
