@@ -200,7 +200,7 @@ public class Move : Spotted {
 				Desc = MsgRailNoTravel;
 				return false;
 			}
-			if (unit.Speed == 0 && !counter.HasFlag((uint)Parm.XRubbleHex) &&
+			if (unit.Speed == 0 && !counter.HasFlag(Parm.XRubbleHex) &&
 			unit.Type != TypeValue.XSupplyType) {
 				Desc = MsgNoMoveTravel;
 				return false;
@@ -209,16 +209,16 @@ public class Move : Spotted {
 				Desc = MsgExceeded;
 				return false;
 			}
-			if (counter.HasFlag((uint)Parm.XClearedHex) && unit.Type == TypeValue.XEngineerType) {
+			if (counter.HasFlag(Parm.XClearedHex) && unit.Type == TypeValue.XEngineerType) {
 				Desc = MsgBridgeTravel;
 				return false;
 			}
-			if (counter.HasFlag((uint)Parm.XRubbleHex) && MoveCostX(counter, hex) == 0 &&
+			if (counter.HasFlag(Parm.XRubbleHex) && MoveCostX(counter, hex) == 0 &&
 			unit.StrengthOf() != StrengthValue.XGunStrength) {
 				Desc = MsgTravelTerrain;
 				return false;
 			}
-			if (counter.HasFlag((uint)Parm.XDemolitionHex)) {
+			if (counter.HasFlag(Parm.XDemolitionHex)) {
 				Desc = MsgTravelRail;
 				return false;
 			}
@@ -231,27 +231,27 @@ public class Move : Spotted {
 			UnitItem unit = counter.Unit;
 			if (ShouldPayTravel(counter)) {
 				counter.PayMovement(TravelModeCost(counter));
-			} else if (HasOption(XOptManualDF) && counter.HasFlag((uint)Parm.XRubbleHex) &&
+			} else if (HasOption(XOptManualDF) && counter.HasFlag(Parm.XRubbleHex) &&
 			unit.Class != ClassValue.XHelicopterClass) {
-				counter.AddFlag((uint)Parm.XWiredBridgeHex);
+				counter.AddFlag(Parm.XWiredBridgeHex);
 			}
-			counter.AddFlag((uint)Parm.XMoved);
-			counter.DelScratch((uint)Parm.w_XBridgeComplete);
-			counter.DelFlag((uint)Parm.XBridgeDamageHex);
+			counter.AddFlag(Parm.XMoved);
+			counter.DelScratch(Parm.w_XBridgeComplete);
+			counter.DelFlag(Parm.XBridgeDamageHex);
 			if (ShouldSetup(counter)) {
-				counter.AddFlag((uint)Parm.XMustSetupBattle);
+				counter.AddFlag(Parm.XMustSetupBattle);
 			}
 		}
 	}
 	private bool ShouldPayTravel(Counter counter) {
 		UnitItem unit = counter.Unit;
 		// Must Travel units pay to enter Travel Mode.
-		if (unit.MustTravel() && !counter.HasFlag((uint)Parm.XRubbleHex)) {
+		if (unit.MustTravel() && !counter.HasFlag(Parm.XRubbleHex)) {
 			return true;
 		}
 		// Exception for Middle Ages.
 		if (Misc.IsOlder() && unit.IsCavalry() &&
-		!counter.HasFlag((uint)Parm.XRubbleHex)) {
+		!counter.HasFlag(Parm.XRubbleHex)) {
 			return true;
 		}
 		// Units with 0 movement pay nothing.
@@ -259,7 +259,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Leaving Travel Mode costs unless Move option.
-		if (counter.HasFlag((uint)Parm.XRubbleHex) && !HasOption(XOptManualDF)) {
+		if (counter.HasFlag(Parm.XRubbleHex) && !HasOption(XOptManualDF)) {
 			return true;
 		}
 		switch (unit.Type) {
@@ -276,21 +276,21 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			if (unit.Class != ClassValue.XRailClass &&
-			!counter.HasFlag((uint)Parm.XDemolitionHex)) {
+			!counter.HasFlag(Parm.XDemolitionHex)) {
 				int old_total = Allowance(counter);
 				int old = old_total - counter.Movement;
-				if (counter.HasFlag((uint)Parm.XRubbleHex)) {
-					counter.DelFlag((uint)Parm.XRubbleHex);
+				if (counter.HasFlag(Parm.XRubbleHex)) {
+					counter.DelFlag(Parm.XRubbleHex);
 				} else {
-					counter.AddFlag((uint)Parm.XRubbleHex);
-					counter.DelFlag((uint)Parm.XRadiationHex);
-					counter.DelFlag((uint)Parm.XPlottedAxisHex);
+					counter.AddFlag(Parm.XRubbleHex);
+					counter.DelFlag(Parm.XRadiationHex);
+					counter.DelFlag(Parm.XPlottedAxisHex);
 					// only older methodolgy costs HQ.
 					if (Misc.IsOlder() && unit.IsHQ()) {
-						counter.AddFlag((uint)Parm.XValHQCost);
+						counter.AddFlag(Parm.XValHQCost);
 					}
 				}
-				counter.DelFlag((uint)Parm.XClearedHex);
+				counter.DelFlag(Parm.XClearedHex);
 				counter.Plotted = new HexCoor(-1, -1);
 				int new_total = Allowance(counter);
 				// Rescales the points already used so the unit keeps the same fraction of its
@@ -353,23 +353,23 @@ public class Move : Spotted {
 				Desc = MsgExceeded;
 				return false;
 			}
-			if (counter.HasFlag((uint)Parm.XFixed)) {
+			if (counter.HasFlag(Parm.XFixed)) {
 				Desc = MsgFixedRail;
 				return false;
 			}
 			// Busy building bridge cannot change rail mode.
-			if (counter.HasFlag((uint)Parm.XClearedHex) && unit.Type == TypeValue.XEngineerType) {
+			if (counter.HasFlag(Parm.XClearedHex) && unit.Type == TypeValue.XEngineerType) {
 				Desc = MsgBridgeRail;
 				return false;
 			}
 			// Unit cannot deploy in given terrain.
-			if (counter.HasFlag((uint)Parm.XDemolitionHex) && MoveCostX(counter, hex) == 0 &&
+			if (counter.HasFlag(Parm.XDemolitionHex) && MoveCostX(counter, hex) == 0 &&
 			unit.Class != ClassValue.XRailClass) {
 				Desc = MsgRailTerrain;
 				return false;
 			}
 			// Broken units cannot enter rail mode.
-			if (counter.HasFlag((uint)Parm.XFortHex) && !counter.HasFlag((uint)Parm.XDemolitionHex)) {
+			if (counter.HasFlag(Parm.XFortHex) && !counter.HasFlag(Parm.XDemolitionHex)) {
 				Desc = MsgBrokenRail;
 				return false;
 			}
@@ -378,7 +378,7 @@ public class Move : Spotted {
 			// Example: capacity 3 with usage 3 rejects an entering unit, unless an earlier
 			// selected unit left first.
 			if (unit.Class != ClassValue.XRailClass) {
-				if (counter.HasFlag((uint)Parm.XDemolitionHex)) {
+				if (counter.HasFlag(Parm.XDemolitionHex)) {
 					--hypo;
 				} else {
 					if (hypo + 1 > _pdata.RailCapacity(top_side)) {
@@ -395,22 +395,22 @@ public class Move : Spotted {
 		for (int loop = 0; loop < number; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
-			if (counter.HasFlag((uint)Parm.XDemolitionHex)) {
-				counter.DelFlag((uint)Parm.XDemolitionHex);
+			if (counter.HasFlag(Parm.XDemolitionHex)) {
+				counter.DelFlag(Parm.XDemolitionHex);
 				if (unit.Class == ClassValue.XRailClass) {
-					counter.DelFlag((uint)Parm.XRubbleHex);
+					counter.DelFlag(Parm.XRubbleHex);
 				}
 			} else {
-				counter.AddFlag((uint)Parm.XDemolitionHex);
-				counter.AddFlag((uint)Parm.XRubbleHex);
-				counter.DelFlag((uint)Parm.XRadiationHex);
-				counter.DelFlag((uint)Parm.XPlottedAxisHex);
+				counter.AddFlag(Parm.XDemolitionHex);
+				counter.AddFlag(Parm.XRubbleHex);
+				counter.DelFlag(Parm.XRadiationHex);
+				counter.DelFlag(Parm.XPlottedAxisHex);
 				// only older methodolgy costs HQ.
 				if (Misc.IsOlder() && unit.IsHQ()) {
-					counter.AddFlag((uint)Parm.XValHQCost);
+					counter.AddFlag(Parm.XValHQCost);
 				}
 			}
-			counter.DelFlag((uint)Parm.XClearedHex);
+			counter.DelFlag(Parm.XClearedHex);
 			counter.Plotted = new HexCoor(-1, -1);
 		}
 	}
@@ -420,16 +420,16 @@ public class Move : Spotted {
 			counter.PayMovement(Allowance(counter));
 			// Units in the Move option that leave Rail Mode get the same extra flag as those
 			// leaving Travel Mode.
-			if (HasOption(XOptManualDF) && !counter.HasFlag((uint)Parm.XDemolitionHex)) {
-				counter.AddFlag((uint)Parm.XWiredBridgeHex);
+			if (HasOption(XOptManualDF) && !counter.HasFlag(Parm.XDemolitionHex)) {
+				counter.AddFlag(Parm.XWiredBridgeHex);
 			}
 			// Unit used up.
-			counter.AddFlag((uint)Parm.XMoved);
-			counter.DelScratch((uint)Parm.w_XBridgeComplete);
-			counter.DelFlag((uint)Parm.XBridgeDamageHex);
-			counter.DelFlag((uint)Parm.XValDigging);
+			counter.AddFlag(Parm.XMoved);
+			counter.DelScratch(Parm.w_XBridgeComplete);
+			counter.DelFlag(Parm.XBridgeDamageHex);
+			counter.DelFlag(Parm.XValDigging);
 			if (ShouldSetup(counter)) {
-				counter.AddFlag((uint)Parm.XMustSetupBattle);
+				counter.AddFlag(Parm.XMustSetupBattle);
 			}
 		}
 	}
@@ -457,7 +457,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Unit blocked by non-rail hex.
-		if (!HasRail(hex) || HasHexFlag(hex, (uint)Parm.XRailDamageHex)) {
+		if (!HasRail(hex) || HasHexFlag(hex, Parm.XRailDamageHex)) {
 			Desc = MsgRailDamageHex;
 			return false;
 		}
@@ -484,7 +484,7 @@ public class Move : Spotted {
 		// The flag mask rejects a counter having any one of the three flags. The last clause
 		// requires enough points for one action.
 		if (unit.Type == TypeValue.XPartisanType ||
-		counter.HasFlag((uint)(Parm.XFortHex | Parm.XClearedHex | Parm.XRailDamageHex)) ||
+		counter.HasFlag(Parm.XFortHex | Parm.XClearedHex | Parm.XRailDamageHex) ||
 		(counter.Movement + ActionCost(counter) > Allowance(counter))) {
 			return false;
 		}
@@ -495,13 +495,13 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			if (CanDamageRail(counter)) {
 				counter.PayMovement(ActionCost(counter));
-				counter.DelFlag((uint)Parm.XClearedHex);
+				counter.DelFlag(Parm.XClearedHex);
 				counter.Plotted = new HexCoor(-1, -1);
 				// Only the first eligible unit pays, and one damage action covers the hex.
 				break;
 			}
 		}
-		AddHexFlag(hex, (uint)Parm.XRailDamageHex);
+		AddHexFlag(hex, Parm.XRailDamageHex);
 	}
 	public string DamageFerryX(HexCoor hex, int[] position, int number) {
 		if (!DamageFerryI(hex, position, number)) {
@@ -547,7 +547,7 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			if (CanDamageRail(counter)) {
 				counter.PayMovement(ActionCost(counter));
-				counter.DelFlag((uint)Parm.XClearedHex);
+				counter.DelFlag(Parm.XClearedHex);
 				counter.Plotted = new HexCoor(-1, -1);
 				break;
 			}
@@ -599,14 +599,14 @@ public class Move : Spotted {
 		// of their own class stands. On-foot units always use foot costs.
 		if ((IsDismounted(counter)
 		&& _pdata.MoveCost(the_ground, unit_class) != 0)
-		|| counter.HasFlag((uint)Parm.XOnFoot)) {
+		|| counter.HasFlag(Parm.XOnFoot)) {
 			unit_class = ClassValue.XFootClass;
 		}
 		int cost = _pdata.MoveCost(the_ground, unit_class);
 		if (cost == 0) {
 			return 0;
 		}
-		if (HasHexFlag(to, (uint)Parm.XRubbleHex)) {
+		if (HasHexFlag(to, Parm.XRubbleHex)) {
 			// Rubble triples the terrain cost. Example: 2 becomes 6.
 			cost *= 3;
 		}
@@ -618,9 +618,9 @@ public class Move : Spotted {
 		if (HasObstacle(to)) {
 			// An obstacle that has not been penetrated takes the whole allowance. Once penetrated,
 			// it adds a quarter, and Travel Mode units pay nothing extra.
-			if (!HasHexFlag(to, (uint)Parm.XPenetratedHex)) {
+			if (!HasHexFlag(to, Parm.XPenetratedHex)) {
 				cost = allow;
-			} else if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+			} else if (!counter.HasFlag(Parm.XRubbleHex)) {
 				cost += allow / 4;
 			}
 		}
@@ -649,7 +649,7 @@ public class Move : Spotted {
 		if (unit_class == ClassValue.XHelicopterClass && !IsFlying(counter)) {
 			unit_class = ClassValue.XFootClass;
 		}
-		if (counter.HasFlag((uint)Parm.XOnFoot)) {
+		if (counter.HasFlag(Parm.XOnFoot)) {
 			unit_class = ClassValue.XFootClass;
 		}
 		int cost = _pdata.MoveSide(side, unit_class);
@@ -750,7 +750,7 @@ public class Move : Spotted {
 	public bool CanRoad(Counter counter, HexCoor from, HexCoor to, int how_many, int how_much) {
 		UnitItem unit = counter.Unit;
 		// Must be in Travel Mode.
-		if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+		if (!counter.HasFlag(Parm.XRubbleHex)) {
 			return false;
 		}
 		// Prohibited by congestion.
@@ -764,7 +764,7 @@ public class Move : Spotted {
 			return false;
 		}
 		// Exception: damaged bridge.
-		if (HasHexFlag(to, (uint)Parm.XBridgeDamageHex)) {
+		if (HasHexFlag(to, Parm.XBridgeDamageHex)) {
 			return false;
 		}
 		DirectionValue dir = Direction.FromTo(from, to);
@@ -788,7 +788,7 @@ public class Move : Spotted {
 			}
 		}
 		// Prohibited terrain.
-		if (Ground(to) == Terrain.XImpassHex || HasHexFlag(to, (uint)Parm.XImpassibleHex)) {
+		if (Ground(to) == Terrain.XImpassHex || HasHexFlag(to, Parm.XImpassibleHex)) {
 			return false;
 		}
 		return true;
@@ -801,7 +801,7 @@ public class Move : Spotted {
 		DirectionValue dir = Direction.FromTo(from, to);
 		DirectionSet broken = BridgeDamage(from);
 		// Rail damaged at destination or bridge broken.
-		if (HasHexFlag(to, (uint)Parm.x_XRailMask) || broken.Has(dir)) {
+		if (HasHexFlag(to, Parm.x_XRailMask) || broken.Has(dir)) {
 			return false;
 		}
 		int stk = TotalRailStack(to);
@@ -886,19 +886,19 @@ public class Move : Spotted {
 			return false;
 		}
 		// Must be in Travel Mode.
-		if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+		if (!counter.HasFlag(Parm.XRubbleHex)) {
 			return false;
 		}
 		// Amphibious units can always cross.
-		if (unit.HasFlag((uint)Parm.x_XAmphibious)) {
+		if (unit.HasFlag(Parm.x_XAmphibious)) {
 			return true;
 		}
 		// Disrupted or broken units cannot use Ferry.
-		if (counter.HasFlag((uint)(Parm.XHidden | Parm.XFortHex))) {
+		if (counter.HasFlag(Parm.XHidden | Parm.XFortHex)) {
 			return false;
 		}
 		// Can only be ferried units.
-		if (!unit.CanBeFerried() && !counter.HasFlag((uint)Parm.XOnFoot)) {
+		if (!unit.CanBeFerried() && !counter.HasFlag(Parm.XOnFoot)) {
 			return false;
 		}
 		// Non-bridging engineers can cross on their own.
@@ -920,11 +920,11 @@ public class Move : Spotted {
 			return false;
 		}
 		// Disrupted or broken units cannot use Ferry.
-		if (counter.HasFlag((uint)(Parm.XHidden | Parm.XFortHex))) {
+		if (counter.HasFlag(Parm.XHidden | Parm.XFortHex)) {
 			return false;
 		}
 		// Must be in Travel Mode.
-		if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+		if (!counter.HasFlag(Parm.XRubbleHex)) {
 			return false;
 		}
 		// Make sure ferry exists.
@@ -948,7 +948,7 @@ public class Move : Spotted {
 		UnitItem unit = counter.Unit;
 		SideValue side = counter.Side();
 		// Must be able to boat.
-		if (!unit.CanBeFerried() && !counter.HasFlag((uint)Parm.XOnFoot)) {
+		if (!unit.CanBeFerried() && !counter.HasFlag(Parm.XOnFoot)) {
 			return false;
 		}
 		// Unit must not be able to move in water.
@@ -962,16 +962,16 @@ public class Move : Spotted {
 		}
 		// Disrupted or broken units cannot board from land.
 		if (Ground(from) != Terrain.XWaterHex &&
-		counter.HasFlag((uint)(Parm.XHidden | Parm.XFortHex))) {
+		counter.HasFlag(Parm.XHidden | Parm.XFortHex)) {
 			return false;
 		}
 		// Must be in Travel Mode.
-		if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+		if (!counter.HasFlag(Parm.XRubbleHex)) {
 			return false;
 		}
 		// Engineers have more default abilities.
 		if (unit.Type == TypeValue.XEngineerType &&
-		counter.HasFlag((uint)Parm.XMustSetupBattle)) {
+		counter.HasFlag(Parm.XMustSetupBattle)) {
 			return true;
 		}
 		// From boatlift or adjacent to boatlift at destination.
@@ -1053,13 +1053,13 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			// Busy building bridge cannot turn.
-			if (counter.HasFlag((uint)(Parm.XClearedHex | Parm.XPersistentHex)) &&
+			if (counter.HasFlag(Parm.XClearedHex | Parm.XPersistentHex) &&
 			unit.Type == TypeValue.XEngineerType) {
 				Desc = MsgBuildTurn;
 				return false;
 			}
 			// Prevent direction changes for those with facing.
-			if (counter.HasFlag((uint)Parm.XValHasStackFacing)) {
+			if (counter.HasFlag(Parm.XValHasStackFacing)) {
 				Desc = MsgFacingTurn;
 				return false;
 			}
@@ -1113,9 +1113,9 @@ public class Move : Spotted {
 		}
 		// Break all enemy units in hex.
 		foreach (Counter counter in Counters(hex)) {
-			counter.DelFlag((uint)Parm.XHidden);
-			counter.AddFlag((uint)Parm.XFortHex);
-			counter.DelXFlag((uint)Parm.w_XChosen);
+			counter.DelFlag(Parm.XHidden);
+			counter.AddFlag(Parm.XFortHex);
+			counter.DelXFlag(Parm.w_XChosen);
 		}
 	}
 	private bool ProtectFriendly(HexCoor hex, HexCoor to, int distance) {
@@ -1136,26 +1136,26 @@ public class Move : Spotted {
 			int cost = 0;
 			// Sea landings cost one action, plane drops two, and gliders one. Other entries are
 			// free.
-			if (reinforce.HasFlag((uint)Parm.XShallow)) {
+			if (reinforce.HasFlag(Parm.XShallow)) {
 				cost = ActionCost(counter);
-			} else if (reinforce.HasFlag((uint)Parm.XPlane)) {
+			} else if (reinforce.HasFlag(Parm.XPlane)) {
 				cost = 2 * ActionCost(counter);
-			} else if (reinforce.HasFlag((uint)Parm.XGlider)) {
+			} else if (reinforce.HasFlag(Parm.XGlider)) {
 				cost = ActionCost(counter);
 			}
 			counter.PayMovement(cost);
-			counter.AddFlag((uint)Parm.XMoved);
+			counter.AddFlag(Parm.XMoved);
 			// Landing in minefield spots.
-			if (HasHexFlag(hex, (uint)Parm.x_XMinMask)) {
+			if (HasHexFlag(hex, Parm.x_XMinMask)) {
 				SpotSet(hex, TopSide(hex), SpottedValue.SpottedYes, true);
 				// Mine clearers landing in a minefield start clearing at once.
-				if (unit.HasFlag((uint)Parm.x_XBigRad | (uint)Parm.x_XSmallRad)) {
-					counter.AddFlag((uint)Parm.XRadiationHex);
+				if (unit.HasFlag(Parm.x_XBigRad | Parm.x_XSmallRad)) {
+					counter.AddFlag(Parm.XRadiationHex);
 				}
 			}
-			counter.DelFlag((uint)Parm.XPlottedAxisHex);
+			counter.DelFlag(Parm.XPlottedAxisHex);
 			if (ShouldSetup(counter)) {
-				counter.AddFlag((uint)Parm.XMustSetupBattle);
+				counter.AddFlag(Parm.XMustSetupBattle);
 			}
 		}
 	}
@@ -1172,18 +1172,18 @@ public class Move : Spotted {
 			return false;
 		}
 		// Rail units must be in Rail Mode.
-		if (unit.Class == ClassValue.XRailClass && !counter.HasFlag((uint)Parm.XDemolitionHex)) {
+		if (unit.Class == ClassValue.XRailClass && !counter.HasFlag(Parm.XDemolitionHex)) {
 			Desc = MsgRailMode;
 			return false;
 		}
 		// Helicopters must be in Travel Mode.
 		if (unit.Class == ClassValue.XHelicopterClass &&
-		!counter.HasFlag((uint)(Parm.XRubbleHex | Parm.XFriendlyFlight)) && !IsDismounted(counter)) {
+		!counter.HasFlag(Parm.XRubbleHex | Parm.XFriendlyFlight) && !IsDismounted(counter)) {
 			Desc = MsgNoFlying;
 			return false;
 		}
 		// Unit blocked by movement mode.
-		if (unit.MustTravel() && !counter.HasFlag((uint)(Parm.XRubbleHex | Parm.XFriendlyFlight))) {
+		if (unit.MustTravel() && !counter.HasFlag(Parm.XRubbleHex | Parm.XFriendlyFlight)) {
 			Desc = MsgNoMode;
 			return false;
 		}
@@ -1199,7 +1199,7 @@ public class Move : Spotted {
 			}
 			// Can start damage in any direction where bridge exists now.
 			if (HasRealBridge(hex, _thex) || TankDitch(hex).Has(dir) ||
-			HasHexFlag(_thex, (uint)Parm.XWiredBridgeHex)) {
+			HasHexFlag(_thex, Parm.XWiredBridgeHex)) {
 				if (!BridgeDamage(hex).Has(dir)) {
 					starts.Add(dir);
 				}
@@ -1247,15 +1247,15 @@ public class Move : Spotted {
 		}
 		UnitItem unit = counter.Unit;
 		// Toggle off if already bought.
-		if (counter.HasFlag((uint)Parm.XRailDamageHex)) {
-			counter.DelFlag((uint)Parm.XRailDamageHex);
+		if (counter.HasFlag(Parm.XRailDamageHex)) {
+			counter.DelFlag(Parm.XRailDamageHex);
 			return;
 		}
 		if (!unit.IsAttack() ||
 		(counter.Movement + BulletCost(counter) > Allowance(counter))) {
 			return;
 		}
-		counter.AddFlag((uint)Parm.XRailDamageHex);
+		counter.AddFlag(Parm.XRailDamageHex);
 	}
 	public string BridgeBuildX(HexCoor hex, int[] position, int number, DirectionValue dir) {
 		// Cannot make bridge against other side.
@@ -1273,21 +1273,21 @@ public class Move : Spotted {
 			UnitItem unit = counter.Unit;
 			SideValue side = unit.Side();
 			// Just recycling flag means no mtp verification.
-			if (!counter.HasFlag((uint)Parm.XClearedHex)) {
+			if (!counter.HasFlag(Parm.XClearedHex)) {
 				// Unit must not have abandoned its bridge.
-				if (counter.HasXFlag((uint)Parm.w_XAbandoned)) {
+				if (counter.HasXFlag(Parm.w_XAbandoned)) {
 					Desc = MsgNoHasBridge;
 					return false;
 				}
 				// Must be river, tank ditch, walls or pontoon.
-				if (!counter.HasFlag((uint)Parm.XPersistentHex) && !AdjacentRiverStream(hex) &&
+				if (!counter.HasFlag(Parm.XPersistentHex) && !AdjacentRiverStream(hex) &&
 				TankDitch(hex).IsEmpty() && !CanBuildBig(hex, side) &&
 				!HasBigBridge(hex)) {
 					Desc = MsgNoRiver;
 					return false;
 				}
 				// Must be bridge engineer to make bridge.
-				if (!HasBigBridge(hex) && !unit.HasFlag((uint)Parm.x_XBridgeEng)) {
+				if (!HasBigBridge(hex) && !unit.HasFlag(Parm.x_XBridgeEng)) {
 					Desc = MsgNoBridgeEng;
 					return false;
 				}
@@ -1297,12 +1297,12 @@ public class Move : Spotted {
 					return false;
 				}
 				// Must not be disrupted or broken to make bridge.
-				if (counter.HasFlag((uint)(Parm.XHidden | Parm.XFortHex))) {
+				if (counter.HasFlag(Parm.XHidden | Parm.XFortHex)) {
 					Desc = MsgDisBridge;
 					return false;
 				}
 				// Must not be in travel nor rail mode to make bridge.
-				if (!HasBigBridge(hex) && counter.HasFlag((uint)(Parm.XRubbleHex | Parm.XFriendlyFlight))) {
+				if (!HasBigBridge(hex) && counter.HasFlag(Parm.XRubbleHex | Parm.XFriendlyFlight)) {
 					Desc = MsgTravelBridge;
 					return false;
 				}
@@ -1318,7 +1318,7 @@ public class Move : Spotted {
 					return false;
 				}
 			// Can undo complete bridge as long as you are not on it.
-			} else if (counter.HasFlag((uint)Parm.XPersistentHex) &&
+			} else if (counter.HasFlag(Parm.XPersistentHex) &&
 			Ground(hex) == Terrain.XWaterHex) {
 				Desc = MsgBridgeWater;
 				return false;
@@ -1332,13 +1332,13 @@ public class Move : Spotted {
 			UnitItem unit = counter.Unit;
 			SideValue side = counter.Side();
 			// Just recycling flag means no mtp addition.
-			if (counter.HasFlag((uint)Parm.XClearedHex)) {
+			if (counter.HasFlag(Parm.XClearedHex)) {
 				// Toggling an in-progress bridge off gives no refund of points.
-				counter.DelFlag((uint)Parm.XClearedHex);
+				counter.DelFlag(Parm.XClearedHex);
 			} else {
-				counter.AddFlag((uint)Parm.XClearedHex);
+				counter.AddFlag(Parm.XClearedHex);
 				// Remember direction.
-				if (!counter.HasFlag((uint)Parm.XPersistentHex) &&
+				if (!counter.HasFlag(Parm.XPersistentHex) &&
 				dir != DirectionValue.NoDir) {
 					counter.Facing = dir;
 				}
@@ -1355,9 +1355,9 @@ public class Move : Spotted {
 					SetPontoonWait(_thex, side, _pdata.PontoonWait(side) - 1);
 				}
 			}
-			counter.AddFlag((uint)Parm.XMoved);
-			counter.DelScratch((uint)Parm.w_XBridgeComplete);
-			counter.DelFlag((uint)Parm.XBridgeDamageHex);
+			counter.AddFlag(Parm.XMoved);
+			counter.DelScratch(Parm.w_XBridgeComplete);
+			counter.DelFlag(Parm.XBridgeDamageHex);
 		}
 	}
 	public string DiggingInX(HexCoor hex, int[] position, int number) {
@@ -1383,11 +1383,11 @@ public class Move : Spotted {
 			return false;
 		}
 		// Hex already fortified.
-		if (HasHexFlag(hex, (uint)(Parm.XFortHex | Parm.XTrenchHex))) {
+		if (HasHexFlag(hex, Parm.XFortHex | Parm.XTrenchHex)) {
 			Desc = MsgDiggingAlready;
 			return false;
 		}
-		if (HasHexFlag(hex, (uint)Parm.XBunkerHex) && !HasHexFlag(hex, (uint)Parm.XVacatedHex)) {
+		if (HasHexFlag(hex, Parm.XBunkerHex) && !HasHexFlag(hex, Parm.XVacatedHex)) {
 			Desc = MsgDiggingAlready;
 			return false;
 		}
@@ -1395,7 +1395,7 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			// Stopping Digging-In is always allowed.
-			if (counter.HasFlag((uint)Parm.XBridgeDamageHex)) {
+			if (counter.HasFlag(Parm.XBridgeDamageHex)) {
 				// Units already Digging-In may always stop, even where starting is forbidden.
 				continue;
 			}
@@ -1415,19 +1415,19 @@ public class Move : Spotted {
 				Desc = MsgHQDigging;
 				return false;
 			}
-			if (unit.HasFlag((uint)Parm.XPenetratedHex)) {
+			if (unit.HasFlag(Parm.XPenetratedHex)) {
 				Desc = MsgDemolitionDigging;
 				return false;
 			}
-			if (counter.HasFlag((uint)Parm.XClearedHex)) {
+			if (counter.HasFlag(Parm.XClearedHex)) {
 				Desc = MsgBridgeDigging;
 				return false;
 			}
-			if (counter.HasFlag((uint)(Parm.XRubbleHex | Parm.XFriendlyFlight))) {
+			if (counter.HasFlag(Parm.XRubbleHex | Parm.XFriendlyFlight)) {
 				Desc = MsgTravelDigging;
 				return false;
 			}
-			if (counter.HasFlag((uint)(Parm.XHidden | Parm.XFortHex))) {
+			if (counter.HasFlag(Parm.XHidden | Parm.XFortHex)) {
 				Desc = MsgDisruptDigging;
 				return false;
 			}
@@ -1437,7 +1437,7 @@ public class Move : Spotted {
 			}
 			// The mine check sits inside the loop, so it is only reached when some unit is
 			// starting.
-			if (HasHexFlag(hex, (uint)Parm.x_XMinMask)) {
+			if (HasHexFlag(hex, Parm.x_XMinMask)) {
 				Desc = MsgDiggingMine;
 				return false;
 			}
@@ -1527,10 +1527,10 @@ public class Move : Spotted {
 		// Base chance grows with effective stack size and approaches 1. Example: stack 100 with a
 		// modifier of 0 gives 100 / 200 = 0.5.
 		double chance = stack / (stack + 100.0);
-		if (counter.HasFlag((uint)Parm.XHidden)) {
+		if (counter.HasFlag(Parm.XHidden)) {
 			chance /= 2;
 		}
-		if (counter.HasFlag((uint)Parm.XFortHex)) {
+		if (counter.HasFlag(Parm.XFortHex)) {
 			chance = 0;
 		}
 		// Chance falls off with distance: range 1 divides by 1, range 5 divides by 2. So the 0.5
@@ -1600,7 +1600,7 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			// Skip if already doing mines.
-			if (counter.HasFlag((uint)Parm.XPlottedAxisHex) ||
+			if (counter.HasFlag(Parm.XPlottedAxisHex) ||
 			unit.Type != TypeValue.XEngineerType) {
 				continue;
 			}
@@ -1608,7 +1608,7 @@ public class Move : Spotted {
 				Desc = MsgDiggingFrozen;
 				return false;
 			}
-			if (HasHexFlag(hex, (uint)Parm.x_XMinMask)) {
+			if (HasHexFlag(hex, Parm.x_XMinMask)) {
 				Desc = MsgNoLayMines;
 				return false;
 			}
@@ -1617,7 +1617,7 @@ public class Move : Spotted {
 				Desc = MsgMoveLaying;
 				return false;
 			}
-			if (unit.IsBridgelaying() && !unit.HasFlag((uint)Parm.x_XManualMine)) {
+			if (unit.IsBridgelaying() && !unit.HasFlag(Parm.x_XManualMine)) {
 				Desc = MsgBridgeMine;
 				return false;
 			}
@@ -1637,13 +1637,13 @@ public class Move : Spotted {
 	private void ClearingMines(HexCoor hex, int[] position, int number) {
 		for (int loop = 0; loop < number; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (counter.HasFlag((uint)Parm.XRadiationHex)) {
-				counter.DelFlag((uint)Parm.XRadiationHex);
+			if (counter.HasFlag(Parm.XRadiationHex)) {
+				counter.DelFlag(Parm.XRadiationHex);
 			} else if (CanInitClear(counter, hex)) {
-				counter.AddFlag((uint)Parm.XRadiationHex);
-				counter.DelFlag((uint)Parm.XPlottedAxisHex);
-				counter.DelFlag((uint)Parm.XBridgeDamageHex);
-				counter.DelScratch((uint)Parm.w_XBridgeComplete);
+				counter.AddFlag(Parm.XRadiationHex);
+				counter.DelFlag(Parm.XPlottedAxisHex);
+				counter.DelFlag(Parm.XBridgeDamageHex);
+				counter.DelScratch(Parm.w_XBridgeComplete);
 			}
 		}
 	}
@@ -1652,13 +1652,13 @@ public class Move : Spotted {
 		if (Misc.IsOlder()) {
 			return false;
 		}
-		if (unit.HasFlag((uint)(Parm.x_XBigRad | Parm.x_XSmallRad)) &&
-		HasHexFlag(hex, (uint)Parm.x_XMinMask)) {
+		if (unit.HasFlag(Parm.x_XBigRad | Parm.x_XSmallRad) &&
+		HasHexFlag(hex, Parm.x_XMinMask)) {
 			return true;
 		}
 		if (unit.Type == TypeValue.XEngineerType && !unit.IsBridgelaying() &&
-		HasHexFlag(hex, (uint)Parm.XRubbleHex) &&
-		!HasHexFlag(hex, (uint)(Parm.x_XMinMask | Parm.XRadiationHex))) {
+		HasHexFlag(hex, Parm.XRubbleHex) &&
+		!HasHexFlag(hex, Parm.x_XMinMask | Parm.XRadiationHex)) {
 			return true;
 		}
 		return false;
@@ -1670,13 +1670,13 @@ public class Move : Spotted {
 		int mult = _pdata.Breakdown(unit.Side());
 		// Only multi-step vehicles not in rail mode or on large ferry can break down.
 		if (unit.StrengthOf() == StrengthValue.XVehicleStrength && stk > 1 && mult > 0 &&
-		!counter.HasFlag((uint)Parm.XDemolitionHex) && !HasBigFerry(to)) {
+		!counter.HasFlag(Parm.XDemolitionHex) && !HasBigFerry(to)) {
 			double mag = (100 + QualityModify(counter)) / 100.0;
 			// Breakdown probability scales with steps, cost paid and the side's environmental
 			// factor, and falls with quality. Example: 4 steps, cost 10, factor 100 and quality
 			// modifier 0 give 4000 / 40000 = 0.1, so a 10% chance to lose one step.
 			double val = stk * move_cost * mult / (40000 * mag);
-			if (unit.HasFlag((uint)Parm.XRailDamageHex)) {
+			if (unit.HasFlag(Parm.XRailDamageHex)) {
 				val *= 3;
 			}
 			// A breakdown removes exactly one step. The stk > 1 check above means it never takes
@@ -1715,7 +1715,7 @@ public class Move : Spotted {
 				UnitItem unit = counter.Unit;
 				// Each combine changes the hex's counter list, so the scan restarts until a full
 				// pass combines nothing.
-				if (counter.HasFlag((uint)Parm.XNonPersistHex) || !unit.CanCombine()) {
+				if (counter.HasFlag(Parm.XNonPersistHex) || !unit.CanCombine()) {
 					continue;
 				}
 				if (CombineAll(hex, loop)) {
@@ -1748,7 +1748,7 @@ public class Move : Spotted {
 	}
 	public void ClearJumped(HexCoor hex) {
 		foreach (Counter counter in Counters(hex)) {
-			counter.DelScratch((uint)Parm.w_XJumped);
+			counter.DelScratch(Parm.w_XJumped);
 		}
 	}
 	public DirectionSet StartBridge(HexCoor hex, int[] position, int number) {
@@ -1769,19 +1769,19 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			if (unit.CanOnFoot()) {
-				counter.AddFlag((uint)Parm.XOnFoot);
+				counter.AddFlag(Parm.XOnFoot);
 			}
 		}
 	}
 	public bool IsDeployed(Counter counter, HexCoor hex) {
 		UnitItem unit = counter.Unit;
-		if (counter.HasFlag((uint)Parm.XWiredBridgeHex)) {
+		if (counter.HasFlag(Parm.XWiredBridgeHex)) {
 			return false;
 		}
-		if (counter.HasFlag((uint)Parm.XDemolitionHex)) {
+		if (counter.HasFlag(Parm.XDemolitionHex)) {
 			return false;
 		}
-		if (counter.HasFlag((uint)Parm.XRubbleHex) && unit.Class != ClassValue.XHelicopterClass) {
+		if (counter.HasFlag(Parm.XRubbleHex) && unit.Class != ClassValue.XHelicopterClass) {
 			return false;
 		}
 		if (MoveCostX(counter, hex) == 0 && unit.Class != ClassValue.XRailClass &&
@@ -1812,7 +1812,7 @@ public class Move : Spotted {
 		}
 		for (int loop = 0; loop < count; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (counter.HasXFlag((uint)Parm.w_XChosen)) {
+			if (counter.HasXFlag(Parm.w_XChosen)) {
 				// Stopping patrol costs half the allowance.
 				if (counter.Movement > Allowance(counter) / 2) {
 					Desc = MsgPatrolAllow;
@@ -1857,7 +1857,7 @@ public class Move : Spotted {
 		}
 		for (int loop = 0; loop < count; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (!counter.HasFlag((uint)Parm.XPersistentHex)) {
+			if (!counter.HasFlag(Parm.XPersistentHex)) {
 				Desc = MsgNoBridgeAbandon;
 				return false;
 			}
@@ -1875,13 +1875,13 @@ public class Move : Spotted {
 	private bool PlaceReinforce(Reinforce reinforce, int[] position, ref int count, ref HexCoor hex) {
 		hex.Set(reinforce.Location);
 		int range = reinforce.Scatter;
-		bool is_infil = reinforce.HasFlag((uint)Parm.XInfiltrate);
+		bool is_infil = reinforce.HasFlag(Parm.XInfiltrate);
 		int where = DropScatter(ref hex, range, is_infil);
 		// Cannot drop in an enemy hex.
 		SideValue top_side = TopSide(hex);
 		// Plane and glider drops may target an enemy hex. GoodDropHex then shifts them off it.
 		if (top_side != SideValue.XNoSide && top_side != Now.CurrentSide() &&
-		!reinforce.HasFlag((uint)(Parm.XPlane | Parm.XGlider))) {
+		!reinforce.HasFlag(Parm.XPlane | Parm.XGlider)) {
 			Desc = MsgPlaceEnemy;
 			return false;
 		}
@@ -1890,11 +1890,11 @@ public class Move : Spotted {
 			Desc = MsgPlaceMax;
 			return false;
 		}
-		bool is_air = reinforce.HasFlag((uint)Parm.XPlane);
-		bool is_glider = reinforce.HasFlag((uint)Parm.XGlider);
+		bool is_air = reinforce.HasFlag(Parm.XPlane);
+		bool is_glider = reinforce.HasFlag(Parm.XGlider);
 		bool is_copter = reinforce.HasFlag(Reinforce.XHelicopterReinf);
 		bool is_airborne = is_air  || is_glider || is_copter;
-		bool is_shallow = reinforce.HasFlag((uint)Parm.XShallow);
+		bool is_shallow = reinforce.HasFlag(Parm.XShallow);
 		// Scattered reinforcements are placed one unit at a time.
 		count = 0;
 		// The loop has no increment because RemoveAt shifts the next unit into the same index.
@@ -1976,7 +1976,7 @@ public class Move : Spotted {
 		}
 		// Water and impassible terrain destroy the unit.
 		if (Ground(hex) == Terrain.XWaterHex || Ground(hex) == Terrain.XImpassHex ||
-		HasHexFlag(hex, (uint)Parm.XImpassibleHex)) {
+		HasHexFlag(hex, Parm.XImpassibleHex)) {
 			CountLosses(counter, counter.Strength);
 			return false;
 		}
@@ -1990,11 +1990,11 @@ public class Move : Spotted {
 		// Scatter distance raises losses.
 		mult += 0.1 * dist;
 		// Minefields raise losses.
-		if (HasHexFlag(hex, (uint)Parm.XHeavyHex)) {
+		if (HasHexFlag(hex, Parm.XHeavyHex)) {
 			mult += 0.02;
-		} else if (HasHexFlag(hex, (uint)Parm.XRight)) {
+		} else if (HasHexFlag(hex, Parm.XRight)) {
 			mult += 0.04;
-		} else if (HasHexFlag(hex, (uint)Parm.XLight)) {
+		} else if (HasHexFlag(hex, Parm.XLight)) {
 			mult += 0.06;
 		}
 		// Scale by side's air drop loss.
@@ -2012,9 +2012,9 @@ public class Move : Spotted {
 		// Shaken units become disrupted.
 		if (is_impassible ||
 		(!is_glider && !is_helicopter && (dist != 0 || !IsDaytime()))) {
-			counter.AddFlag((uint)Parm.XHidden);
+			counter.AddFlag(Parm.XHidden);
 		}
-		counter.AddFlag((uint)Parm.XMoved);
+		counter.AddFlag(Parm.XMoved);
 		return true;
 	}
 	private bool BadGround(HexCoor hex, bool is_glider) {
@@ -2095,7 +2095,7 @@ public class Move : Spotted {
 	public int EmptyCost(Counter counter, HexCoor from, HexCoor to, int how_many, int how_much, int how_rail) {
 		UnitItem unit = counter.Unit;
 		SideValue side = counter.Side();
-		if (HasHexFlag(to, (uint)Parm.XImpassibleHex)) {
+		if (HasHexFlag(to, Parm.XImpassibleHex)) {
 			Desc = MsgImpassible;
 			return 0;
 		}
@@ -2104,7 +2104,7 @@ public class Move : Spotted {
 		}
 		DirectionValue dir = Direction.FromTo(from, to);
 		// Units with a built bridge can only move along it.
-		if (counter.HasFlag((uint)Parm.XPersistentHex) && dir != counter.Facing) {
+		if (counter.HasFlag(Parm.XPersistentHex) && dir != counter.Facing) {
 			// A bridge-holding unit may only move along its bridge. When standing on the water hex
 			// it may also step back the opposite way.
 			if (Ground(from) != Terrain.XWaterHex || Direction.Other(dir) != counter.Facing) {
@@ -2113,7 +2113,7 @@ public class Move : Spotted {
 			}
 		}
 		// Rail Mode movement.
-		if (counter.HasFlag((uint)Parm.XDemolitionHex)) {
+		if (counter.HasFlag(Parm.XDemolitionHex)) {
 			if (CanRail(counter, from, to, how_many, how_rail)) {
 				// Rail Mode moves always cost 1 point per hex, whatever the terrain.
 				return 1;
@@ -2121,7 +2121,7 @@ public class Move : Spotted {
 			DirectionSet broken = BridgeDamage(from);
 			if (!HasRail(from, to)) {
 				Desc = MsgNoRailExists;
-			} else if (HasHexFlag(to, (uint)Parm.x_XRailMask) || broken.Has(dir)) {
+			} else if (HasHexFlag(to, Parm.x_XRailMask) || broken.Has(dir)) {
 				Desc = MsgRailDamage;
 			} else {
 				Desc = MsgNoRailMove;
@@ -2153,7 +2153,7 @@ public class Move : Spotted {
 				}
 			} else if (!HasBridge(from, to)) {
 				Desc = MsgNoBridge;
-			} else if (!counter.HasFlag((uint)Parm.XRubbleHex)) {
+			} else if (!counter.HasFlag(Parm.XRubbleHex)) {
 				Desc = MsgModeBridge;
 			} else {
 				Desc = MsgGoodBridge;
@@ -2161,7 +2161,7 @@ public class Move : Spotted {
 			return 0;
 		}
 		// Broken units cannot move closer to enemy.
-		if (counter.HasFlag((uint)Parm.XFortHex) && SpottedEnemyRange(to) < SpottedEnemyRange(from)) {
+		if (counter.HasFlag(Parm.XFortHex) && SpottedEnemyRange(to) < SpottedEnemyRange(from)) {
 			Desc = MsgBrokenEnemy;
 			return 0;
 		}
@@ -2169,7 +2169,7 @@ public class Move : Spotted {
 		// Road cost applies only when CanRoad allows it and the hex has no obstacle. Rubble blocks
 		// road use unless it has been cleared.
 		if (CanRoad(counter, from, to, how_many, how_much) &&
-		(!HasHexFlag(to, (uint)Parm.XRubbleHex) || HasHexFlag(to, (uint)Parm.XClearedHex)) &&
+		(!HasHexFlag(to, Parm.XRubbleHex) || HasHexFlag(to, Parm.XClearedHex)) &&
 		!HasObstacle(to)) {
 			cost = RoadCost(counter, from, to);
 		} else {
@@ -2185,8 +2185,8 @@ public class Move : Spotted {
 			cost += climb * _pdata.MoveElev() / 100;
 		}
 		// Mine clearing units stop at visible minefields.
-		if (HasHexFlag(to, (uint)(Parm.XLight | Parm.XHeavyHex | Parm.XRight)) &&
-		unit.HasFlag((uint)(Parm.x_XBigRad | Parm.x_XSmallRad)) && IsVisibleHex(to)) {
+		if (HasHexFlag(to, Parm.XLight | Parm.XHeavyHex | Parm.XRight) &&
+		unit.HasFlag(Parm.x_XBigRad | Parm.x_XSmallRad) && IsVisibleHex(to)) {
 			// Mine clearers pay one action extra to stop at a minefield they can see.
 			cost += ActionCost(counter);
 		}
@@ -2253,7 +2253,7 @@ public class Move : Spotted {
 			// A jump costs a flat 12 points plus any bought bullets. CanMoveOne lets a unit go
 			// even when the cost exceeds what is left.
 			int cost = 12;
-			if (counter.HasFlag((uint)Parm.XRailDamageHex)) {
+			if (counter.HasFlag(Parm.XRailDamageHex)) {
 				cost += BulletCost(counter);
 			}
 			if (!CanMoveOne(counter) && cost + counter.Movement > Allowance(counter)) {
@@ -2267,16 +2267,16 @@ public class Move : Spotted {
 			Counter counter = Counters(from)[position[loop]];
 			UnitItem unit = counter.Unit;
 			int cost = 12;
-			if (counter.HasFlag((uint)Parm.XRailDamageHex)) {
+			if (counter.HasFlag(Parm.XRailDamageHex)) {
 				cost += BulletCost(counter);
 			}
 			counter.PayMovement(cost);
 			// Mark unit as moved.
-			counter.AddFlag((uint)Parm.XMoved);
-			counter.DelScratch((uint)Parm.w_XBridgeComplete);
-			counter.AddFlag((uint)Parm.XFlewHelicopter);
-			counter.AddFlag((uint)Parm.XValRubbleXVST);
-			counter.AddScratch((uint)Parm.w_XJumped);
+			counter.AddFlag(Parm.XMoved);
+			counter.DelScratch(Parm.w_XBridgeComplete);
+			counter.AddFlag(Parm.XFlewHelicopter);
+			counter.AddFlag(Parm.XValRubbleXVST);
+			counter.AddScratch(Parm.w_XJumped);
 			Breakdown(counter, cost, to);
 		}
 		MoveTo(from, to, position, number);
@@ -2364,11 +2364,11 @@ public class Move : Spotted {
 			return false;
 		}
 		// Bought bullets add to movement cost.
-		if (counter.HasFlag((uint)Parm.XRailDamageHex)) {
+		if (counter.HasFlag(Parm.XRailDamageHex)) {
 			cost += BulletCost(counter);
 		}
 		// Extra cost for patrolling units.
-		if (counter.HasXFlag((uint)Parm.w_XChosen)) {
+		if (counter.HasXFlag(Parm.w_XChosen)) {
 			// Patrolling units pay an extra half allowance on every move. The same surcharge is
 			// added in PayMoveCosts, so the check and the charge agree.
 			cost += Allowance(counter)/2;
@@ -2401,33 +2401,33 @@ public class Move : Spotted {
 		// and the payment must stay in step.
 		int cost = MoveCost(counter, from, to, how_many, how_much, how_rail);
 		// Extra cost for patrolling units.
-		if (counter.HasXFlag((uint)Parm.w_XChosen)) {
+		if (counter.HasXFlag(Parm.w_XChosen)) {
 			cost += Allowance(counter)/2;
 		}
 		counter.PayMovement(cost);
 		// Mark unit as moved.
-		counter.AddFlag((uint)Parm.XMoved);
-		counter.DelScratch((uint)Parm.w_XBridgeComplete);
-		counter.DelFlag((uint)Parm.XBridgeDamageHex);
-		counter.DelFlag((uint)Parm.XValDigging);
-		counter.DelFlag((uint)Parm.XValHasStackFacing);
-		counter.DelXFlag((uint)Parm.w_XChosen);
-		counter.AddFlag((uint)Parm.XFlewHelicopter);
-		counter.AddFlag((uint)Parm.XValRubbleXVST);
-		counter.DelFlag((uint)Parm.XClearedHex);
+		counter.AddFlag(Parm.XMoved);
+		counter.DelScratch(Parm.w_XBridgeComplete);
+		counter.DelFlag(Parm.XBridgeDamageHex);
+		counter.DelFlag(Parm.XValDigging);
+		counter.DelFlag(Parm.XValHasStackFacing);
+		counter.DelXFlag(Parm.w_XChosen);
+		counter.AddFlag(Parm.XFlewHelicopter);
+		counter.AddFlag(Parm.XValRubbleXVST);
+		counter.DelFlag(Parm.XClearedHex);
 		counter.Plotted = new HexCoor(-1, -1);
 		Breakdown(counter, cost, to);
 		// Mine clearing units entering minefields start clearing.
-		if (HasHexFlag(to, (uint)Parm.x_XMinMask)) {
-			if (unit.HasFlag((uint)(Parm.x_XBigRad | Parm.x_XSmallRad))) {
-				counter.AddFlag((uint)Parm.XRadiationHex);
+		if (HasHexFlag(to, Parm.x_XMinMask)) {
+			if (unit.HasFlag(Parm.x_XBigRad | Parm.x_XSmallRad)) {
+				counter.AddFlag(Parm.XRadiationHex);
 			}
 		} else {
-			counter.DelFlag((uint)Parm.XRadiationHex);
+			counter.DelFlag(Parm.XRadiationHex);
 		}
-		counter.DelFlag((uint)Parm.XPlottedAxisHex);
+		counter.DelFlag(Parm.XPlottedAxisHex);
 		if (ShouldSetup(counter)) {
-			counter.AddFlag((uint)Parm.XMustSetupBattle);
+			counter.AddFlag(Parm.XMustSetupBattle);
 		}
 		// Night movement may cause disruption.
 		NightDisruption(counter, from, to, how_many, how_much);
@@ -2456,19 +2456,19 @@ public class Move : Spotted {
 				break;
 			}
 		}
-		if (IsDaytime() || counter.HasFlag((uint)Parm.XDemolitionHex)) {
+		if (IsDaytime() || counter.HasFlag(Parm.XDemolitionHex)) {
 			return;
 		}
 		// Road movement in Travel Mode is safe.
-		if (counter.HasFlag((uint)Parm.XRubbleHex) &&
+		if (counter.HasFlag(Parm.XRubbleHex) &&
 		CanRoad(counter, from, to, how_many, how_much)) {
 			return;
 		}
 		// Broken units are not disrupted further.
-		if (counter.HasFlag((uint)Parm.XFortHex) || Misc.random() >= prob) {
+		if (counter.HasFlag(Parm.XFortHex) || Misc.random() >= prob) {
 			return;
 		}
-		counter.AddFlag((uint)Parm.XHidden);
+		counter.AddFlag(Parm.XHidden);
 		return;
 	}
 	// See CanMove for context.
@@ -2480,12 +2480,12 @@ public class Move : Spotted {
 			return false;
 		}
 		// Unit blocked by fixed.
-		if (counter.HasFlag((uint)Parm.XFixed)) {
+		if (counter.HasFlag(Parm.XFixed)) {
 			Desc = MsgNoFixed;
 			return false;
 		}
 		// Unit blocked by bridge building or plotted fire.
-		if (counter.HasFlag((uint)Parm.XClearedHex)) {
+		if (counter.HasFlag(Parm.XClearedHex)) {
 			if (unit.Type == TypeValue.XEngineerType) {
 				Desc = MsgNoBuilding;
 			} else {
@@ -2537,8 +2537,8 @@ public class Move : Spotted {
 		}
 		for (int loop = 0; loop < count; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			counter.DelFlag((uint)Parm.XPersistentHex);
-			counter.AddXFlag((uint)Parm.w_XAbandoned);
+			counter.DelFlag(Parm.XPersistentHex);
+			counter.AddXFlag(Parm.w_XAbandoned);
 		}
 		return true;
 	}
@@ -2548,11 +2548,11 @@ public class Move : Spotted {
 		}
 		for (int loop = 0; loop < count; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (counter.HasXFlag((uint)Parm.w_XChosen)) {
-				counter.DelXFlag((uint)Parm.w_XChosen);
+			if (counter.HasXFlag(Parm.w_XChosen)) {
+				counter.DelXFlag(Parm.w_XChosen);
 				counter.PayMovement(Allowance(counter) / 2);
 			} else {
-				counter.AddXFlag((uint)Parm.w_XChosen);
+				counter.AddXFlag(Parm.w_XChosen);
 				// Starting a patrol uses the whole allowance, and CanPatrolling requires an
 				// unmoved unit first.
 				counter.PayMovement(Allowance(counter));
@@ -2567,14 +2567,14 @@ public class Move : Spotted {
 		for (int loop = 0; loop < number; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
-			if (counter.HasFlag((uint)Parm.XPlottedAxisHex)) {
-				counter.DelFlag((uint)Parm.XPlottedAxisHex);
+			if (counter.HasFlag(Parm.XPlottedAxisHex)) {
+				counter.DelFlag(Parm.XPlottedAxisHex);
 			} else if (unit.Type == TypeValue.XEngineerType) {
-				if (!unit.IsBridgelaying() || unit.HasFlag((uint)Parm.x_XManualMine)) {
-					counter.AddFlag((uint)Parm.XPlottedAxisHex);
-					counter.DelFlag((uint)Parm.XRadiationHex);
-					counter.DelFlag((uint)Parm.XBridgeDamageHex);
-					counter.DelScratch((uint)Parm.w_XBridgeComplete);
+				if (!unit.IsBridgelaying() || unit.HasFlag(Parm.x_XManualMine)) {
+					counter.AddFlag(Parm.XPlottedAxisHex);
+					counter.DelFlag(Parm.XRadiationHex);
+					counter.DelFlag(Parm.XBridgeDamageHex);
+					counter.DelScratch(Parm.w_XBridgeComplete);
 				}
 			}
 		}
@@ -2595,7 +2595,7 @@ public class Move : Spotted {
 		bool combining = false;
 		for (int loop = 0; loop < number; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (!counter.HasFlag((uint)Parm.XNonPersistHex)) {
+			if (!counter.HasFlag(Parm.XNonPersistHex)) {
 				combining = true;
 			}
 		}
@@ -2624,16 +2624,16 @@ public class Move : Spotted {
 		}
 		for (int loop = 0; loop < number; loop++) {
 			Counter counter = Counters(hex)[position[loop]];
-			if (counter.HasFlag((uint)Parm.XBridgeDamageHex)) {
-				counter.DelFlag((uint)Parm.XBridgeDamageHex);
+			if (counter.HasFlag(Parm.XBridgeDamageHex)) {
+				counter.DelFlag(Parm.XBridgeDamageHex);
 			} else {
-				counter.AddFlag((uint)Parm.XBridgeDamageHex);
-				counter.DelFlag((uint)Parm.XRadiationHex);
-				counter.DelFlag((uint)Parm.XPlottedAxisHex);
+				counter.AddFlag(Parm.XBridgeDamageHex);
+				counter.DelFlag(Parm.XRadiationHex);
+				counter.DelFlag(Parm.XPlottedAxisHex);
 			}
-			counter.AddFlag((uint)Parm.XMoved);
-			counter.DelScratch((uint)Parm.w_XBridgeComplete);
-			counter.DelFlag((uint)Parm.XClearedHex);
+			counter.AddFlag(Parm.XMoved);
+			counter.DelScratch(Parm.w_XBridgeComplete);
+			counter.DelFlag(Parm.XClearedHex);
 			counter.Plotted = new HexCoor(-1, -1);
 		}
 		return true;
@@ -2667,7 +2667,7 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			// Directions are offered only while some selected unit is neither building nor holding
 			// a bridge.
-			if (!counter.HasFlag((uint)Parm.XClearedHex) && !counter.HasFlag((uint)Parm.XPersistentHex)) {
+			if (!counter.HasFlag(Parm.XClearedHex) && !counter.HasFlag(Parm.XPersistentHex)) {
 				return result;
 			}
 		}
@@ -2734,9 +2734,9 @@ public class Move : Spotted {
 			MakeAllUnknown(hex, SideValue.XNoSide);
 		}
 		// Helicopters flying over minefield don't penetrate it.
-		if (HasHexFlag(hex, (uint)Parm.x_XMinMask) &&
+		if (HasHexFlag(hex, Parm.x_XMinMask) &&
 		!AllFlyingHelicopters(hex, position, count)) {
-			AddHexFlag(hex, (uint)Parm.XPenetratedHex);
+			AddHexFlag(hex, Parm.XPenetratedHex);
 		}
 		return true;
 	}
@@ -2766,7 +2766,7 @@ public class Move : Spotted {
 			Counter counter = Counters(hex)[position[loop]];
 			UnitItem unit = counter.Unit;
 			// Cannot remove fixed units.
-			if (counter.HasFlag((uint)Parm.XFixed)) {
+			if (counter.HasFlag(Parm.XFixed)) {
 				Desc = MsgRemoveFixed;
 				return false;
 			}
@@ -2799,7 +2799,7 @@ public class Move : Spotted {
 		}
 		if (!CanMove(from, to, position, number)) {
 			// Failed move reveals hidden obstacles.
-			if (HasHexFlag(to, (uint)Parm.x_XRevealMask)) {
+			if (HasHexFlag(to, Parm.x_XRevealMask)) {
 				SpotSet(to, TopSide(from), SpottedValue.SpottedYes, true);
 			}
 			return false;
