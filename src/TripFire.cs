@@ -355,7 +355,7 @@ public class TripFire : Assault
 		{
 			return false;
 		}
-		// artillery in forts can't fire
+		// broken artillery can't fire
 		if (firing.HasFlag(XFortHex))
 		{
 			return false;
