@@ -1504,7 +1504,7 @@ if( HasRiver( from, to ) ) {
 	return false;
 }
 
-if( HasHexFlag( to, 0x00000070 ) ) {
+if( HasHexFlag( to, XLandMineFlags ) ) {
 	return false;
 }
 
@@ -1542,7 +1542,7 @@ if( TopSide( hex ) == Misc.OtherSide( Now.CurrentSide() ) ) {
 	return -1;
 }
 
-if( HasHexFlag( hex, 0x00000070 ) ) {
+if( HasHexFlag( hex, XLandMineFlags ) ) {
 	return -1;
 }
 
@@ -1868,7 +1868,7 @@ return Deploy( hex, location, position, ref number, path );
 /// </summary>
 private bool MineClearingOps( int[] position, ref int number, HexCoor hex,
  List <HexCoor> path ) {
-if( HasHexFlag( hex, 0x000000F0 ) ) {
+if( HasHexFlag( hex, XMineFlags ) ) {
 	return false;
 }
 
@@ -1901,7 +1901,7 @@ private bool NeedToClear( HexCoor hex ) {
 SideValue side = Now.CurrentSide();
 SideValue other = Misc.OtherSide( side );
 
-if( !HasHexFlag( hex, 0x000000F0 ) ) {
+if( !HasHexFlag( hex, XMineFlags ) ) {
 	return false;
 }
 
@@ -2783,7 +2783,7 @@ for( int cx = t_min_x; cx <= t_max_x; cx++ ) {
 		if( HexCoor.Range( cover, hex ) <= 8 && Danger( cover ) >= danger &&
 		 IsSpotted( cover, other ) == SpottedValue.SpottedNo && cover != hex &&
 		 !CanBeSpotted( cover, other ) && CanMove( cover, classes ) &&
-		 !HasHexFlag( cover, 0x00000070 ) && FastPath( hex, cover, unit, path ) == 0 &&
+		 !HasHexFlag( cover, XLandMineFlags ) && FastPath( hex, cover, unit, path ) == 0 &&
 		 select.Select() ) {
 			best.Set( cover );
 			danger = Danger( cover );
@@ -2821,7 +2821,7 @@ for( int cx = t_min_x; cx <= t_max_x; cx++ ) {
 		to.Set( cx, cy );
 
 		if( to != hex && HexCoor.Range( to, hex ) <= 3 && Danger( to ) >= danger &&
-		 HasOrg( to, org ) && !HasHexFlag( to, 0x00000070 ) && select.Select() ) {
+		 HasOrg( to, org ) && !HasHexFlag( to, XLandMineFlags ) && select.Select() ) {
 			best.Set( to );
 		}
 	}
@@ -3027,7 +3027,7 @@ Clash.Selection select = new Clash.Selection();
 for( DirectionValue dir = DirectionValue.UpDir; dir != DirectionValue.NoDir; 
  dir = Direction.Next( dir ) ) {
 	if( IsHex( dir, hex, ref _thex ) && HasUnbridgedRiverDitch( hex, _thex ) &&
-	 !IsProblemGround( _thex ) && !HasHexFlag( _thex, 0x00000070 ) &&
+	 !IsProblemGround( _thex ) && !HasHexFlag( _thex, XLandMineFlags ) &&
 	 !IsAdjacentBuilding( hex, _thex ) && select.Select() ) {
 		best = dir;
 	}
@@ -3037,7 +3037,7 @@ if( best == DirectionValue.NoDir ) {
 	for( DirectionValue dir = DirectionValue.UpDir; dir != DirectionValue.NoDir; 
 	 dir = Direction.Next( dir ) ) {
 		if( IsHex( dir, hex, ref _thex ) && HasUnbridgedRiverDitch( hex, _thex ) &&
-		 !HasHexFlag( _thex, 0x00000070 ) && !IsAdjacentBuilding( hex, _thex ) &&
+		 !HasHexFlag( _thex, XLandMineFlags ) && !IsAdjacentBuilding( hex, _thex ) &&
 		 select.Select() ) {
 			best = dir;
 		}
@@ -4294,7 +4294,7 @@ private bool AutoCombine( HexCoor hex, List <HexCoor> path, int[] position,
 int idx = 0;
 int pos;
 
-if( HasHexFlag( hex, 0x00000070 ) || _use_combined ) {
+if( HasHexFlag( hex, XLandMineFlags ) || _use_combined ) {
 	return false;
 }
 
@@ -4388,7 +4388,7 @@ return counter.HasFlag( 0x00000002 ) == first_counter.HasFlag( 0x00000002 ) &&
 
 private bool SmallTravel( HexCoor hex, List <HexCoor> path, int[] position,
  ref int number ) {
-if( HasHexFlag( hex, 0x00000070 ) ) {
+if( HasHexFlag( hex, XLandMineFlags ) ) {
 	return false;
 }
 
@@ -4562,7 +4562,7 @@ if( Danger( hex ) <= 1 ) {
 Counter counter = Counters( hex )[position[0]];
 UnitItem unit = counter.Unit;
 if( unit.HasFlag( 0x00000002 ) &&
- HasHexFlag( hex, 0x000000F0 ) ) {
+ HasHexFlag( hex, XMineFlags ) ) {
 	return false;
 }
 

@@ -61,15 +61,15 @@ public class AirMine: Target {
   /// </summary>
   public int MineMoveCost(Counter counter, HexCoor hex) {
     int factor = 1;
-    if (HasHexFlag(hex, 16u))
+    if (HasHexFlag(hex, XMine1Hex))
       factor = 2;
-    else if (HasHexFlag(hex, 32u))
+    else if (HasHexFlag(hex, XMine2Hex))
       factor = 4;
-    else if (HasHexFlag(hex, 64u))
+    else if (HasHexFlag(hex, XMine3Hex))
       factor = 6;
     
     // 112 is 16|32|64, so this tests for any minefield density at once.
-    if (HasHexFlag(hex, 112u) &&
+    if (HasHexFlag(hex, XLandMineFlags) &&
         MineVulnerable(counter, hex)) 	{
       // Counters with XDemolitionHex always pay the full allowance, whatever the density.
       if (counter.HasFlag(XDemolitionHex))
@@ -133,7 +133,7 @@ public class AirMine: Target {
   public bool IsMineAttack(int[] position, int number, HexCoor hex) {
     if (HasHexFlag(hex, XWMDFlags))
       return true;
-    if (!HasHexFlag(hex, 112u))
+    if (!HasHexFlag(hex, XLandMineFlags))
       return false;
     for (int index = 0; index < number; index++) {
       Counter counter = Counters(hex)[position[index]];
@@ -414,11 +414,11 @@ public class AirMine: Target {
   public string ResolveMine(int[] position, ref int number, HexCoor hex) {
     string mine = "";
 
-    if (HasHexFlag(hex, 16u))
+    if (HasHexFlag(hex, XMine1Hex))
       mine = ResolveMine(position, ref number, hex, 2);
-    else if (HasHexFlag(hex, 32u))
+    else if (HasHexFlag(hex, XMine2Hex))
       mine = ResolveMine(position, ref number, hex, 4);
-    else if (HasHexFlag(hex, 64u))
+    else if (HasHexFlag(hex, XMine3Hex))
       mine = ResolveMine(position, ref number, hex, 6);
 
     if (HasHexFlag(hex, XWMDFlags)) 

@@ -101,7 +101,7 @@ public class ForcesDraw : MapDraw
 				}
 				// The gray overlay is drawn independently of SomethingToDraw, so flagged hexes are
 				// shaded even when empty.
-				if (_scenario.HasHexFlag(_hex, 32768u))
+				if (_scenario.HasHexFlag(_hex, Units.XImpassibleHex))
 				{
 					GrayDraw(canvas, _hex);
 				}
@@ -426,8 +426,8 @@ public class ForcesDraw : MapDraw
 			int y = Yoffset(hex) - 16;
 			_bitmap_dest.Set(x, y, x + 32, y + 32);
 			IconBlit(canvas, _icons2d, _bitmap_dest, _bitmap_src);
-			if (_scenario.HasHexFlag(hex, 2048u) &&
-				!_scenario.HasHexFlag(hex, 50462720u))
+			if (_scenario.HasHexFlag(hex, Units.XPenetratedHex) &&
+				!_scenario.HasHexFlag(hex, Units.XWMDFlags))
 			{
 				ContactOrigin(ref _bitmap_src, 14);
 				IconBlit(canvas, _icons2d, _bitmap_dest, _bitmap_src);
@@ -1013,7 +1013,7 @@ public class ForcesDraw : MapDraw
 	
 	protected override bool HasWired(HexCoor hex)
 	{
-		return _scenario.HasHexFlag(hex, 262144u);
+		return _scenario.HasHexFlag(hex, Units.XWiredBridgeHex);
 	}
 	
 	protected override bool HasWired(HexCoor hex, DirectionValue dir)
@@ -1023,12 +1023,12 @@ public class ForcesDraw : MapDraw
 	
 	protected override bool IsRubble(HexCoor hex)
 	{
-		return _scenario.HasHexFlag(hex, 256u);
+		return _scenario.HasHexFlag(hex, Units.XRubbleHex);
 	}
 	
 	protected override bool IsDamaged(HexCoor hex)
 	{
-		return _scenario.HasHexFlag(hex, 8192u);
+		return _scenario.HasHexFlag(hex, Units.XBridgeDamageHex);
 	}
 	
 	protected override DirectionSet TankDitch(HexCoor hex)

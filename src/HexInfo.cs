@@ -428,15 +428,15 @@ public class HexInfo : LorbeVel.TScrollView
         Terrain terrain = ((Map)_scenario).Ground(_hex);
         _ter_color = Color.White;
 
-        if (_scenario.HasHexFlag(_hex, 32768u))      // Impassible
+        if (_scenario.HasHexFlag(_hex, Units.XImpassibleHex))      // Impassible
         {
             PutTerrainString(canvas, dest, MsgImpassible, row++);
             row++;
         }
 
-        else if (_scenario.HasHexFlag(_hex, 256u))  // Rubble
+        else if (_scenario.HasHexFlag(_hex, Units.XRubbleHex))  // Rubble
         {
-            if (_scenario.HasHexFlag(_hex, 65536u))
+            if (_scenario.HasHexFlag(_hex, Units.XClearedHex))
             {
                 PutTerrainString(canvas, dest, MsgRubbleC, row++);
             }
@@ -457,12 +457,12 @@ public class HexInfo : LorbeVel.TScrollView
 
         else if (_scenario.HasBigBridge(_hex))                       // Big bridge
         {
-            if (_scenario.HasHexFlag(_hex, 8192u))       // Damaged
+            if (_scenario.HasHexFlag(_hex, Units.XBridgeDamageHex))       // Damaged
             {
                 PutTerrainString(canvas, dest, MsgDamage, row++);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 262144u))   // Wired
+            else if (_scenario.HasHexFlag(_hex, Units.XWiredBridgeHex))   // Wired
             {
                 PutTerrainString(canvas, dest, MsgWired, row++);
             }
@@ -477,7 +477,7 @@ public class HexInfo : LorbeVel.TScrollView
 
         else if (_scenario.HasBigFerry(_hex))                        // Ferry
         {
-            if (_scenario.HasHexFlag(_hex, 8192u))       // Damaged
+            if (_scenario.HasHexFlag(_hex, Units.XBridgeDamageHex))       // Damaged
             {
                 PutTerrainString(canvas, dest, MsgDamage, row++);
             }
@@ -628,7 +628,7 @@ public class HexInfo : LorbeVel.TScrollView
             _ter_color = Color.White;
         }
 
-        if (_scenario.HasHexFlag(_hex, 1048576u))     // Congestion
+        if (_scenario.HasHexFlag(_hex, Units.XCongestionHex))     // Congestion
         {
             PutTerrainString(canvas, dest, MsgCongestion, row);
             row += 2;
@@ -643,27 +643,27 @@ public class HexInfo : LorbeVel.TScrollView
 
             // Special
 
-            if (_scenario.HasHexFlag(_hex, 33554432u))          // Radiation
+            if (_scenario.HasHexFlag(_hex, Units.XRadiationHex))          // Radiation
             {
                 PutTerrainString(canvas, dest, MsgRadiation, row);
                 row += 2;
             }
 
-            if (_scenario.HasHexFlag(_hex, 131072u))            // Persistent chemical
+            if (_scenario.HasHexFlag(_hex, Units.XPersistentHex))            // Persistent chemical
             {
                 PutTerrainString(canvas, dest, MsgPersistent, row);
                 row += 2;
             }
 
-            if (_scenario.HasHexFlag(_hex, 16777216u))          // Non-persistent chemical
+            if (_scenario.HasHexFlag(_hex, Units.XNonPersistHex))          // Non-persistent chemical
             {
                 PutTerrainString(canvas, dest, MsgNonPersist, row);
                 row += 2;
             }
 
-            if (_scenario.HasHexFlag(_hex, 128u))               // Obstacles
+            if (_scenario.HasHexFlag(_hex, Units.XObstacleHex))               // Obstacles
             {
-                if (_scenario.HasHexFlag(_hex, 2048u))
+                if (_scenario.HasHexFlag(_hex, Units.XPenetratedHex))
                 {
                     PutTerrainString(canvas, dest, MsgObstaclesP, row);
                 }
@@ -676,9 +676,9 @@ public class HexInfo : LorbeVel.TScrollView
                 row += 2;
             }
 
-            else if (_scenario.HasHexFlag(_hex, 16u))           // Mines x 1
+            else if (_scenario.HasHexFlag(_hex, Units.XMine1Hex))           // Mines x 1
             {
-                if (_scenario.HasHexFlag(_hex, 2048u))
+                if (_scenario.HasHexFlag(_hex, Units.XPenetratedHex))
                 {
                     PutTerrainString(canvas, dest, MsgMines1P, row);
                 }
@@ -691,9 +691,9 @@ public class HexInfo : LorbeVel.TScrollView
                 row += 2;
             }
 
-            else if (_scenario.HasHexFlag(_hex, 32u))           // Mines x 2
+            else if (_scenario.HasHexFlag(_hex, Units.XMine2Hex))           // Mines x 2
             {
-                if (_scenario.HasHexFlag(_hex, 2048u))
+                if (_scenario.HasHexFlag(_hex, Units.XPenetratedHex))
                 {
                     PutTerrainString(canvas, dest, MsgMines2P, row);
                 }
@@ -706,9 +706,9 @@ public class HexInfo : LorbeVel.TScrollView
                 row += 2;
             }
 
-            else if (_scenario.HasHexFlag(_hex, 64u))           // Mines x 3
+            else if (_scenario.HasHexFlag(_hex, Units.XMine3Hex))           // Mines x 3
             {
-                if (_scenario.HasHexFlag(_hex, 2048u))
+                if (_scenario.HasHexFlag(_hex, Units.XPenetratedHex))
                 {
                     PutTerrainString(canvas, dest, MsgMines3P, row);
                 }
@@ -723,9 +723,9 @@ public class HexInfo : LorbeVel.TScrollView
 
             // Position
 
-            if (_scenario.HasHexFlag(_hex, 1u))                 // Improved
+            if (_scenario.HasHexFlag(_hex, Units.XImprovedHex))                 // Improved
             {
-                if (_scenario.HasHexFlag(_hex, 512u))
+                if (_scenario.HasHexFlag(_hex, Units.XVacatedHex))
                 {
                     PutTerrainString(canvas, dest, MsgImprovedV, row++);
                 }
@@ -738,9 +738,9 @@ public class HexInfo : LorbeVel.TScrollView
                 PutTerrainMixed(canvas, dest, _scenario.ImprovedMod(_hex), "%", row++);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 2u))            // Trench
+            else if (_scenario.HasHexFlag(_hex, Units.XTrenchHex))            // Trench
             {
-                if (_scenario.HasHexFlag(_hex, 512u))
+                if (_scenario.HasHexFlag(_hex, Units.XVacatedHex))
                 {
                     PutTerrainString(canvas, dest, MsgTrenchV, row++);
                 }
@@ -753,9 +753,9 @@ public class HexInfo : LorbeVel.TScrollView
                 PutTerrainMixed(canvas, dest, _scenario.TrenchMod(_hex), "%", row++);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 8u))            // Bunker
+            else if (_scenario.HasHexFlag(_hex, Units.XBunkerHex))            // Bunker
             {
-                if (_scenario.HasHexFlag(_hex, 512u))
+                if (_scenario.HasHexFlag(_hex, Units.XVacatedHex))
                 {
                     PutTerrainString(canvas, dest, MsgBunkerV, row++);
                 }
@@ -773,9 +773,9 @@ public class HexInfo : LorbeVel.TScrollView
                 PutTerrainString(canvas, dest, str, row++);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 4u))            // Pillbox
+            else if (_scenario.HasHexFlag(_hex, Units.XPillboxHex))            // Pillbox
             {
-                if (_scenario.HasHexFlag(_hex, 512u))
+                if (_scenario.HasHexFlag(_hex, Units.XVacatedHex))
                 {
                     PutTerrainString(canvas, dest, Misc.IsOlder() ? MsgRedoubtV : MsgPillboxV, row++);
                 }
@@ -793,9 +793,9 @@ public class HexInfo : LorbeVel.TScrollView
                 PutTerrainString(canvas, dest, str, row++);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 2097152u))      // Fort
+            else if (_scenario.HasHexFlag(_hex, Units.XFortHex))      // Fort
             {
-                if (_scenario.HasHexFlag(_hex, 512u))
+                if (_scenario.HasHexFlag(_hex, Units.XVacatedHex))
                 {
                     PutTerrainString(canvas, dest, MsgFortV, row++);
                 }
@@ -1430,7 +1430,7 @@ public class HexInfo : LorbeVel.TScrollView
                     {
                         string str = Hex.HexSideDesc(side);
 
-                        if (side == HexSide.XRailSide && _scenario.HasHexFlag(_hex, 4096u))
+                        if (side == HexSide.XRailSide && _scenario.HasHexFlag(_hex, Units.XRailDamageHex))
                         {
                             str = MsgRailOut;
                         }
@@ -2018,12 +2018,12 @@ public class HexInfo : LorbeVel.TScrollView
                 _small_font.Color = Color.White;
             }
 
-            if (_scenario.HasHexFlag(_hex, 128u))
+            if (_scenario.HasHexFlag(_hex, Units.XObstacleHex))
             {
                 PutStatus(canvas, MsgClearingObstacles, x, _y_off[which++], _small_font);
             }
 
-            else if (_scenario.HasHexFlag(_hex, 112u))
+            else if (_scenario.HasHexFlag(_hex, Units.XLandMineFlags))
             {
                 PutStatus(canvas, MsgClearingMines, x, _y_off[which++], _small_font);
             }

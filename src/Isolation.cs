@@ -66,7 +66,7 @@ public class Isolation : TripFire
 		SideValue other = Misc.OtherSide(side);
 		// Hexes with any of the 112 flag bits block supply unless mines are cleared or the hex was
 		// penetrated.
-		if (HasHexFlag(hex, 112u) && !HasMineClearing(hex) && !HasHexFlag(hex, XPenetratedHex))
+		if (HasHexFlag(hex, XLandMineFlags) && !HasMineClearing(hex) && !HasHexFlag(hex, XPenetratedHex))
 		{
 			return false;
 		}

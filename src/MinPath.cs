@@ -599,7 +599,7 @@ public class MinPath : Scenario
         }
 
         // avoid mines if engr else as expensive as possible
-        if (HasHexFlag(to, 112u) && !unit.HasFlag(2u))
+        if (HasHexFlag(to, XLandMineFlags) && !unit.HasFlag(2u))
         {
             return true;
         }

@@ -231,7 +231,7 @@ public class Target: CheckFire
         while (dir != DirectionValue.NoDir) {
             // A retreat hex must be outside enemy zones of control, not held by the enemy, free of
             // flags 112 and enterable at non-zero move cost.
-            if (IsHex(dir, from, ref _thex) && !InZOC(_thex, side) && TopSide(_thex) != other && !HasHexFlag(_thex, 112u) && MoveCost(counter, from, _thex, 1, total, 0) != 0) {
+            if (IsHex(dir, from, ref _thex) && !InZOC(_thex, side) && TopSide(_thex) != other && !HasHexFlag(_thex, XLandMineFlags) && MoveCost(counter, from, _thex, 1, total, 0) != 0) {
                 int newterrainmod = _pdata.TerrainMod(Ground(_thex));
                 if (newterrainmod < terrainmod || (!better && newterrainmod == terrainmod)) {
                     if (_pick.Select())
@@ -392,7 +392,7 @@ public class Target: CheckFire
                 // there.
                 if (!HasHexFlag(to, XFortifications)) {
                     if (!HasHexFlag(to, 96u))
-                        AddHexFlag (to, 16u);
+                        AddHexFlag (to, XMine1Hex);
                     DelHexFlag (to, 2176u);
                     // Flying helicopters alone do not mark the hex as penetrated.
                     if (Counters(to).Count != 0 && !AllFlyingHelicopters(to)) {
@@ -653,16 +653,16 @@ public class Target: CheckFire
                 total += _pdata.TerrainMod(Ground(to));
             } else if (IsDeployed(target, to)) {
                 total += _pdata.TerrainMod(Ground(to));
-                if (HasHexFlag (to, 1u))
+                if (HasHexFlag (to, XImprovedHex))
                     total += ImprovedMod (to);
-                else if (HasHexFlag (to, 2u))
+                else if (HasHexFlag (to, XTrenchHex))
                     total += TrenchMod (to);
                 if (CanConceal(target)) {
                     if (HasHexFlag (to, XFortHex))
                         total += FortMod (to);
-                    else if (HasHexFlag (to, 4u))
+                    else if (HasHexFlag (to, XPillboxHex))
                         total += PillboxMod (to);
-                    else if (HasHexFlag (to, 8u))
+                    else if (HasHexFlag (to, XBunkerHex))
                         total += BunkerMod (to);
                 }
             }

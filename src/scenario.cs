@@ -276,18 +276,18 @@ public class Scenario : Ammo
         // A vacated mark is cleared first, so that hex gains no level this turn.
         if (HasHexFlag(hex, XVacatedHex))
           DelHexFlag(hex, XVacatedHex); // start digging
-        else if (HasHexFlag(hex, 2u))
+        else if (HasHexFlag(hex, XTrenchHex))
         {
-          DelHexFlag(hex, 2u);
-          AddHexFlag(hex, 8u);
+          DelHexFlag(hex, XTrenchHex);
+          AddHexFlag(hex, XBunkerHex);
         }
-        else if (HasHexFlag(hex, 1u))
+        else if (HasHexFlag(hex, XImprovedHex))
         {
-          DelHexFlag(hex, 1u);
-          AddHexFlag(hex, 2u);
+          DelHexFlag(hex, XImprovedHex);
+          AddHexFlag(hex, XTrenchHex);
         }
         else
-          AddHexFlag(hex, 1u);
+          AddHexFlag(hex, XImprovedHex);
         StopDigging(hex); // stop digging
         return "    " + CounterName(counter) + WhereHex(hex) + "\n";
       }
@@ -311,7 +311,7 @@ public class Scenario : Ammo
       if (MakeBunkerHex(hex))
         return CheckBunker(counter, hex);
       double dig_ok = _pdata.DiggingOK() / 100.0;
-      if (!HasHexFlag(hex, 1u))
+      if (!HasHexFlag(hex, XImprovedHex))
         dig_ok *= 4.0;
       if (unit_no.Type == TypeValue.XEngineerType && !unit_no.IsBridgelaying())
         dig_ok *= 3.0;
@@ -380,7 +380,7 @@ public class Scenario : Ammo
         hex.Set(x, y);
         if (TopSide(hex) != side || !MineLaying(hex))
           continue;
-        AddHexFlag(hex, 16u); // laying mines
+        AddHexFlag(hex, XMine1Hex); // laying mines
         DelHexFlag(hex, XPenetratedHex);
         StopMineOperations(hex);
         message += MsgLaying + WhereHex(hex);
@@ -426,7 +426,7 @@ public class Scenario : Ammo
         if (TopSide(hex) == side && CanMineClearing(hex) && DidMineClearing(hex))
         {
           CostDemolitionHex(hex);
-          if (!HasHexFlag(hex, 240u) || // stop clearing - no longer possible
+          if (!HasHexFlag(hex, XMineFlags) || // stop clearing - no longer possible
             HasHexFlag(hex, XClearedHex)) // stop clearing - success
             StopMineOperations(hex);
           message += MsgClearing + WhereHex(hex);
@@ -464,7 +464,7 @@ public class Scenario : Ammo
   /// </summary>
   private bool CanMineClearing(HexCoor hex)
   {
-    if (HasHexFlag(hex, 240u))
+    if (HasHexFlag(hex, XMineFlags))
       return IsMineClearing(hex);
     if (HasHexFlag(hex, XRubbleHex))
       return IsRubbleClearing(hex);
@@ -478,19 +478,19 @@ public class Scenario : Ammo
   /// </summary>
   private bool DidMineClearing(HexCoor hex)
   {
-    if (HasHexFlag(hex, 64u)) // mine reduction
+    if (HasHexFlag(hex, XMine3Hex)) // mine reduction
     {
-      DelHexFlag(hex, 64u);
-      AddHexFlag(hex, 32u);
+      DelHexFlag(hex, XMine3Hex);
+      AddHexFlag(hex, XMine2Hex);
     }
-    else if (HasHexFlag(hex, 32u)) // obstacle reduction
+    else if (HasHexFlag(hex, XMine2Hex)) // obstacle reduction
     {
-      DelHexFlag(hex, 32u);
-      AddHexFlag(hex, 16u);
+      DelHexFlag(hex, XMine2Hex);
+      AddHexFlag(hex, XMine1Hex);
     }
-    else if (HasHexFlag(hex, 16u))
+    else if (HasHexFlag(hex, XMine1Hex))
       DelHexFlag(hex, 2064u);
-    else if (HasHexFlag(hex, 128u))
+    else if (HasHexFlag(hex, XObstacleHex))
       DelHexFlag(hex, 2176u);
     else if (HasHexFlag(hex, XRubbleHex)) // rubble as last
     {

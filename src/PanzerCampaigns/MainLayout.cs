@@ -3350,7 +3350,7 @@ internal class MainLayout : LinearLayout {
 	}
 
 	private void MineEffects(HexCoor hex, DirectionValue dir = DirectionValue.NoDir) {
-		if (_control.HasHexFlag(hex, 112) || (dir != DirectionValue.NoDir)) {
+		if (_control.HasHexFlag(hex, Units.XLandMineFlags) || (dir != DirectionValue.NoDir)) {
 			MineSound();
 		}
 	}
