@@ -240,16 +240,15 @@ public class AIAssault : AIAir
     /// <summary>
     /// Decides whether units in "from" should move out to attack "to". Checks run in priority
     /// order: an objective at the target, an objective at home, fortifications at the target,
-    /// fortifications at home, then terrain modifiers. The names objfrom and objto are swapped
-    /// relative to the hexes they read.
+    /// fortifications at home, then terrain modifiers.
     /// </summary>
     bool ShouldLeave(HexCoor from, HexCoor to)
     {
-        Objective objfrom = GetObjective(to);
-        if (objfrom.Value != 0)
-            return true;
-        Objective objto = GetObjective(from);
+        Objective objto = GetObjective(to);
         if (objto.Value != 0)
+            return true;
+        Objective objfrom = GetObjective(from);
+        if (objfrom.Value != 0)
             return false;
 
         if (HasHexFlag(to, XFortifications))

@@ -1521,13 +1521,11 @@ public class Count : Units
         int usage = 0;
         HexCoor hex = new HexCoor(-1, -1);
 
-        // The loop variables are swapped in name, but hex.Set receives them in the same order that
-        // Width and Height bound them.
-        for (int row = 0; row < Width; ++row)
+        for (int col = 0; col < Width; ++col)
             {
-            for (int col = 0; col < Height; ++col)
+            for (int row = 0; row < Height; ++row)
                 {
-                hex.Set(row, col);
+                hex.Set(col, row);
 
                 // Only units get in here
                 if (TopSide(hex) == side)
