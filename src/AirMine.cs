@@ -230,8 +230,7 @@ public class AirMine: Target {
     int defence = UnitModify(counter);
     int a_in_d = AAFireValue(counter, from, air_counter, to);
     int result = FireResults(a_in_d, defence, side);
-    // Fatigue is scaled by 10, matching the tenth-scale loss from fraction_loss on the next line.
-    int fatigue = 10 * FatigueLoss(air_counter, result);
+    int fatigue = FatigueLoss(air_counter, result);
     int loss = Count.fraction_loss(result, 10);
     bool disrupt = false;
 	if (MoraleCheck(air_counter, result) && 

@@ -224,3 +224,13 @@ internal static class Host
 
 	public static List<Counter> Counters(int x, int y) => Control.Counters(new HexCoor(x, y));
 }
+
+/// <summary>Dice that always roll the same value, so a test can steer a roll of the game.</summary>
+internal class Luck : Random
+{
+	private readonly double _roll;
+
+	public Luck(double roll) { _roll = roll; }
+
+	public override double NextDouble() { return _roll; }
+}

@@ -41,11 +41,6 @@ public class MissionTests : IDisposable
 		Assert.False(Host.Map.IsBlocked);
 	}
 
-	private class NoLuck : Random
-	{
-		public override double NextDouble() { return 0; }
-	}
-
 	private static int[] Interception => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interception");
 	private static int[] SAM => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_sam_interception");
 	private static int[] Interdiction => Host.Get<int[]>(Host.Get<object>(Host.Control, "_pdata"), "_air_interdiction");
@@ -222,6 +217,23 @@ public class MissionTests : IDisposable
 	// --- the rules under the jobs ---------------------------------------------------------------------------------
 
 	[Fact]
+	public void AAFireTiresTheAircraftByOneFatigueRollOfItsResultAsOtherFireDoes()
+	{
+		Counter mirage = Host.Control.AirSupport[0];
+		HexCoor from = new HexCoor(8, 4), to = new HexCoor(7, 4);
+		int position = Host.Counters(8, 4).FindIndex(c => c.Unit.Name == "AA Battery");
+		Counter aa = Host.Counters(8, 4)[position];
+		aa.Strength = 40;            // fire enough for a result of a few points
+		Misc.randd = new Luck(0.5);  // every roll the same, so the result and its fatigue roll are known first
+		int result = Host.Control.FireResults(Host.Control.AAFireValue(aa, from, mirage, to), Host.Control.UnitModify(aa), mirage.Side());
+		int fatigue = Host.Control.FatigueLoss(mirage, result);
+		Host.Control.AAFire(from, to, position, mirage);
+		Misc.SetSeed(1);
+		Assert.NotEqual(0, fatigue);
+		Assert.Equal(fatigue, mirage.Fatigue);
+	}
+
+	[Fact]
 	public void AirStrikeIsRefusedOnAnEmptyHexAndOnOwnUnitsWithoutUsingTheSortie()
 	{
 		Counter mirage = Host.Control.AirSupport[0];
@@ -282,7 +294,7 @@ public class MissionTests : IDisposable
 		group.Location = new HexCoor(5, 4);
 		group.UnitList.Single().Strength = 1;
 		Host.Press(11);
-		Misc.randd = new NoLuck();  // every roll at its lowest: the mines hit
+		Misc.randd = new Luck(0);  // every roll at its lowest: the mines hit
 		Pick(0);
 		Misc.SetSeed(1);
 		Assert.Contains("[sound] Mine", Host.Printed());
