@@ -986,7 +986,6 @@ public class Target: CheckFire
         if (unit.StrengthOf () != StrengthValue.XMenStrength)
             loss = Count.fraction_loss (total, 10);
         bool disrupt = MoraleCheck(counter, total) && !MoralePass(counter, hex);
-        disrupt = true;
         CalcOnMap (counter, ref loss, disrupt, fatigue, total_loss);
         // When the unit is wiped out, idx becomes -1 so the caller knows it was removed.
         ResolveFire (loss, disrupt, fatigue, idx, hex);

@@ -243,6 +243,23 @@ public class CommandTests : IDisposable
 	// --- the rules they rest on -------------------------------------------------------------------------------------
 
 	[Fact]
+	public void ChemicalFireDisruptsOnlyTheUnitsThatFailTheirMoraleCheck()
+	{
+		// The tanks go on to (1,7), below the 175mm battery at (1,6), which fires down on them alone.
+		Assert.Equal("", Game.MoveX(new HexCoor(2, 5), new HexCoor(1, 6), new[] { 0 }, 1));
+		Assert.Equal("", Game.MoveX(new HexCoor(1, 6), new HexCoor(1, 7), new[] { 0 }, 1));
+		TapMap(1, 6);
+		Command(7);
+		Misc.randd = new Luck(0.99);  // every roll high: the hit calls for no morale check
+		Dialog.Top.Pick(3);
+		Host.Resolve(2100);
+		Misc.SetSeed(1);
+		Counter tanks = At(1, 7);
+		Assert.NotEqual(0, tanks.Fatigue);
+		Assert.False(tanks.HasFlag(Counter.XDisrupted));
+	}
+
+	[Fact]
 	public void WithPhasesTheCommandsWaitForTheMovementPhase()
 	{
 		Control control = Host.NewControl("MDC_67_Tal_Div_ALT.scn", out _);
